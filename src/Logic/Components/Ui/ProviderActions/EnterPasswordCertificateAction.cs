@@ -1,0 +1,16 @@
+using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.UserAction.Types;
+using System;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    /// <summary>
+    /// Carries remedy properties and a function that produces the signed data.
+    /// </summary>
+    public class EnterPasswordCertificateAction : UserAction
+    {
+        public RemedyProperties RemedyProperties { get; }
+        public Func<SignedData> CreateSignedDataFunction { get; }
+        public override string Type => "enterPasswordCertificate";
+    }
+}

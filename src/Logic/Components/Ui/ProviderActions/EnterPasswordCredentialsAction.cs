@@ -1,0 +1,20 @@
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    public class EnterPasswordCredentialsAction : UserAction
+    {
+        public RemedyProperties RemedyProperties { get; }
+        public string Password { get; set; }
+
+        /// <summary>
+        /// The result contains the entered password in plain text.
+        /// </summary>
+        public override string ToString()
+        {
+            return $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {Password}";
+        }
+
+        public override string Type => "enterPasswordCredentials";
+    }
+}

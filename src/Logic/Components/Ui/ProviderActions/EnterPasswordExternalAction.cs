@@ -1,0 +1,14 @@
+using Shared.Client.Logic.Components.UserAction.Types;
+
+namespace Shared.Client.Logic.Components.Ui.ProviderActions
+{
+    /// <summary>
+    /// Remedy prompt for an external provider, identified by name.
+    /// </summary>
+    public class EnterPasswordExternalAction : UserAction
+    {
+        public RemedyProperties RemedyProperties { get; }
+        public string Name { get; }
+        public override string Type => "enterPasswordExternal";
+    }
+}
