@@ -1,0 +1,21 @@
+namespace Shared.Client.App;
+
+using Shared.Client.App.Connection.LiveApps.Contract.OutgoingContracts;
+using Shared.Client.App.Contracts;
+using Shared.Client.Logic.Components.Profiles;
+
+/// <summary>
+/// Client settings shared with the UI.
+/// </summary>
+public class AppSettings
+{
+    public ClientType ClientType { get; set; }
+    public string CryptoKey { get; set; } = "";
+    public UpdateClientData UpdateClientData { get; set; } = new();
+    public SwitchingProfileInformation LastProfileSwitch { get; set; } = new();
+    public bool AutoSaml { get; set; }
+    public bool NoIntroMessage { get; set; }
+    public bool AutoStart { get; set; }
+    public bool PinCaching { get; set; }
+    public string? BrowserHost { get; set; }
+}

@@ -1,0 +1,9 @@
+namespace Shared.Client.App.Connection;
+
+public enum ConnectionStatus
+{
+    Idle,
+    LoggingIn,
+    LoggedIn,
+    LoggingOut
+}

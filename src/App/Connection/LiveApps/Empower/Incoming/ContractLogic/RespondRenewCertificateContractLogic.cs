@@ -1,0 +1,13 @@
+namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
+using Shared.Client.Logic.Components.Ui;
+
+public class RespondRenewCertificateContractLogic : IncomingContractLogic<RespondGenericContract>
+{
+    public RespondRenewCertificateContractLogic(RespondGenericContract contract) : base(contract)
+    {
+    }
+
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+}

@@ -1,0 +1,17 @@
+namespace Shared.Client.Tokens;
+
+/// <summary>
+/// A client certificate of the system's certificate store, possibly protected by a pin.
+/// </summary>
+public class SecureCertificate
+{
+    /// <summary>
+    /// Thumbprint of the certificate.
+    /// </summary>
+    public string Id { get; set; } = string.Empty;
+
+    /// <summary>
+    /// Forgets the cached pin of the certificate.
+    /// </summary>
+    public void RemoveCertificatePin() => throw new NotImplementedException();
+}

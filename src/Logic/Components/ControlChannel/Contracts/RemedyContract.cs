@@ -1,0 +1,30 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+using System.Text.Json.Serialization;
+
+public class RemedyContract
+{
+    /// <summary>
+    /// Only set on the actions of a one-of group.
+    /// </summary>
+    [JsonPropertyName("type")]
+    public string Type { get; set; } = "";
+
+    [JsonPropertyName("message")]
+    public string Message { get; set; } = "";
+
+    [JsonPropertyName("claimSuffix")]
+    public string ClaimSuffix { get; set; } = "";
+
+    [JsonPropertyName("providerId")]
+    public string ProviderId { get; set; } = "";
+
+    [JsonPropertyName("actionIdentifier")]
+    public string ActionIdentifier { get; set; } = "";
+
+    [JsonPropertyName("name")]
+    public string Name { get; set; } = "";
+
+    [JsonPropertyName("displayName")]
+    public string DisplayName { get; set; } = "";
+}

@@ -1,0 +1,12 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+using System.Text.Json.Serialization;
+
+public class SendLogsContract
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = "";
+
+    [JsonPropertyName("hostname")]
+    public string Hostname { get; set; } = "";
+}

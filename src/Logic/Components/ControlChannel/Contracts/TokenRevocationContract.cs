@@ -1,0 +1,15 @@
+namespace Shared.Client.Logic.Components.ControlChannel.Contracts;
+
+using System.Text.Json.Serialization;
+
+public class TokenRevocationContract
+{
+    [JsonPropertyName("id")]
+    public string Id { get; set; } = "";
+
+    [JsonPropertyName("reason")]
+    public string Reason { get; set; } = "";
+
+    [JsonPropertyName("timeLeft")]
+    public int TimeLeft { get; set; }
+}

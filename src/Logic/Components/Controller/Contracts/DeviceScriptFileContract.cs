@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Components.Controller.Contracts;
+
+public class DeviceScriptFileContract
+{
+}

@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.Session;
+
+public class SessionDetailsHandler
+{
+    public event Action? OnWebStatusUpdated;
+
+    public SessionDetails SessionDetails { get; } = new();
+}

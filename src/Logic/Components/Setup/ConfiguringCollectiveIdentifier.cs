@@ -1,0 +1,8 @@
+namespace Shared.Client.Logic.Components.Setup;
+
+/// <summary>
+/// Identifies the collective that sends a profile configuration.
+/// </summary>
+public class ConfiguringCollectiveIdentifier
+{
+}

@@ -1,0 +1,19 @@
+namespace Shared.Client.Logic.Components.Ui.Interfaces;
+
+using Shared.Client.Logic.Components.ClientApps.Types;
+
+public interface IActionCenter
+{
+    AppShortcutStore AppShortcutStore { get; }
+
+    event Func<Task>? OnPendingConsumerActionsUpdatedAsync;
+    event WeblinkActivatedDelegate? OnSendWeblink;
+    event SamlLinkDelegate? OnSendSamlLink;
+    event SendCurrentStateDelegate? OnSendCurrentState;
+
+    List<IAction> GetPendingConsumerActions();
+
+    IUserAction GetUserActionFromId(string id);
+
+    void ResetLoginActionProcessing();
+}

@@ -1,0 +1,5 @@
+namespace Shared.Client.Logic.Provider.Interfaces;
+
+public delegate void CaCertificateInfoUpdated();
+
+public delegate void VpnCertificateInfoUpdated();

@@ -1,0 +1,6 @@
+namespace Shared.Communication.Rpc.Fetcher.Factory;
+
+public class AuthorizationHeader
+{
+    public string Authorization { get; set; } = "";
+}

@@ -1,0 +1,8 @@
+namespace Shared.Service.Exceptions;
+
+public class ProviderNotSupportedException : Exception
+{
+    public ProviderNotSupportedException(string message) : base(message)
+    {
+    }
+}
