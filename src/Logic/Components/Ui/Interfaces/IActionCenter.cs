@@ -13,7 +13,10 @@ public interface IActionCenter
 
     List<IAction> GetPendingConsumerActions();
 
-    IUserAction GetUserActionFromId(string id);
+    /// <summary>
+    /// Null when no pending action has the id.
+    /// </summary>
+    IUserAction? GetUserActionFromId(string id);
 
     void ResetLoginActionProcessing();
 }

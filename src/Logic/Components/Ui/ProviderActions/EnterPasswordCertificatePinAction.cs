@@ -9,8 +9,8 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
     /// </summary>
     public class EnterPasswordCertificatePinAction : UserAction
     {
-        public RemedyProperties RemedyProperties { get; }
-        public Func<string, SignedData> CreateSignedDataFunction { get; }
+        public RemedyProperties RemedyProperties { get; init; }
+        public Func<string, SignedData> CreateSignedDataFunction { get; init; }
         public string Pin { get; set; }
         public override string Type => "enterPasswordCertificatePin";
     }

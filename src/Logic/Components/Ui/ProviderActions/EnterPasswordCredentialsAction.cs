@@ -4,7 +4,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
 {
     public class EnterPasswordCredentialsAction : UserAction
     {
-        public RemedyProperties RemedyProperties { get; }
+        public RemedyProperties RemedyProperties { get; init; }
         public string Password { get; set; }
 
         /// <summary>

@@ -5,6 +5,14 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public abstract class ProcessingAction : UserAction
 {
+    protected ProcessingAction()
+    {
+    }
+
+    protected ProcessingAction(string id, string message, string? groupId = null) : base(id, message, groupId)
+    {
+    }
+
     public bool Processing { get; set; }
 
     /// <summary>
@@ -23,11 +31,15 @@ public abstract class ProcessingAction : UserAction
         }
     }
 
+    /// <summary>
+    /// Shows as processing until the session is done with the answer.
+    /// </summary>
     public async Task SubmitWithProcessingAsync()
     {
         Processing = true;
+        ActionCenter?.SendCurrentState();
         await SubmitAsync().ConfigureAwait(false);
     }
 
-    public Task SubmitAsync() => throw new NotImplementedException();
+    protected override void AnswerEnded() => Processing = false;
 }
