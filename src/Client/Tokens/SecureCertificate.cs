@@ -1,5 +1,7 @@
 namespace Shared.Client.Tokens;
 
+using System.Security;
+
 /// <summary>
 /// A client certificate of the system's certificate store, possibly protected by a pin.
 /// </summary>
@@ -11,7 +13,16 @@ public class SecureCertificate
     public string Id { get; set; } = string.Empty;
 
     /// <summary>
+    /// The pin entered for the certificate, if any.
+    /// </summary>
+    public SecureString? Pin { get; set; }
+
+    /// <summary>
     /// Forgets the cached pin of the certificate.
     /// </summary>
-    public void RemoveCertificatePin() => throw new NotImplementedException();
+    public void RemoveCertificatePin()
+    {
+        Pin?.Dispose();
+        Pin = null;
+    }
 }

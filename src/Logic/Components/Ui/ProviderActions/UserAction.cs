@@ -22,7 +22,7 @@ public abstract class UserAction : IUserAction
         GroupId = groupId;
     }
 
-    public string Id { get; }
+    public string Id { get; init; }
     public string Message { get; init; }
 
     /// <summary>
