@@ -3,6 +3,7 @@ using Shared.Client.App.Connection;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims.Interfaces;
 using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.AutoUpdate.Types;
 using Shared.Client.Logic.Components.ClientApps.Types;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
@@ -116,6 +117,7 @@ namespace Shared.Client.Logic.Components.Ui
             SetupLogic = setupLogic;
 
             _versionUpdateLogic = versionUpdateLogic;
+            _versionUpdateLogic.UpdateStateChangedAsync += HandleUpdateStateChangedAsync;
             SetupLogic.OnSetupUpdated += SendCurrentState;
 
             _logPackageHandler = logPackageHandler;
@@ -149,6 +151,22 @@ namespace Shared.Client.Logic.Components.Ui
         {
             AppSettings.UpdateClientData.IsClientUpdating = isUpdating;
             SendCurrentState();
+        }
+
+        /// <summary>
+        /// A failed download or forced start is shown as an update error; a ready update is read
+        /// through HasPendingVersionUpdate.
+        /// </summary>
+        private Task HandleUpdateStateChangedAsync(UpdateClientResult result)
+        {
+            if (result.State == UpdateClientState.Error)
+            {
+                AppSettings.UpdateClientData.HasError = true;
+                AppSettings.UpdateClientData.IsClientUpdating = false;
+            }
+
+            SendCurrentState();
+            return Task.CompletedTask;
         }
 
         private void HandleOnStartProfileSwitch()
