@@ -12,7 +12,7 @@ public partial class ControllerLogic
     /// <summary>
     /// A gateway announced the end of the claims token: the next pass refreshes it.
     /// </summary>
-    public void RefreshClaimsToken() => SetStatusUnlessRenewing(TokenUpdateStatus.RefreshClaimsToken);
+    public void RequestClaimsTokenRefresh() => SetStatusUnlessRenewing(TokenUpdateStatus.RefreshClaimsToken);
 
     /// <summary>
     /// A gateway revoked or rejected the claims token: the next pass updates it, or renews it
