@@ -10,7 +10,7 @@ public static class SslWrapper
         FAILED   // installed, but the filter failed to load
     }
 
-    public static ShimMumResult shim_mum_enable() => throw new NotImplementedException();
+    public static ShimMumResult shim_mum_enable() => ShimMumResult.NO_DLL;
     public static void shim_mum_add_mapping(string ip) => throw new NotImplementedException();
     public static void shim_mum_remove_mapping() => throw new NotImplementedException();
 
