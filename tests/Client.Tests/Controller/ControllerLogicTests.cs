@@ -8,6 +8,7 @@ using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
@@ -30,7 +31,7 @@ public class ControllerLogicTests
     {
         _certificates = new CertificateProvider(null!, _tokens, null!);
         var api = new ControllerApi(null!, null!, _certificates, _tokens, new Setup(), _claims, new OverrideSrcIpProvider(), 5);
-        _logic = new ControllerLogic(new ControllerUrl("https://127.0.0.1:1"), null, api, new UserActionLifeCycleLogic(), _tokens, _certificates, _sites, 60);
+        _logic = new ControllerLogic(new ControllerUrl("https://127.0.0.1:1"), null, api, new UserActionLifeCycleLogic(new ActionCenter(), () => null, api, api), _tokens, _certificates, _sites, 60);
     }
 
     private Task ProcessAtAsync(int seconds) => _logic.ProcessAsync(new Time(_start.AddSeconds(seconds)));

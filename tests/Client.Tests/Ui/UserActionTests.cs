@@ -69,7 +69,7 @@ public class UserActionTests
     [Fact]
     public async Task MessageOfTheDayIsDismissedByIdAndAnUnknownIdIsRefused()
     {
-        var lifeCycle = new UserActionLifeCycleLogic(_actionCenter, _provider, null!, null!);
+        var lifeCycle = new UserActionLifeCycleLogic(_actionCenter, () => _provider, null!, null!);
         await lifeCycle.ConsumeAsync(MotdConsumable.GetFullScreen("controller.local", "Welcome"));
         var motd = Assert.IsType<MessageOfTheDayAction>(_actionCenter.GetUserActionFromId("message-of-the-day"));
 
@@ -82,7 +82,7 @@ public class UserActionTests
     [Fact]
     public async Task AnsweringOneRemedyOfAGroupAnswersTheGroup()
     {
-        var lifeCycle = new UserActionLifeCycleLogic(_actionCenter, _provider, null!, null!);
+        var lifeCycle = new UserActionLifeCycleLogic(_actionCenter, () => _provider, null!, null!);
         await lifeCycle.HandleDisplayMessageAsync(new RemedyDisplayMessage("First", "a1", "g"));
         await lifeCycle.HandleDisplayMessageAsync(new RemedyDisplayMessage("Second", "a2", "g"));
         await lifeCycle.HandleDisplayMessageAsync(new RemedyDisplayMessage("Other", "b1", "h"));
@@ -97,7 +97,7 @@ public class UserActionTests
     {
         _provider.Credentials = new Credentials { Username = "alice", Password = "old" };
         var renewed = 0;
-        var lifeCycle = new UserActionLifeCycleLogic(_actionCenter, _provider, null!, null!);
+        var lifeCycle = new UserActionLifeCycleLogic(_actionCenter, () => _provider, null!, null!);
         await lifeCycle.ConsumeAsync(new TokenRenewalConsumable(() => renewed++));
         var renewal = Assert.IsType<RenewCredentialsAction>(Assert.Single(_actionCenter.GetPendingConsumerActions()));
 
@@ -120,7 +120,7 @@ public class UserActionTests
     public async Task OtpRemedyAnswersGoToTheControllerAsTheSeedAsks()
     {
         var controller = new RemedyController { Seed = new FIDO2Otp("challenge-1", true) };
-        var lifeCycle = new UserActionLifeCycleLogic(_actionCenter, _provider, null!, controller);
+        var lifeCycle = new UserActionLifeCycleLogic(_actionCenter, () => _provider, null!, controller);
         var properties = new RemedyProperties("otp", Guid.NewGuid(), "Key");
         await lifeCycle.HandleOtpAsync(new RemedyOtp("Touch your key", properties, "r1"));
         var mfa = (MfaAction)_actionCenter.GetUserActionFromId("r1")!;

@@ -69,16 +69,29 @@ public class ActionCenter : IActionCenter
     }
 
     /// <summary>
+    /// Queues the action; answering it runs onSubmitAsync, which removes the action when done.
+    /// </summary>
+    public Task AddAsync(UserAction action, Func<UserAction, Task> onSubmitAsync)
+    {
+        action.AnswerAsync = async a =>
+        {
+            await onSubmitAsync(a).ConfigureAwait(false);
+            return false;
+        };
+        return AddAsync(action);
+    }
+
+    /// <summary>
     /// Removes the action and the rest of its group.
     /// </summary>
     public Task RemoveAsync(UserAction action) => RemoveAsync(a => a == action || (action.GroupId != null && a.GroupId == action.GroupId));
 
     public Task RemoveAsync(Type userActionType) => RemoveAsync(userActionType.IsInstanceOfType);
 
-    private Task RemoveAsync(Predicate<UserAction> match)
+    public Task RemoveAsync(Func<UserAction, bool> match)
     {
         int removed;
-        lock (_actions) removed = _actions.RemoveAll(match);
+        lock (_actions) removed = _actions.RemoveAll(a => match(a));
         return removed > 0 ? NotifyAsync() : Task.CompletedTask;
     }
 

@@ -24,19 +24,24 @@ public class UserActionLifeCycleLogic
     private static readonly Type[] RenewalActions = { typeof(RenewCredentialsAction), typeof(RenewCertificateAction), typeof(RenewCertificatePinAction), typeof(RenewExternalAction) };
 
     private readonly ActionCenter _actionCenter;
-    private readonly IdentityProvider? _identityProvider;
+    private readonly Func<IdentityProvider?> _identityProvider;
     private readonly IControllerApi _controllerApi;
     private readonly IRemedyActionHandler _remedyActionHandler;
     private ProviderHandler? _providerHandler;
     private TokenRenewalConsumable? _tokenRenewal;
 
-    public UserActionLifeCycleLogic(ActionCenter actionCenter, IdentityProvider? identityProvider, IControllerApi controllerApi, IRemedyActionHandler remedyActionHandler)
+    /// <summary>
+    /// identityProvider gives the session's provider, known once the controller has named it.
+    /// </summary>
+    public UserActionLifeCycleLogic(ActionCenter actionCenter, Func<IdentityProvider?> identityProvider, IControllerApi controllerApi, IRemedyActionHandler remedyActionHandler)
     {
         _actionCenter = actionCenter;
         _identityProvider = identityProvider;
         _controllerApi = controllerApi;
         _remedyActionHandler = remedyActionHandler;
     }
+
+    private IdentityProvider Provider => _identityProvider() ?? throw new InvalidOperationException("No identity provider yet");
 
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider, bool usePinCaching) =>
         _providerHandler = new ProviderHandler(identityProvider, usePinCaching, _actionCenter);
@@ -74,21 +79,6 @@ public class UserActionLifeCycleLogic
 
     public Task RemoveRequestsAsync(Type userActionType) => _actionCenter.RemoveAsync(userActionType);
 
-    /// <summary>
-    /// Asks for the second factor of a sign-in; loginWithOtpAsync gets the OTP and whether the
-    /// prompt was dropped meanwhile.
-    /// </summary>
-    public Task RequestLoginMfaAsync(IOtpSeed seed, string message, Func<string, Func<bool>, Task> loginWithOtpAsync)
-    {
-        var action = new MfaAction(seed, message);
-        action.AnswerAsync = async _ =>
-        {
-            await loginWithOtpAsync(action.GetOtp(), () => !_actionCenter.IsPending(action)).ConfigureAwait(false);
-            return true;
-        };
-        return _actionCenter.AddAsync(action);
-    }
-
     public Task HandleDisplayMessageAsync(RemedyDisplayMessage message) =>
         _actionCenter.AddAsync(new DisplayMessageAction(message.ActionIdentifier, message.Message, message.GroupId!));
 
@@ -108,7 +98,7 @@ public class UserActionLifeCycleLogic
     /// </summary>
     public Task HandleOtpAsync(RemedyOtp otp)
     {
-        _remedyActionHandler.InitializeOtpSeed(_identityProvider!, otp.RemedyProperties.ProviderId, out var seed);
+        _remedyActionHandler.InitializeOtpSeed(Provider, otp.RemedyProperties.ProviderId, out var seed);
         var action = new MfaAction(seed, otp.Message, otp.ActionIdentifier, otp.GroupId);
         action.AnswerAsync = async _ =>
         {
@@ -132,11 +122,11 @@ public class UserActionLifeCycleLogic
     /// </summary>
     public Task HandleEnterPasswordAsync(RemedyEnterPassword remedy)
     {
-        UserAction action = _identityProvider switch
+        UserAction action = _identityProvider() switch
         {
             CredentialProvider => new EnterPasswordCredentialsAction { Id = remedy.ActionIdentifier, Message = remedy.Message, GroupId = remedy.GroupId, RemedyProperties = remedy.RemedyProperties },
             SamlProvider => new EnterPasswordExternalAction { Id = remedy.ActionIdentifier, Message = remedy.Message, GroupId = remedy.GroupId, RemedyProperties = remedy.RemedyProperties, Name = remedy.RemedyProperties.Name },
-            _ => throw new ProviderNotSupportedException($"Password remedy is not supported for {_identityProvider}"),
+            _ => throw new ProviderNotSupportedException($"Password remedy is not supported for {_identityProvider()}"),
         };
         action.AnswerAsync = async a =>
         {
@@ -159,11 +149,11 @@ public class UserActionLifeCycleLogic
     }
 
     private Task ValidateOtpAsync(OtpRequestInformation info, UserAction action) =>
-        _remedyActionHandler.ValidateOtpAsync(_identityProvider!, info, () => !_actionCenter.IsPending(action));
+        _remedyActionHandler.ValidateOtpAsync(Provider, info, () => !_actionCenter.IsPending(action));
 
     private Task QueueTokenRenewalAsync(TokenRenewalConsumable renewal, ErrorMessage? error)
     {
-        _providerHandler ??= CreateProviderHandler(_identityProvider!, false);
+        _providerHandler ??= CreateProviderHandler(Provider, false);
         return _providerHandler.AddRenewalActionAsync(() =>
         {
             renewal.OnTokenRenewed();
@@ -177,13 +167,13 @@ public class UserActionLifeCycleLogic
     /// </summary>
     private async Task QueueRenewalMfaAsync(RenewalMfaConsumable consumable)
     {
-        var seed = _controllerApi.InitializeOnBoardingOtpSeed(_identityProvider!);
+        var seed = _controllerApi.InitializeOnBoardingOtpSeed(Provider);
         var action = new MfaAction(seed, consumable.OtpMessage);
         action.AnswerAsync = async _ =>
         {
             try
             {
-                var response = await _controllerApi.ValidateOnBoardingOtpAsync(_identityProvider!, seed, action.GetOtp(), () => !_actionCenter.IsPending(action)).ConfigureAwait(false);
+                var response = await _controllerApi.ValidateOnBoardingOtpAsync(Provider, seed, action.GetOtp(), () => !_actionCenter.IsPending(action)).ConfigureAwait(false);
                 if (response != null)
                 {
                     await consumable.OnNewClaimsTokenAsync(response).ConfigureAwait(false);

@@ -81,9 +81,10 @@ public class ProviderHandler
     }
 
     /// <summary>
-    /// False when the answer only changed the action (certificates refreshed, pin prompt cancelled).
+    /// Puts the answer of a login or renewal action on the provider; false when the answer only
+    /// changed the action (certificates refreshed, pin prompt cancelled).
     /// </summary>
-    private async Task<bool> ApplyAsync(UserAction action)
+    public async Task<bool> ApplyAsync(UserAction action)
     {
         switch (action)
         {

@@ -25,12 +25,14 @@ public class MfaAction : ProcessingAction
     /// The OTP the answer gives: the authenticator's response to the challenge for FIDO2, "push"
     /// for a push approval, otherwise the typed code.
     /// </summary>
-    public string GetOtp()
+    public string GetOtp() => GetOtp(Seed, Otp, Pin, Fido2, Push);
+
+    internal static string GetOtp(IOtpSeed? seed, string? otp, string? pin, bool fido2, bool push)
     {
-        if (Fido2 && Seed is FIDO2Otp fido2)
+        if (fido2 && seed is FIDO2Otp fido2Seed)
         {
-            return Fido2Authenticator.Respond(fido2.Challenge, fido2.IsRegistrationFlow, Pin);
+            return Fido2Authenticator.Respond(fido2Seed.Challenge, fido2Seed.IsRegistrationFlow, pin);
         }
-        return Push ? "push" : Otp ?? "";
+        return push ? "push" : otp ?? "";
     }
 }
