@@ -18,6 +18,7 @@ public class AppSettings
     public bool AutoStart { get; set; }
     public bool PinCaching { get; set; }
     public string? BrowserHost { get; set; }
+    public bool UserApprovalVerified { get; set; }
     /// <summary>Local endpoint (host:port) of the VPN driver's JSON-RPC.</summary>
     public string VpnDriverEndpoint { get; set; } = "127.0.0.1:47100";
     /// <summary>Deploy sites to the built-in proxy driver instead of the VPN driver.</summary>

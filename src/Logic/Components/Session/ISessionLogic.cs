@@ -4,6 +4,7 @@ using Shared.Base.Types;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 
@@ -20,6 +21,9 @@ public interface ISessionLogic : IAsyncDisposable
     ConnectionStatus ConnectionStatus { get; }
     bool IsSuspended { get; }
     DateTimeOffset UnavailableAt { get; }
+    ITokenProvider TokenProvider { get; }
+    /// <summary>The last sign-in error shown to the user, until cleared.</summary>
+    ErrorMessage? LoginErrorMessage { get; }
 
     void LogExtraInfo(string systemTempDir);
     Task ProcessAsync(Time currentTime);

@@ -7,6 +7,13 @@ public class SetupLogic
 {
     public event Action? OnSetupUpdated;
 
+    public bool IsValidProfileUrl(string url) => throw new NotImplementedException();
+
+    /// <summary>
+    /// Adds the profile a URL describes and selects it; false when the URL is not a profile URL.
+    /// </summary>
+    public Task<bool> AddProfileFromUrlAsync(string url) => throw new NotImplementedException();
+
     public Task ReloadProfilesForWebAsync() => throw new NotImplementedException();
 
     public Task SetProfileAsync(string id) => throw new NotImplementedException();

@@ -28,6 +28,4 @@ public abstract class ProcessingAction : UserAction
         Processing = true;
         await SubmitAsync().ConfigureAwait(false);
     }
-
-    public Task SubmitAsync() => throw new NotImplementedException();
 }

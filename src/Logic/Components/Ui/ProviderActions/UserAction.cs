@@ -32,4 +32,19 @@ public abstract class UserAction : IUserAction
     /// The action's name on the interface, e.g. "displayMessage".
     /// </summary>
     public abstract string Type { get; }
+
+    /// <summary>
+    /// Hands the user's answer to the session.
+    /// </summary>
+    public virtual Task SubmitAsync() => throw new NotImplementedException();
+
+    /// <summary>
+    /// Set while the interface shows the action.
+    /// </summary>
+    public bool Active { get; set; }
+
+    /// <summary>
+    /// The user stepped back from the action.
+    /// </summary>
+    public virtual Task BackAsync() => throw new NotImplementedException();
 }

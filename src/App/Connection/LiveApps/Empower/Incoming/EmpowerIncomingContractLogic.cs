@@ -1,6 +1,7 @@
 namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
+using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui;
 
 /// <summary>
@@ -9,19 +10,28 @@ using Shared.Client.Logic.Components.Ui;
 public class EmpowerIncomingContractLogic
 {
     private readonly StatusProvider _statusProvider;
+    private readonly SessionCollection _sessions;
 
-    public EmpowerIncomingContractLogic(StatusProvider statusProvider)
+    public EmpowerIncomingContractLogic(StatusProvider statusProvider, SessionCollection sessions)
     {
         _statusProvider = statusProvider;
+        _sessions = sessions;
     }
 
-    public Task<object> ContractResponseAsync<TContract>(IncomingContractLogic<TContract> contractLogic) => throw new NotImplementedException();
+    public Task<object> ContractResponseAsync<TContract>(IncomingContractLogic<TContract> contractLogic)
+    {
+        contractLogic.Sessions = _sessions;
+        return contractLogic.ExecuteAsync(_statusProvider);
+    }
 
-    public void Logout() => throw new NotImplementedException();
+    /// <summary>
+    /// A sign-out from the UI keeps remembered credentials.
+    /// </summary>
+    public void Logout() => _statusProvider.Logout(false);
 
-    public Task SuspendAsync() => throw new NotImplementedException();
+    public Task SuspendAsync() => _statusProvider.SuspendAsync();
 
-    public void Resume() => throw new NotImplementedException();
+    public void Resume() => _statusProvider.Resume();
 
-    public void Shutdown() => throw new NotImplementedException();
+    public void Shutdown() => _statusProvider.Shutdown();
 }

@@ -9,5 +9,9 @@ public class AbortProfileSelectionContractLogic : IncomingContractLogic<EmptyCon
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        statusProvider.AbortProfileSelection();
+        return Ok;
+    }
 }

@@ -2,6 +2,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class ActivateActionContractLogic : IncomingContractLogic<UserActionContract>
 {
@@ -9,5 +10,15 @@ public class ActivateActionContractLogic : IncomingContractLogic<UserActionContr
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        if (statusProvider.GetUserActionFromId(Contract.Id) is not UserAction action)
+        {
+            return UnknownAction(Contract.Id);
+        }
+
+        action.Active = true;
+        statusProvider.SendCurrentState();
+        return Ok;
+    }
 }

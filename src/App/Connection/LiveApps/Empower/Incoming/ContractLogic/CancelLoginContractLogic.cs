@@ -2,6 +2,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class CancelLoginContractLogic : IncomingContractLogic<EmptyContract>
 {
@@ -9,5 +10,10 @@ public class CancelLoginContractLogic : IncomingContractLogic<EmptyContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        statusProvider.ActionCenter?.ResetLoginActionProcessing();
+        statusProvider.SendCurrentState();
+        return Ok;
+    }
 }

@@ -2,6 +2,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Tokens;
 
 public class GetEntitlementsContractLogic : IncomingContractLogic<EmptyContract>
 {
@@ -9,5 +10,10 @@ public class GetEntitlementsContractLogic : IncomingContractLogic<EmptyContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        // Only a signed-in session has authorization data.
+        var entitlements = Sessions.CurrentSessionLogic?.TokenProvider.AuthorizationData?.SiteEntitlements;
+        return Task.FromResult<object>(entitlements ?? new List<SiteEntitlement>());
+    }
 }

@@ -2,6 +2,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class LoginCertificateContractLogic : IncomingContractLogic<LoginCertificateContract>
 {
@@ -9,5 +10,10 @@ public class LoginCertificateContractLogic : IncomingContractLogic<LoginCertific
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider) =>
+        AnswerAsync<CertificateLoginAction>(statusProvider, null, action =>
+        {
+            action.SetCertificateThumbprint(Contract.Thumbprint!);
+            action.UsePinCaching = statusProvider.AppSettings.PinCaching;
+        });
 }

@@ -2,6 +2,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class LoginCertificateRefreshLogic : IncomingContractLogic<LoginCertificateContract>
 {
@@ -9,5 +10,6 @@ public class LoginCertificateRefreshLogic : IncomingContractLogic<LoginCertifica
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider) =>
+        AnswerAsync<CertificateLoginAction>(statusProvider, null, action => action.Refresh = Contract.Refresh);
 }

@@ -2,6 +2,9 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Cryptography;
+using System.Text;
 
 public class LoginCredentialsContractLogic : IncomingContractLogic<LoginCredentialsContract>
 {
@@ -15,5 +18,12 @@ public class LoginCredentialsContractLogic : IncomingContractLogic<LoginCredenti
         _cryptoKey = cryptoKey;
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider) =>
+        AnswerAsync<CredentialsLoginAction>(statusProvider, null, action =>
+        {
+            action.Username = Contract.Username;
+            action.Password = new SecureBytes(Encoding.UTF8.GetBytes(Contract.Password));
+            action.RememberMe = Contract.RememberMe;
+            action.UseStoredCredentials = Contract.UseStoredCredentials;
+        });
 }

@@ -9,5 +9,10 @@ public class RemoveLoginErrorContractLogic : IncomingContractLogic<RespondGeneri
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        Sessions.CurrentSessionLogic?.ClearLoginErrorMessage();
+        statusProvider.SendCurrentState();
+        return Ok;
+    }
 }

@@ -9,5 +9,15 @@ public class RemoveProfileContractLogic : IncomingContractLogic<SetProfileContra
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        var profile = Sessions.Profiles.FirstOrDefault(p => p.ExtractedId == Contract.Profile);
+        if (profile == null)
+        {
+            return ContractResult.Fail($"No profile with id '{Contract.Profile}'.");
+        }
+
+        await statusProvider.SetupLogic.RemoveProfileAsync(profile).ConfigureAwait(false);
+        return ContractResult.Ok;
+    }
 }

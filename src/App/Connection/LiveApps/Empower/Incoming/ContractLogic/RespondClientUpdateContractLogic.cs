@@ -9,5 +9,9 @@ public class RespondClientUpdateContractLogic : IncomingContractLogic<EmptyContr
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        var (success, error) = await statusProvider.StartUpdatingAsync().ConfigureAwait(false);
+        return success ? ContractResult.Ok : ContractResult.Fail(error?.Message ?? "The update could not be started.");
+    }
 }

@@ -2,6 +2,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class RespondMotdContractLogic : IncomingContractLogic<MessageOfTheDayContract>
 {
@@ -9,5 +10,5 @@ public class RespondMotdContractLogic : IncomingContractLogic<MessageOfTheDayCon
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => AnswerAsync<MessageOfTheDayAction>(statusProvider, Contract.Id);
 }

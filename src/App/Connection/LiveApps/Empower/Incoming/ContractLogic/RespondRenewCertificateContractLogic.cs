@@ -2,6 +2,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class RespondRenewCertificateContractLogic : IncomingContractLogic<RespondGenericContract>
 {
@@ -9,5 +10,5 @@ public class RespondRenewCertificateContractLogic : IncomingContractLogic<Respon
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => AnswerAsync<RenewCertificateAction>(statusProvider, Contract.Id);
 }

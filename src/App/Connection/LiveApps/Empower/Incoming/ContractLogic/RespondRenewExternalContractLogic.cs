@@ -2,6 +2,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class RespondRenewExternalContractLogic : IncomingContractLogic<RespondGenericContract>
 {
@@ -9,5 +10,5 @@ public class RespondRenewExternalContractLogic : IncomingContractLogic<RespondGe
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => AnswerAsync<RenewExternalAction>(statusProvider, Contract.Id);
 }

@@ -2,6 +2,7 @@ namespace Shared.Client.App.Connection.LiveApps.Empower.Incoming.ContractLogic;
 
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming.Contracts;
 using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
 
 public class RespondUserActionBackLogic : IncomingContractLogic<RespondGenericContract>
 {
@@ -9,5 +10,14 @@ public class RespondUserActionBackLogic : IncomingContractLogic<RespondGenericCo
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        if (statusProvider.GetUserActionFromId(Contract.Id!) is not UserAction action)
+        {
+            return await UnknownAction(Contract.Id).ConfigureAwait(false);
+        }
+
+        await action.BackAsync().ConfigureAwait(false);
+        return ContractResult.Ok;
+    }
 }

@@ -9,5 +9,9 @@ public class SetAutoSamlContractLogic : IncomingContractLogic<SetAutoSamlContrac
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        statusProvider.SetAutoSaml(Contract.AutoSaml);
+        return Ok;
+    }
 }

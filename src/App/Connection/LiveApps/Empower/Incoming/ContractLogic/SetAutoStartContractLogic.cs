@@ -9,5 +9,9 @@ public class SetAutoStartContractLogic : IncomingContractLogic<SetAutoStartContr
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        statusProvider.SetAutoStart(Contract.AutoStart);
+        return Ok;
+    }
 }

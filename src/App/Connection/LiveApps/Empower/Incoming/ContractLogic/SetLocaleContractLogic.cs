@@ -9,5 +9,10 @@ public class SetLocaleContractLogic : IncomingContractLogic<SetLocaleContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        statusProvider.SetLocale(Contract.Locale);
+        statusProvider.SendCurrentState();
+        return Ok;
+    }
 }

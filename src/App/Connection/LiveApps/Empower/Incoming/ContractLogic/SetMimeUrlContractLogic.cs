@@ -9,5 +9,17 @@ public class SetMimeUrlContractLogic : IncomingContractLogic<UrlContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        if (!await statusProvider.SetupLogic.AddProfileFromUrlAsync(Contract.Url).ConfigureAwait(false))
+        {
+            return ContractResult.Fail($"'{Contract.Url}' is not a valid profile URL.");
+        }
+
+        if (Contract.AutoLogin)
+        {
+            statusProvider.ShouldAutoLogin = true;
+        }
+        return ContractResult.Ok;
+    }
 }

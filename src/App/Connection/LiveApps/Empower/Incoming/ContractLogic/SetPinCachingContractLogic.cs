@@ -9,5 +9,9 @@ public class SetPinCachingContractLogic : IncomingContractLogic<SetPinCachingCon
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        statusProvider.SetPinCaching(Contract.PinCaching);
+        return Ok;
+    }
 }

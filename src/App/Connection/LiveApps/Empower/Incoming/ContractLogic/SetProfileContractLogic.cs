@@ -9,5 +9,9 @@ public class SetProfileContractLogic : IncomingContractLogic<SetProfileContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        statusProvider.SwitchProfile(Contract.Profile);
+        return Ok;
+    }
 }

@@ -9,5 +9,11 @@ public class SetSystemInformationContractLogic : IncomingContractLogic<SetSystem
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        var version = typeof(StatusProvider).Assembly.GetName().Version?.ToString() ?? "";
+        statusProvider.SetSystemInformation(Contract.Locale, Contract.Os, version, Contract.DeviceId, Contract.Browser!, Contract.Host);
+        statusProvider.SendCurrentState();
+        return Ok;
+    }
 }

@@ -9,5 +9,10 @@ public class VerifyUserApprovalContractLogic : IncomingContractLogic<VerifyUserA
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        statusProvider.AppSettings.UserApprovalVerified = true;
+        statusProvider.SendCurrentState();
+        return Ok;
+    }
 }

@@ -1,0 +1,143 @@
+namespace Shared.Client.App;
+
+using System.Globalization;
+using System.Text.Json;
+using System.Text.Json.Serialization;
+using Shared.Client.App.Connection.LiveApps.Empower;
+using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
+using Shared.Client.Logic;
+using Shared.Client.Logic.Components.AutoUpdate;
+using Shared.Client.Logic.Components.ClientIdle;
+using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Setup;
+using Shared.Client.Logic.Components.Ui;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Factory;
+using Shared.Debug;
+using StreamJsonRpc;
+using StreamJsonRpc.Protocol;
+
+/// <summary>
+/// The program's classes, built as Main runs them, and their JSON-RPC link to the user interface.
+/// </summary>
+public class ClientApp
+{
+    private readonly TaskCompletionSource _shutdown = new(TaskCreationOptions.RunContinuationsAsynchronously);
+
+    public ClientApp(string dataDirectory, AppSettings appSettings)
+    {
+        var logDirectory = Path.Combine(dataDirectory, "logs");
+        Directory.CreateDirectory(logDirectory);
+        AppSettings = appSettings;
+        SecureStorage = new FileSecureStorage(Path.Combine(dataDirectory, "storage.json"));
+        var settingsManager = new FileSettingsManager(SecureStorage);
+        appSettings.AutoStart = settingsManager.AutoStart;
+        appSettings.AutoSaml = settingsManager.AutoSaml;
+        appSettings.PinCaching = settingsManager.PinCaching;
+        appSettings.NoIntroMessage = settingsManager.NoIntroMessage;
+        ConfiguratorManager = new FileConfiguratorManager(Path.Combine(dataDirectory, "credentials.json"));
+
+        Sessions = new SessionCollection();
+        var logPackageHandler = new LogPackageHandler(logDirectory, dataDirectory);
+        // Until the program's VersionUpdateLogic subclass exists, updates are never offered.
+        var versionUpdateLogic = new NullVersionUpdateLogic();
+        StatusProvider = new StatusProvider(new SetupLogic(), logPackageHandler, settingsManager, SecureStorage, new SystemInformationProvider(),
+            versionUpdateLogic, appSettings, Sessions);
+        SessionCollectionLogic = new SessionCollectionLogic(new SessionLogicFactory(), Sessions, new ClientIdleLogic());
+        StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
+        IncomingContractLogic = new EmpowerIncomingContractLogic(StatusProvider, Sessions);
+    }
+
+    public AppSettings AppSettings { get; }
+    public FileSecureStorage SecureStorage { get; }
+    public FileConfiguratorManager ConfiguratorManager { get; }
+    public SessionCollection Sessions { get; }
+    public StatusProvider StatusProvider { get; }
+    public SessionCollectionLogic SessionCollectionLogic { get; }
+    public EmpowerIncomingContractLogic IncomingContractLogic { get; }
+
+    /// <summary>
+    /// Completes once the shutdown notification went out.
+    /// </summary>
+    public Task Shutdown => _shutdown.Task;
+
+    /// <summary>
+    /// Serves EmpowerRpcService over newline-delimited JSON-RPC and forwards the status provider's
+    /// events to the UI as notifications.
+    /// </summary>
+    public JsonRpc Serve(Stream sendingStream, Stream receivingStream, bool isWeb)
+    {
+        var formatter = new SystemTextJsonFormatter();
+        formatter.JsonSerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.CamelCase;
+        formatter.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
+        var rpc = new UiJsonRpc(new NewLineDelimitedMessageHandler(sendingStream, receivingStream, formatter));
+        rpc.AddLocalRpcTarget(new EmpowerRpcService(StatusProvider, IncomingContractLogic, isWeb, Guid.NewGuid()));
+
+        Task Notify(string method, object? argument = null)
+        {
+            var sent = rpc.NotifyWithParameterObjectAsync(method, argument);
+            sent.ContinueWith(t => Log.Warn($"Notification '{method}' not sent: {t.Exception?.InnerException?.Message}"), TaskContinuationOptions.OnlyOnFaulted);
+            return sent;
+        }
+
+        StatusProvider.OnSendCurrentState += () => Notify("currentState", CurrentState());
+        StatusProvider.OnWebStatusUpdated += () => Notify("currentState", CurrentState());
+        StatusProvider.OnSendSamlLink += (url, instance) => Notify("samlLink", new { url, instance });
+        StatusProvider.OnSendWeblink += url => Notify("weblink", new { url });
+        StatusProvider.OnLogout += (clearCredentials, error) => Notify("logout", new { clearCredentials, error = error?.Message });
+        StatusProvider.OnSendStoredSettings += blob => Notify("storedSettings", new { blob });
+        StatusProvider.OnCleanUpState += () => Notify("cleanUpState");
+        StatusProvider.OnShutdown += () => Notify("shutdown").ContinueWith(_ => _shutdown.TrySetResult());
+        rpc.StartListening();
+        return rpc;
+    }
+
+    /// <summary>
+    /// What the UI shows: connection, profiles, pending actions, settings, update and login error.
+    /// </summary>
+    public object CurrentState() => new
+    {
+        connectionStatus = StatusProvider.ConnectionStatus,
+        suspended = StatusProvider.Suspended,
+        profiles = Sessions.Profiles.Select(profile => new { id = profile.ExtractedId }).ToList(),
+        selectedProfile = Sessions.SelectedProfile?.ExtractedId,
+        profileSwitch = AppSettings.LastProfileSwitch.SwitchingStatus,
+        pendingActions = StatusProvider.GetPendingConsumerActions().OfType<UserAction>()
+            .Select(action => new { action.Id, action.Type, action.Message, action.GroupId, action.Active }).ToList(),
+        settings = new
+        {
+            AppSettings.ClientType,
+            AppSettings.AutoStart,
+            AppSettings.AutoSaml,
+            AppSettings.PinCaching,
+            AppSettings.NoIntroMessage,
+            AppSettings.UserApprovalVerified,
+            AppSettings.BrowserHost,
+            locale = CultureInfo.DefaultThreadCurrentUICulture?.Name,
+        },
+        portalBannerShown = StatusProvider.SessionDetailsHandler.SessionDetails.PortalBannerShown,
+        update = AppSettings.UpdateClientData,
+        hasPendingVersionUpdate = StatusProvider.HasPendingVersionUpdate,
+        loginError = Sessions.CurrentSessionLogic?.LoginErrorMessage?.Message,
+    };
+
+    /// <summary>
+    /// Sends a RemoteInvocationException's own error code (e.g. -10 for calls refused on web).
+    /// </summary>
+    private class UiJsonRpc : JsonRpc
+    {
+        public UiJsonRpc(IJsonRpcMessageHandler handler) : base(handler)
+        {
+        }
+
+        protected override JsonRpcError.ErrorDetail CreateErrorDetails(JsonRpcRequest request, Exception exception)
+        {
+            var detail = base.CreateErrorDetails(request, exception);
+            if (exception is RemoteInvocationException remote)
+            {
+                detail.Code = (JsonRpcErrorCode)remote.ErrorCode;
+            }
+            return detail;
+        }
+    }
+}

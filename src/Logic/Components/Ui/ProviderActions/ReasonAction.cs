@@ -1,0 +1,10 @@
+namespace Shared.Client.Logic.Components.Ui.ProviderActions;
+
+/// <summary>
+/// Asks the user for a reason to access a site.
+/// </summary>
+public class ReasonAction : UserAction
+{
+    public string? Reason { get; set; }
+    public override string Type => "reason";
+}
