@@ -509,6 +509,6 @@ public class EmpowerRpcService : EmpowerRpcServiceHandshake
         }
 
         Log.Warn("Web Client attempted an API that is not allowed.");
-        throw new RemoteInvocationException("Not allowed", -10, null);
+        throw new RemoteInvocationException("Not allowed", -10, (object?)null);
     }
 }
