@@ -24,7 +24,11 @@ public class ClientApp
 {
     private readonly TaskCompletionSource _shutdown = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
-    public ClientApp(string dataDirectory, AppSettings appSettings)
+    /// <summary>
+    /// versionUpdateLogic is for tests: FileDownloader's shared HttpClient can be set up only
+    /// before its first request, once per process.
+    /// </summary>
+    public ClientApp(string dataDirectory, AppSettings appSettings, IVersionUpdateLogic? versionUpdateLogic = null)
     {
         var logDirectory = Path.Combine(dataDirectory, "logs");
         Directory.CreateDirectory(logDirectory);
@@ -39,8 +43,7 @@ public class ClientApp
 
         Sessions = new SessionCollection();
         var logPackageHandler = new LogPackageHandler(logDirectory, dataDirectory);
-        // Until the program's VersionUpdateLogic subclass exists, updates are never offered.
-        var versionUpdateLogic = new NullVersionUpdateLogic();
+        versionUpdateLogic ??= new ClientVersionUpdateLogic(settingsManager, Path.Combine(dataDirectory, "updates"));
         StatusProvider = new StatusProvider(new SetupLogic(), logPackageHandler, settingsManager, SecureStorage, new SystemInformationProvider(),
             versionUpdateLogic, appSettings, Sessions);
         SessionCollectionLogic = new SessionCollectionLogic(new SessionLogicFactory(), Sessions, new ClientIdleLogic());

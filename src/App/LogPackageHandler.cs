@@ -14,7 +14,7 @@ public class LogPackageHandler
 
     public event SaveLogsEventHandler? OnSaveLogs;
 
-    public LogPackageHandler(string logDirectory, string outputDirectory)
+    public LogPackageHandler(string logDirectory = "data/logs", string outputDirectory = "data")
     {
         _logDirectory = logDirectory;
         _outputDirectory = outputDirectory;

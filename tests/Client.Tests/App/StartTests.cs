@@ -7,6 +7,7 @@ using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
 using Shared.Client.App.Connection.LiveApps.Contract.OutgoingContracts;
+using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
@@ -31,7 +32,7 @@ public class StartTests : IAsyncDisposable
 
     private void Start(bool isWeb = false)
     {
-        _app = new ClientApp(_data, new AppSettings { ClientType = isWeb ? ClientType.Web : ClientType.Desktop });
+        _app = new ClientApp(_data, new AppSettings { ClientType = isWeb ? ClientType.Web : ClientType.Desktop }, new NullVersionUpdateLogic());
         var (ui, program) = FullDuplexStream.CreatePair();
         _app.Serve(program, program, isWeb);
         _reader = new StreamReader(ui);
@@ -112,7 +113,7 @@ public class StartTests : IAsyncDisposable
         Assert.True(state.GetProperty("settings").GetProperty("autoStart").GetBoolean());
         Assert.True(state.GetProperty("settings").GetProperty("pinCaching").GetBoolean());
         // A restart on the same data folder finds them.
-        Assert.True(new ClientApp(_data, new AppSettings()).AppSettings.AutoStart);
+        Assert.True(new ClientApp(_data, new AppSettings(), new NullVersionUpdateLogic()).AppSettings.AutoStart);
     }
 
     [Fact(Skip = NeedsSessions)]
