@@ -7,12 +7,11 @@ public class SetupLogic
 {
     public event Action? OnSetupUpdated;
 
-    public bool IsValidProfileUrl(string url) => throw new NotImplementedException();
-
     /// <summary>
-    /// Adds the profile a URL describes and selects it; false when the URL is not a profile URL.
+    /// Tells whether the URL is a profile URL; unless validateOnly, also adds the profile and
+    /// selects it.
     /// </summary>
-    public Task<bool> AddProfileFromUrlAsync(string url) => throw new NotImplementedException();
+    public bool AddProfileFromUrl(string url, bool validateOnly) => throw new NotImplementedException();
 
     public Task ReloadProfilesForWebAsync() => throw new NotImplementedException();
 

@@ -9,17 +9,17 @@ public class SetMimeUrlContractLogic : IncomingContractLogic<UrlContract>
     {
     }
 
-    public override async Task<object> ExecuteAsync(StatusProvider statusProvider)
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
-        if (!await statusProvider.SetupLogic.AddProfileFromUrlAsync(Contract.Url).ConfigureAwait(false))
+        if (!statusProvider.SetupLogic.AddProfileFromUrl(Contract.Url, false))
         {
-            return ContractResult.Fail($"'{Contract.Url}' is not a valid profile URL.");
+            return Task.FromResult<object>(ContractResult.Fail($"'{Contract.Url}' is not a valid profile URL."));
         }
 
         if (Contract.AutoLogin)
         {
             statusProvider.ShouldAutoLogin = true;
         }
-        return ContractResult.Ok;
+        return Ok;
     }
 }

@@ -9,5 +9,5 @@ public class ValidateUrlContractLogic : IncomingContractLogic<UrlContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => Task.FromResult<object>(statusProvider.SetupLogic.IsValidProfileUrl(Contract.Url));
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => Task.FromResult<object>(statusProvider.SetupLogic.AddProfileFromUrl(Contract.Url, true));
 }
