@@ -9,7 +9,6 @@ public class ContractResult
 
     public bool Success => Error == null;
     public string? Error { get; init; }
-    public object? Value { get; init; }
 
     public static ContractResult Fail(string error) => new() { Error = error };
 }
