@@ -149,7 +149,7 @@ public class StartTests : IAsyncDisposable
         var path = (await CallAsync("saveLogs")).GetProperty("result").GetString()!;
 
         using var zip = ZipFile.OpenRead(path);
-        Assert.Equal("a log line", new StreamReader(zip.GetEntry("client.log")!.Open()).ReadToEnd());
+        Assert.Equal("a log line", await new StreamReader(zip.GetEntry("client.log")!.Open()).ReadToEndAsync());
         Assert.NotNull(zip.GetEntry("shortcuts.json"));
     }
 
