@@ -7,6 +7,12 @@ public class SetupLogic
 {
     public event Action? OnSetupUpdated;
 
+    /// <summary>
+    /// Tells whether the URL is a profile URL; unless validateOnly, also adds the profile and
+    /// selects it.
+    /// </summary>
+    public bool AddProfileFromUrl(string url, bool validateOnly) => throw new NotImplementedException();
+
     public Task ReloadProfilesForWebAsync() => throw new NotImplementedException();
 
     public Task SetProfileAsync(string id) => throw new NotImplementedException();

@@ -9,5 +9,17 @@ public class SetMimeUrlContractLogic : IncomingContractLogic<UrlContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => throw new NotImplementedException();
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider)
+    {
+        if (!statusProvider.SetupLogic.AddProfileFromUrl(Contract.Url, false))
+        {
+            return Task.FromResult<object>(ContractResult.Fail($"'{Contract.Url}' is not a valid profile URL."));
+        }
+
+        if (Contract.AutoLogin)
+        {
+            statusProvider.ShouldAutoLogin = true;
+        }
+        return Ok;
+    }
 }
