@@ -16,6 +16,16 @@ public class VpnGateway
     [JsonIgnore] public DateTime AppsHealthTime { get; set; }
     [JsonIgnore] public DateTime DeadAt { get; set; }
 
+    // A gateway host may carry its port ("host:port", "[v6]:port"); otherwise defaultPort applies.
+    public static string HostOf(string host) => SplitHost(host, 0).Host;
+
+    public static int PortOf(string host, int defaultPort) => SplitHost(host, defaultPort).Port;
+
+    private static (string Host, int Port) SplitHost(string host, int defaultPort) =>
+        Uri.TryCreate("tcp://" + host, UriKind.Absolute, out var uri) && uri.Port > 0
+            ? (uri.Host.Trim('[', ']'), uri.Port)
+            : (host, defaultPort);
+
     public override bool Equals(object? obj) =>
         obj is VpnGateway other &&
         Id == other.Id &&

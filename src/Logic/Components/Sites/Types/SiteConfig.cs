@@ -5,12 +5,17 @@ using Shared.Vpn;
 // The sites of a session together with the VPN client certificate (PKCS#12) and the CA.
 public class SiteConfig
 {
-    // Gateways carry no port; they are reached on the TLS port.
+    // Gateways without a port in their host are reached on the TLS port.
     private const int DefaultGatewayPort = 443;
 
     public List<Site> Sites { get; set; } = new();
     public string ClientCertificateP12 { get; set; } = "";
     public string CaCert { get; set; } = "";
+    // DNS and proxy auto-config settings of the session, deployed with the sites.
+    public List<string>? DnsServers { get; set; }
+    public List<string>? SearchDomains { get; set; }
+    public string? ProxyAutoConfigUrl { get; set; }
+    public bool ProxyAutoConfigUrlPersist { get; set; }
 
     public VpnDeployment ConvertToVpnDeployment()
     {
@@ -26,8 +31,8 @@ public class SiteConfig
                 Gateways = site.Gateways.Select(gateway => new VpnGateway
                 {
                     Id = gateway.Name,
-                    Hostname = gateway.Host,
-                    Port = DefaultGatewayPort,
+                    Hostname = VpnGateway.HostOf(gateway.Host),
+                    Port = VpnGateway.PortOf(gateway.Host, DefaultGatewayPort),
                     Protocol = gateway.Protocol,
                     Weight = gateway.Weight
                 }).ToList(),
@@ -37,7 +42,11 @@ public class SiteConfig
                 ConnectionBrokers = site.ConnectionBrokers is { Count: > 0 } brokers
                     ? string.Join(",", brokers.Select(broker => broker.Host))
                     : null
-            }).ToList()
+            }).ToList(),
+            DnsServers = DnsServers,
+            SearchDomains = SearchDomains,
+            ProxyAutoConfigUrl = ProxyAutoConfigUrl,
+            ProxyAutoConfigUrlPersist = ProxyAutoConfigUrlPersist
         };
     }
 }
