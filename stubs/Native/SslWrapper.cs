@@ -126,10 +126,11 @@ public static class SslWrapper
         using (var zlib = new ZLibStream(packed, CompressionLevel.Optimal))
             zlib.Write(input, 0, inputLength);
         // The output is left untouched when the packed data does not fit.
-        if (packed.Length > outputLength)
+        var bytes = packed.ToArray();
+        if (bytes.Length > outputLength)
             return -1;
-        packed.ToArray().CopyTo(output, outputOffset);
-        return (int)packed.Length;
+        bytes.CopyTo(output, outputOffset);
+        return bytes.Length;
     }
 
     // For the proxy stand-in: the tunnel's next packet, null once it is closed.
