@@ -13,13 +13,23 @@ using Shared.Client.Logic.Components.Ui.Types;
 public interface ISessionLogic : IAsyncDisposable
 {
     IActionCenter ActionCenter { get; }
-    ControllerDefinedClientSettings ClientSettings { get; }
-    string HelpUrl { get; }
+    ControllerDefinedClientSettings? ClientSettings { get; }
+    string? HelpUrl { get; }
     Profile Profile { get; }
     SessionDetailsHandler SessionDetailsHandler { get; }
     ConnectionStatus ConnectionStatus { get; }
     bool IsSuspended { get; }
+    /// <summary>
+    /// When the session became unavailable (controller unreachable, all sites down); MinValue while it is not.
+    /// </summary>
     DateTimeOffset UnavailableAt { get; }
+    ErrorMessage? LoginErrorMessage { get; }
+
+    /// <summary>
+    /// The inactivity timeout the controller sent; null when it sent none.
+    /// </summary>
+    TimeSpan? InactivityTimeout { get; }
+    DateTimeOffset LastActivity { get; }
 
     void LogExtraInfo(string systemTempDir);
     Task ProcessAsync(Time currentTime);

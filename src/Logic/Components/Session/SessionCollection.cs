@@ -1,44 +1,121 @@
 namespace Shared.Client.Logic.Components.Session;
 
+using System.Collections.Concurrent;
 using Shared.Client.Logic.Components.Profiles;
 
 /// <summary>
 /// The sessions of all profiles, the current one, and the queued removals, additions and
-/// selections that SessionCollectionLogic works through.
+/// selections that SessionCollectionLogic works through. The profiles come from the setup.
 /// </summary>
 public class SessionCollection
 {
+    private readonly Setup.Setup _setup;
+    private readonly ConcurrentQueue<ISessionLogic> _removals = new();
+    private readonly ConcurrentQueue<Profile> _additions = new();
+    private readonly ConcurrentQueue<Profile> _selections = new();
+    private ISessionLogic? _currentSessionLogic;
+
+    public SessionCollection(Setup.Setup setup)
+    {
+        _setup = setup;
+    }
+
+    /// <summary>
+    /// Raised with the new session before it becomes current.
+    /// </summary>
     public event Action<ISessionLogic?>? OnSessionChanging;
     public event Action? OnStartProfileSwitch;
 
-    public ISessionLogic? CurrentSessionLogic { get; set; }
-    public List<ISessionLogic> SessionLogics { get; } = new();
-    public IEnumerable<Profile> Profiles => throw new NotImplementedException();
-    public Profile? SelectedProfile => throw new NotImplementedException();
+    public ISessionLogic? CurrentSessionLogic
+    {
+        get => _currentSessionLogic;
+        set
+        {
+            if (value == _currentSessionLogic) return;
+            OnSessionChanging?.Invoke(value);
+            _currentSessionLogic = value;
+        }
+    }
 
-    public bool HasQueuedSessionSelections() => throw new NotImplementedException();
+    public List<ISessionLogic> SessionLogics { get; } = new();
+
+    public IEnumerable<Profile> Profiles
+    {
+        get
+        {
+            lock (_setup.Profiles) return _setup.Profiles.ToList();
+        }
+    }
+
+    public Profile? SelectedProfile => CurrentSessionLogic?.Profile;
+
+    public bool HasQueuedSessionSelections() => !_selections.IsEmpty;
 
     /// <summary>
     /// The sessions of the profile's group (or of the profile alone).
     /// </summary>
-    public bool TryGetSessionLogics(Profile profile, out List<ISessionLogic> sessionLogics) => throw new NotImplementedException();
+    public bool TryGetSessionLogics(Profile profile, out List<ISessionLogic> sessionLogics)
+    {
+        var group = profile.Grouping?.Name;
+        lock (SessionLogics)
+        {
+            sessionLogics = SessionLogics.Where(s => s.Profile.ExtractedId == profile.ExtractedId || (group != null && s.Profile.Grouping?.Name == group)).ToList();
+        }
 
-    public bool TryGetSessionLogic(Profile profile, out ISessionLogic sessionLogic) => throw new NotImplementedException();
+        return sessionLogics.Count > 0;
+    }
 
-    public bool TryDequeueSessionRemoval(out ISessionLogic sessionLogic) => throw new NotImplementedException();
+    public bool TryGetSessionLogic(Profile profile, out ISessionLogic sessionLogic)
+    {
+        lock (SessionLogics)
+        {
+            sessionLogic = SessionLogics.Find(s => s.Profile.ExtractedId == profile.ExtractedId)!;
+        }
 
-    public bool TryDequeueSessionAddition(out Profile profile) => throw new NotImplementedException();
+        return sessionLogic != null;
+    }
 
-    public bool TryDequeueSessionSelection(out Profile profile) => throw new NotImplementedException();
+    public bool TryDequeueSessionRemoval(out ISessionLogic sessionLogic) => _removals.TryDequeue(out sessionLogic!);
 
-    public Profile? GetFirstPrioritizedProfile() => throw new NotImplementedException();
+    public bool TryDequeueSessionAddition(out Profile profile) => _additions.TryDequeue(out profile!);
+
+    public bool TryDequeueSessionSelection(out Profile profile) => _selections.TryDequeue(out profile!);
+
+    public void QueueSessionRemoval(ISessionLogic sessionLogic) => _removals.Enqueue(sessionLogic);
+
+    public void QueueSessionAddition(Profile profile) => _additions.Enqueue(profile);
+
+    /// <summary>
+    /// A null profile (nothing left to select) is ignored.
+    /// </summary>
+    public void QueueSessionSelection(Profile? profile)
+    {
+        if (profile == null) return;
+        _selections.Enqueue(profile);
+        OnStartProfileSwitch?.Invoke();
+    }
+
+    public Profile? GetFirstPrioritizedProfile() => Profiles.OrderBy(p => p.Grouping?.Priority ?? 0).FirstOrDefault();
 
     /// <summary>
     /// The highest-priority profile other than the excluded one.
     /// </summary>
-    public Profile? GetFirstPrioritizedProfile(Profile excludedProfile) => throw new NotImplementedException();
+    public Profile? GetFirstPrioritizedProfile(Profile excludedProfile) =>
+        Profiles.Where(p => p.ExtractedId != excludedProfile.ExtractedId).OrderBy(p => p.Grouping?.Priority ?? 0).FirstOrDefault();
 
-    public void QueueSessionSelection(Profile? profile) => throw new NotImplementedException();
+    public async Task ClearSessionsAsync()
+    {
+        CurrentSessionLogic = null;
+        List<ISessionLogic> sessionLogics;
+        lock (SessionLogics)
+        {
+            sessionLogics = SessionLogics.ToList();
+            SessionLogics.Clear();
+        }
 
-    public Task ClearSessionsAsync() => throw new NotImplementedException();
+        foreach (var sessionLogic in sessionLogics)
+        {
+            await sessionLogic.DisposeAsync().ConfigureAwait(false);
+        }
+    }
 }

@@ -5,4 +5,10 @@ public class SessionDetailsHandler
     public event Action? OnWebStatusUpdated;
 
     public SessionDetails SessionDetails { get; } = new();
+
+    public void SetPortalBannerShown()
+    {
+        SessionDetails.PortalBannerShown = true;
+        OnWebStatusUpdated?.Invoke();
+    }
 }

@@ -5,4 +5,5 @@ namespace Shared.Client.Logic.Components.Setup;
 /// </summary>
 public class ConfiguringCollectiveIdentifier
 {
+    public string CaFingerprint { get; set; } = "";
 }
