@@ -1,7 +1,6 @@
-// Placeholders for classes that other branches write (token provider, site status provider, VPN
-// driver over VpnDriverCommunication, action center, device claims handler, on-boarding OTP
-// login action), declared only so that SessionLogicFactory and SessionLogic compile. Delete this
-// file when those branches are merged, and match the calls in SessionLogicFactory/SessionLogic.
+// Placeholders, with the signatures of the classes the controller, vpndriver and actions branches
+// write (TokenProvider, SiteStatusProvider, LocalTextCommunicationFactory, RpcVpnDriver,
+// ActionCenter), declared only so that this branch compiles. Delete this file when merging them.
 
 namespace Shared.Client.Logic.Provider
 {
@@ -39,9 +38,14 @@ namespace Shared.Client.Logic.Components.VpnDriver
     using Shared.Client.Logic.Components.VpnDriver.Interfaces;
     using Shared.Debug;
 
-    public class VpnDriver : IVpnDriver
+    public class LocalTextCommunicationFactory : Shared.Service.Interfaces.ITextCommunicationFactory
     {
-        public VpnDriver(string endpoint) => throw new NotImplementedException();
+        public LocalTextCommunicationFactory(string endpoint) => throw new NotImplementedException();
+    }
+
+    public class RpcVpnDriver : IVpnDriver
+    {
+        public RpcVpnDriver(Shared.Service.Interfaces.ITextCommunicationFactory communicationFactory) => throw new NotImplementedException();
         public event ControlChannelMessageReceivedDelegate? OnControlChannelMessageReceived;
         public event ControlChannelErrorReceivedDelegate? OnControlChannelErrorReceived;
         public event ConnectionChangedDelegate? OnConnectionChanged;
@@ -77,36 +81,10 @@ namespace Shared.Client.Logic.Components.Ui
         public List<IAction> GetPendingConsumerActions() => throw new NotImplementedException();
         public IUserAction GetUserActionFromId(string id) => throw new NotImplementedException();
         public void ResetLoginActionProcessing() => throw new NotImplementedException();
-
-        /// <summary>
-        /// Makes the action pending; its SubmitAsync runs onSubmitAsync (and returns when that ends).
-        /// </summary>
-        public Task AddAsync(UserAction action, Func<UserAction, Task> onSubmitAsync) => throw new NotImplementedException();
-
-        public Task RemoveAsync(Func<UserAction, bool> match) => throw new NotImplementedException();
+        public string? SamlUrl { get; set; }
+        public Task AddAsync(UserAction action) => throw new NotImplementedException();
+        public Task RemoveAsync(UserAction action) => throw new NotImplementedException();
+        public Task RemoveAsync(Type userActionType) => throw new NotImplementedException();
     }
 }
 
-namespace Shared.Client.Logic.Components.Ui.ProviderActions
-{
-    public class OnboardingOtpLoginAction : OnboardingLoginAction
-    {
-        public string? OtpMessage { get; set; }
-        public string Otp { get; set; } = "";
-    }
-}
-
-namespace Shared.Client.DeviceClaims
-{
-    using Shared.Client.DeviceClaims.Interfaces;
-    using Shared.Client.Logic.Components.Controller.Contracts;
-    using Shared.Client.Tokens;
-
-    public class DeviceClaimsHandler : IDeviceClaimsHandler
-    {
-        public DeviceClaimsToken? DeviceClaimsToken => throw new NotImplementedException();
-        public void CleanUp() => throw new NotImplementedException();
-        public Task StartDeviceClaimsUpdateAsync(List<OnDemandClaimContract> onDemandClaims, List<DeviceScriptChecksumContract> deviceScriptChecksums,
-            Func<IEnumerable<string>, List<DeviceScriptFileContract>> downloadFunction) => throw new NotImplementedException();
-    }
-}

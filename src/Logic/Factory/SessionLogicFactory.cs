@@ -8,7 +8,6 @@ using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui;
-using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Provider;
@@ -16,7 +15,7 @@ using Shared.Proxy;
 
 /// <summary>
 /// Builds the session logic, with all its components, for a profile. The session builds its
-/// ControllerLogic itself at each sign-in, once the controller named the identity provider.
+/// UserActionLifeCycleLogic and ControllerLogic itself, once the controller named the identity provider.
 /// </summary>
 public class SessionLogicFactory
 {
@@ -51,10 +50,10 @@ public class SessionLogicFactory
         var siteStatusProvider = new SiteStatusProvider(tokenProvider, certificateProvider);
         IVpnDriver vpnDriver = _appSettings.UseProxyDriver
             ? new ProxyVpnDriver(new NullProxyAutoConfig())
-            : new Components.VpnDriver.VpnDriver(_appSettings.VpnDriverEndpoint);
+            : new RpcVpnDriver(new LocalTextCommunicationFactory(_appSettings.VpnDriverEndpoint));
         var vpnDriverLogic = new VpnDriverLogic(vpnDriver, new RetryTimer(VpnDriverRetrySeconds, RetryTimer.Behavior.Inactive), siteStatusProvider, certificateProvider);
 
         return Task.FromResult<ISessionLogic>(new SessionLogic(profile, _setup, _sessionCollection, controllerApi, loginApi,
-            tokenProvider, certificateProvider, siteStatusProvider, new ActionCenter(), new UserActionLifeCycleLogic(), vpnDriverLogic));
+            tokenProvider, certificateProvider, siteStatusProvider, new ActionCenter(), vpnDriverLogic, _appSettings));
     }
 }

@@ -7,6 +7,8 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 /// </summary>
 public class SamlProvider : IdentityProvider
 {
+    public string? SamlResponse { get; set; }
+
     public override bool RequireUiAction => throw new NotImplementedException();
 
     public override void DiscardToken(bool value) => throw new NotImplementedException();

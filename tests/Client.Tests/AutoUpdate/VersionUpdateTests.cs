@@ -99,8 +99,10 @@ public class VersionUpdateTests : IDisposable
     public async Task AFailedForcedStartIsReportedAndRecordedByTheStatusProvider()
     {
         var appSettings = new AppSettings();
-        var statusProvider = new StatusProvider(new SetupLogic(), new LogPackageHandler(), Settings, Fake.Of<ISecureStorage>(),
-            Fake.Of<ISystemInformationProvider>(), Logic, appSettings, new SessionCollection());
+        var setup = new Setup(Dir);
+        var sessions = new SessionCollection(setup);
+        var statusProvider = new StatusProvider(new SetupLogic(setup, sessions, Settings), new LogPackageHandler(), Settings, Fake.Of<ISecureStorage>(),
+            Fake.Of<ISystemInformationProvider>(), Logic, appSettings, sessions);
 
         // Not an executable format, so the process start fails.
         await TriggerAsync(force: true);

@@ -29,8 +29,8 @@ public class ControllerLogicTests
     public ControllerLogicTests()
     {
         _certificates = new CertificateProvider(null!, _tokens, null!);
-        var api = new ControllerApi(null!, null!, _certificates, _tokens, new Setup(), _claims, new OverrideSrcIpProvider(), 5);
-        _logic = new ControllerLogic(new ControllerUrl("https://127.0.0.1:1"), null, api, new UserActionLifeCycleLogic(), _tokens, _certificates, _sites, 60);
+        var api = new ControllerApi(null!, null!, _certificates, _tokens, null!, _claims, new OverrideSrcIpProvider(), 5);
+        _logic = new ControllerLogic(new ControllerUrl("https://127.0.0.1:1"), null, api, new UserActionLifeCycleLogic(null!, null, null!, null!), _tokens, _certificates, _sites, 60);
     }
 
     private Task ProcessAtAsync(int seconds) => _logic.ProcessAsync(new Time(_start.AddSeconds(seconds)));

@@ -7,6 +7,7 @@ using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
+using Shared.Client.Logic.Provider.Interfaces;
 
 /// <summary>
 /// A session that records what SessionCollectionLogic asks of it.
@@ -18,6 +19,7 @@ public class FakeSessionLogic(Profile profile) : ISessionLogic
     public ControllerDefinedClientSettings? ClientSettings => null;
     public string? HelpUrl => null;
     public Profile Profile { get; } = profile;
+    public ITokenProvider TokenProvider => null!;
     public SessionDetailsHandler SessionDetailsHandler { get; } = new();
     public ConnectionStatus ConnectionStatus { get; set; }
     public bool IsSuspended { get; set; }

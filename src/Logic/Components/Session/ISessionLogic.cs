@@ -5,6 +5,7 @@ using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 
 /// <summary>
@@ -23,6 +24,7 @@ public interface ISessionLogic : IAsyncDisposable
     /// When the session became unavailable (controller unreachable, all sites down); MinValue while it is not.
     /// </summary>
     DateTimeOffset UnavailableAt { get; }
+    ITokenProvider TokenProvider { get; }
     ErrorMessage? LoginErrorMessage { get; }
 
     /// <summary>

@@ -1,6 +1,7 @@
 namespace Shared.Client.Logic.Components.Session;
 
 using Shared.Base.Types;
+using Shared.Client.App;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -16,6 +17,7 @@ using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
+using Shared.Client.Logic.IdentityProviders.Handler;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
@@ -37,19 +39,21 @@ public class SessionLogic : ISessionLogic
     private readonly ICertificateProvider _certificateProvider;
     private readonly SiteStatusProvider _siteStatusProvider;
     private readonly ActionCenter _actionCenter;
-    private readonly UserActionLifeCycleLogic _userActionLifeCycleLogic;
+    private readonly AppSettings _appSettings;
     private readonly VpnDriverLogic _vpnDriverLogic;
     private readonly RetryTimer _initializeRetryTimer = new RetryTimerIncreasing(1, 60, RetryTimer.Behavior.Inactive);
     private readonly Dictionary<string, SiteState> _siteStates = new();
     private ControllerLogic? _controllerLogic;
+    private UserActionLifeCycleLogic? _userActionLifeCycleLogic;
+    private ProviderHandler? _providerHandler;
     private LoginAction? _loginAction;
-    private LoginData? _onBoardingLoginData;
-    private Tuple<LoginAction, TaskCompletionSource>? _submitted;
+    private LoginData? _loginData;
+    private Tuple<Func<LoginData, Task>, TaskCompletionSource<bool>>? _pendingLogin;
     private bool _logoutPending;
 
     public SessionLogic(Profile profile, Setup.Setup setup, SessionCollection sessionCollection,
         ControllerApi controllerApi, ControllerLoginApi loginApi, ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
-        SiteStatusProvider siteStatusProvider, ActionCenter actionCenter, UserActionLifeCycleLogic userActionLifeCycleLogic, VpnDriverLogic vpnDriverLogic)
+        SiteStatusProvider siteStatusProvider, ActionCenter actionCenter, VpnDriverLogic vpnDriverLogic, AppSettings appSettings)
     {
         Profile = profile;
         _setup = setup;
@@ -60,7 +64,7 @@ public class SessionLogic : ISessionLogic
         _certificateProvider = certificateProvider;
         _siteStatusProvider = siteStatusProvider;
         _actionCenter = actionCenter;
-        _userActionLifeCycleLogic = userActionLifeCycleLogic;
+        _appSettings = appSettings;
         _vpnDriverLogic = vpnDriverLogic;
         // Failover is asked for only when the group has other profiles to fail over to.
         _loginApi.OnCollectiveFailoverTriggeredAsync += () => Task.FromResult(Profile.Grouping != null);
@@ -68,6 +72,7 @@ public class SessionLogic : ISessionLogic
     }
 
     public Profile Profile { get; }
+    public ITokenProvider TokenProvider => _tokenProvider;
     public IActionCenter ActionCenter => _actionCenter;
     public ControllerDefinedClientSettings? ClientSettings => _tokenProvider.AuthorizationData?.ClientSettings;
     public string? HelpUrl => _tokenProvider.AuthorizationData?.HelpUrl;
@@ -130,51 +135,60 @@ public class SessionLogic : ISessionLogic
 
         if (_loginAction == null)
         {
-            await ShowLoginActionAsync(CreateLoginAction(Profile.IdentityProvider!)).ConfigureAwait(false);
+            var identityProvider = Profile.IdentityProvider!;
+            _userActionLifeCycleLogic = new UserActionLifeCycleLogic(_actionCenter, identityProvider, _controllerApi, _controllerApi);
+            _providerHandler = _userActionLifeCycleLogic.CreateProviderHandler(identityProvider, _appSettings.PinCaching);
+            _actionCenter.SamlUrl = $"{Profile.ControllerUrl.TrimEnd('/')}/saml/{Uri.EscapeDataString(identityProvider.Name)}";
+            _loginAction = await _providerHandler.AddLoginActionAsync(_ => QueueLogin(loginData =>
+            {
+                if (identityProvider is SamlProvider saml) saml.SamlResponse = _providerHandler.SamlAnswer;
+                return _loginApi.LoginAsync(loginData, new AuthenticationDisplayMessages());
+            })).ConfigureAwait(false);
         }
 
-        if (Interlocked.Exchange(ref _submitted, null) is not { } submitted) return;
-        var (action, done) = submitted;
+        if (Interlocked.Exchange(ref _pendingLogin, null) is not { } pending) return;
 
+        var (login, done) = pending;
+        var data = _loginData ??= new LoginData { IdentityProvider = Profile.IdentityProvider!, ControllerUrl = new ControllerUrl(Profile.ControllerUrl) };
         ConnectionStatus = ConnectionStatus.LoggingIn;
         try
         {
-            await LoginAsync(action).ConfigureAwait(false);
-            ConnectionStatus = ConnectionStatus.LoggedIn;
-            LoginErrorMessage = null;
-            UnavailableAt = DateTimeOffset.MinValue;
-            LastActivity = currentTime.ToDateTimeOffset();
-            await _actionCenter.RemoveAsync(a => a == _loginAction).ConfigureAwait(false);
-            _loginAction = null;
-            Log.Info($"Signed in to {Profile.ToLogString()}.");
+            await login(data).ConfigureAwait(false);
+            await SignedInAsync(data, currentTime).ConfigureAwait(false);
+            done.TrySetResult(true);
         }
         catch (OnBoardingOtpException e)
         {
             ConnectionStatus = ConnectionStatus.Idle;
-            await ShowLoginActionAsync(new OnboardingOtpLoginAction { OtpMessage = e.OtpMessage }).ConfigureAwait(false);
-        }
-        catch (Exception e) when (e is ErrorMessageException or CollectiveFailoverPendingException)
-        {
-            ConnectionStatus = ConnectionStatus.Idle;
-            SetLoginError(e, currentTime);
+            data.OnBoardingOtpSeed = _loginApi.InitializeOnBoardingOtpSeed();
+            await _userActionLifeCycleLogic!.RequestLoginMfaAsync(data.OnBoardingOtpSeed, e.OtpMessage ?? "",
+                (otp, isCanceled) => QueueLogin(d => _loginApi.LoginWithOnBoardingOtpAsync(d, otp, isCanceled))).ConfigureAwait(false);
+            done.TrySetResult(true);
         }
         catch (Exception e)
         {
-            Log.Error($"Sign-in to {Profile.ToLogString()} failed. {e}");
             ConnectionStatus = ConnectionStatus.Idle;
-            LoginErrorMessage = new ErrorMessage(DisplayMessages.LoginFailed);
+            _loginData = null;
+            SetLoginError(e, currentTime);
+            done.TrySetException(new ErrorMessageException(LoginErrorMessage?.Message ?? DisplayMessages.LoginFailed, LoginErrorMessage?.Code ?? 0));
         }
-        finally
-        {
-            action.Processing = false;
-            done.TrySetResult();
-        }
+    }
+
+    /// <summary>
+    /// Hands a sign-in to the next ProcessAsync; completes (or throws the error to show) when that
+    /// pass is done with it.
+    /// </summary>
+    private async Task<bool> QueueLogin(Func<LoginData, Task> login)
+    {
+        var done = new TaskCompletionSource<bool>(TaskCreationOptions.RunContinuationsAsynchronously);
+        Interlocked.Exchange(ref _pendingLogin, Tuple.Create(login, done))?.Item2.TrySetResult(false);
+        return await done.Task.ConfigureAwait(false);
     }
 
     private void InitializeController()
     {
         _loginApi.InitializeController(new ControllerUrl(Profile.ControllerUrl), Profile.CaFingerprint, Profile.IdentityProviderName,
-            Profile.NextCaFingerprint, out var identityProvider, out _, out var fingerprint);
+            Profile.NextCaFingerprint!, out var identityProvider, out _, out var fingerprint);
         Profile.IdentityProvider = identityProvider;
         // The controller's CA matched the next fingerprint: the collective has moved to it.
         if (fingerprint != null && !fingerprint.Equals(Profile.CaFingerprint, StringComparison.OrdinalIgnoreCase))
@@ -183,75 +197,21 @@ public class SessionLogic : ISessionLogic
         }
     }
 
-    private static LoginAction CreateLoginAction(IdentityProvider identityProvider) => identityProvider switch
+    private async Task SignedInAsync(LoginData loginData, Time currentTime)
     {
-        SamlProvider => new ExternalLoginAction { Provider = identityProvider.Name },
-        IdentityProviders.CertificateProvider => new CertificateLoginAction(),
-        _ => new CredentialsLoginAction()
-    };
-
-    private async Task ShowLoginActionAsync(LoginAction loginAction)
-    {
-        if (_loginAction != null)
-        {
-            await _actionCenter.RemoveAsync(a => a == _loginAction).ConfigureAwait(false);
-        }
-
-        _loginAction = loginAction;
-        await _actionCenter.AddAsync(loginAction, SubmitLoginAsync).ConfigureAwait(false);
-    }
-
-    /// <summary>
-    /// Hands the answer to the next ProcessAsync; completes when that pass is done with it.
-    /// </summary>
-    private Task SubmitLoginAsync(UserAction action)
-    {
-        var done = new TaskCompletionSource(TaskCreationOptions.RunContinuationsAsynchronously);
-        Interlocked.Exchange(ref _submitted, Tuple.Create((LoginAction)action, done))?.Item2.TrySetResult();
-        return done.Task;
-    }
-
-    private async Task LoginAsync(LoginAction action)
-    {
-        var identityProvider = Profile.IdentityProvider!;
-        var loginData = _onBoardingLoginData ?? new LoginData { IdentityProvider = identityProvider, ControllerUrl = new ControllerUrl(Profile.ControllerUrl) };
-        switch (action)
-        {
-            case OnboardingOtpLoginAction otp when _onBoardingLoginData != null:
-                await _loginApi.LoginWithOnBoardingOtpAsync(loginData, otp.Otp, () => false).ConfigureAwait(false);
-                break;
-            default:
-                if (action is CredentialsLoginAction credentials && identityProvider is CredentialProvider credentialProvider)
-                {
-                    credentialProvider.Credentials = new Credentials { Username = credentials.Username, SecurePassword = credentials.Password };
-                }
-                else if (action is CertificateLoginAction certificate && identityProvider is IdentityProviders.CertificateProvider certificateProvider)
-                {
-                    certificateProvider.SecureCertificate = certificate.SelectedCertificate;
-                }
-
-                try
-                {
-                    await _loginApi.LoginAsync(loginData, new AuthenticationDisplayMessages()).ConfigureAwait(false);
-                }
-                catch (OnBoardingOtpException)
-                {
-                    loginData.OnBoardingOtpSeed = _loginApi.InitializeOnBoardingOtpSeed();
-                    _onBoardingLoginData = loginData;
-                    throw;
-                }
-
-                break;
-        }
-
-        _onBoardingLoginData = null;
-        _controllerLogic = new ControllerLogic(loginData.ControllerUrl, identityProvider, _controllerApi, _userActionLifeCycleLogic,
+        _loginData = null;
+        _controllerLogic = new ControllerLogic(loginData.ControllerUrl, loginData.IdentityProvider, _controllerApi, _userActionLifeCycleLogic!,
             _tokenProvider, _certificateProvider, _siteStatusProvider, UpdateDeviceClaimsFrequencySeconds);
         _controllerLogic.OnLogout += Logout;
         _controllerLogic.OnCollectiveFailoverTriggeredAsync += () => Task.FromResult(Profile.Grouping != null);
+        ConnectionStatus = ConnectionStatus.LoggedIn;
+        LoginErrorMessage = null;
+        UnavailableAt = DateTimeOffset.MinValue;
+        LastActivity = currentTime.ToDateTimeOffset();
+        Log.Info($"Signed in to {Profile.ToLogString()}.");
         foreach (var consumable in loginData.Consumables)
         {
-            await _userActionLifeCycleLogic.ConsumeAsync(consumable).ConfigureAwait(false);
+            await _userActionLifeCycleLogic!.ConsumeAsync(consumable).ConfigureAwait(false);
         }
     }
 
@@ -261,7 +221,7 @@ public class SessionLogic : ISessionLogic
     /// </summary>
     private void SetLoginError(Exception e, Time currentTime)
     {
-        Log.Warn($"Sign-in to {Profile.ToLogString()} failed: {e.Message}");
+        Log.Warn($"Sign-in to {Profile.ToLogString()} failed: {(e is ErrorMessageException ? e.Message : e)}");
         if (e is IOErrorMessageException or CollectiveFailoverPendingException)
         {
             UnavailableAt = currentTime.ToDateTimeOffset();
@@ -273,7 +233,7 @@ public class SessionLogic : ISessionLogic
             return;
         }
 
-        LoginErrorMessage = new ErrorMessage(e.Message, (e as ErrorMessageException)?.Code ?? 0);
+        LoginErrorMessage = e is ErrorMessageException error ? new ErrorMessage(error.Message, error.Code) : new ErrorMessage(DisplayMessages.LoginFailed);
     }
 
     /// <summary>
@@ -338,6 +298,7 @@ public class SessionLogic : ISessionLogic
             _certificateProvider.RemoveClientCertificate(new ControllerUrl(Profile.ControllerUrl));
         }
 
+        _loginAction = null;
         _logoutPending = true;
     }
 
@@ -383,14 +344,10 @@ public class SessionLogic : ISessionLogic
     public async Task HandleProfileConfigurationChangedAsync(Func<Task> applyProfileConfiguration)
     {
         await AbortPendingUserActionsAsync(typeof(ProfileConfigurationUpdateAction)).ConfigureAwait(false);
-        await _actionCenter.AddAsync(new ProfileConfigurationUpdateAction(), async action =>
-        {
-            await _actionCenter.RemoveAsync(a => a == action).ConfigureAwait(false);
-            await applyProfileConfiguration().ConfigureAwait(false);
-        }).ConfigureAwait(false);
+        await _actionCenter.AddAsync(new ProfileConfigurationUpdateAction(applyProfileConfiguration)).ConfigureAwait(false);
     }
 
-    public Task AbortPendingUserActionsAsync(Type userActionType) => _actionCenter.RemoveAsync(userActionType.IsInstanceOfType);
+    public Task AbortPendingUserActionsAsync(Type userActionType) => _actionCenter.RemoveAsync(userActionType);
 
     public void LogExtraInfo(string systemTempDir)
     {
@@ -402,7 +359,7 @@ public class SessionLogic : ISessionLogic
 
     public async ValueTask DisposeAsync()
     {
-        Interlocked.Exchange(ref _submitted, null)?.Item2.TrySetResult();
+        Interlocked.Exchange(ref _pendingLogin, null)?.Item2.TrySetResult(false);
         await SignOutAsync().ConfigureAwait(false);
         _loginApi.Dispose();
         _vpnDriverLogic.Dispose();

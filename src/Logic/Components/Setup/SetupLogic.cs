@@ -34,22 +34,22 @@ public class SetupLogic
 
     public event Action? OnSetupUpdated;
 
+    public bool IsValidProfileUrl(string url) => Profile.FromUrl(url) != null;
+
     /// <summary>
-    /// Tells whether the URL is a profile URL; unless validateOnly, also adds the profile (an
-    /// existing one with the same id is kept) and selects it.
+    /// Adds the profile a URL describes (an existing one with the same id is kept) and selects it;
+    /// false when the URL is not a profile URL.
     /// </summary>
-    public bool AddProfileFromUrl(string url, bool validateOnly)
+    public Task<bool> AddProfileFromUrlAsync(string url)
     {
-        var profile = Profile.FromUrl(url);
-        if (profile == null || validateOnly)
+        if (Profile.FromUrl(url) is not { } profile)
         {
-            return profile != null;
+            return Task.FromResult(false);
         }
 
-        profile = Add(profile);
-        Select(profile);
+        Select(Add(profile));
         OnSetupUpdated?.Invoke();
-        return true;
+        return Task.FromResult(true);
     }
 
     public Task ReloadProfilesForWebAsync()

@@ -9,6 +9,12 @@ using Shared.Client.Logic.IdentityProviders.Handler;
 /// </summary>
 public class UserActionLifeCycleLogic
 {
+    public UserActionLifeCycleLogic(Ui.ActionCenter actionCenter, IdentityProvider? identityProvider, Controller.IControllerApi controllerApi, IRemedyActionHandler remedyActionHandler)
+    {
+    }
+
+    public Task RequestLoginMfaAsync(Types.Otp.IOtpSeed seed, string message, Func<string, Func<bool>, Task> loginWithOtpAsync) => throw new NotImplementedException();
+
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider, bool value) => throw new NotImplementedException();
 
     /// <summary>

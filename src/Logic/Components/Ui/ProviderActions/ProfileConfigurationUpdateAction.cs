@@ -5,5 +5,7 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class ProfileConfigurationUpdateAction : UserAction
 {
+    public ProfileConfigurationUpdateAction(Func<Task> applyProfileConfigurationAsync) => throw new NotImplementedException();
+
     public override string Type => "profileConfigurationUpdate";
 }
