@@ -62,12 +62,12 @@ public class ProfileRulesTests : IDisposable
     }
 
     [Fact]
-    public async Task ProfilesSurviveARestartAndFollowACaMigration()
+    public void ProfilesSurviveARestartAndFollowACaMigration()
     {
         var setup = new Setup(_dir);
         var setupLogic = new SetupLogic(setup, new SessionCollection(setup), new FakeSettingsManager());
-        Assert.True(setupLogic.IsValidProfileUrl(D));
-        Assert.True(await setupLogic.AddProfileFromUrlAsync(C));
+        Assert.True(setupLogic.AddProfileFromUrl(D, validateOnly: true));
+        Assert.True(setupLogic.AddProfileFromUrl(C, validateOnly: false));
         setup.MigrateProfilesCaFingerprints("cc", "ff");
 
         var restarted = new Setup(_dir);
@@ -86,7 +86,7 @@ public class ProfileRulesTests : IDisposable
         var setup = new Setup(_dir);
         var settings = new FakeSettingsManager();
         var setupLogic = new SetupLogic(setup, new SessionCollection(setup), settings);
-        await setupLogic.AddProfileFromUrlAsync(C);
+        setupLogic.AddProfileFromUrl(C, validateOnly: false);
         var collective = new ConfiguringCollectiveIdentifier { CaFingerprint = "cc" };
         var configuration = new ProfileSettingsContract { ControlledByAdmin = true, Profiles = [C.Replace("c.test", "c2.test")] };
 

@@ -55,13 +55,13 @@ public class SessionCollectionLogicTests : IDisposable
         var c = Session(C, store: false);
         var d = Session(D, store: false);
 
-        Assert.True(await _setupLogic.AddProfileFromUrlAsync(C));
+        Assert.True(_setupLogic.AddProfileFromUrl(C, validateOnly: false));
         Assert.True(await _logic.ProcessAsync(_now));
         Assert.Same(c, _sessions.CurrentSessionLogic);
         Assert.Equal(["process"], c.Calls);
 
         c.ConnectionStatus = ConnectionStatus.LoggedIn;
-        await _setupLogic.AddProfileFromUrlAsync(D);
+        _setupLogic.AddProfileFromUrl(D, validateOnly: false);
         await _logic.ProcessAsync(_now);
 
         Assert.Same(d, _sessions.CurrentSessionLogic);

@@ -34,22 +34,21 @@ public class SetupLogic
 
     public event Action? OnSetupUpdated;
 
-    public bool IsValidProfileUrl(string url) => Profile.FromUrl(url) != null;
-
     /// <summary>
-    /// Adds the profile a URL describes (an existing one with the same id is kept) and selects it;
-    /// false when the URL is not a profile URL.
+    /// Tells whether the URL is a profile URL; unless validateOnly, also adds the profile (an
+    /// existing one with the same id is kept) and selects it.
     /// </summary>
-    public Task<bool> AddProfileFromUrlAsync(string url)
+    public bool AddProfileFromUrl(string url, bool validateOnly)
     {
-        if (Profile.FromUrl(url) is not { } profile)
+        var profile = Profile.FromUrl(url);
+        if (profile == null || validateOnly)
         {
-            return Task.FromResult(false);
+            return profile != null;
         }
 
         Select(Add(profile));
         OnSetupUpdated?.Invoke();
-        return Task.FromResult(true);
+        return true;
     }
 
     public Task ReloadProfilesForWebAsync()
