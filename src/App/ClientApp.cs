@@ -13,6 +13,7 @@ using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Factory;
+using Shared.Client.Logic.Provider;
 using Shared.Debug;
 using StreamJsonRpc;
 using StreamJsonRpc.Protocol;
@@ -41,12 +42,14 @@ public class ClientApp
         appSettings.NoIntroMessage = settingsManager.NoIntroMessage;
         ConfiguratorManager = new FileConfiguratorManager(Path.Combine(dataDirectory, "credentials.json"));
 
-        Sessions = new SessionCollection();
+        var setup = new Setup(dataDirectory);
+        Sessions = new SessionCollection(setup);
+        var systemInformation = new SystemInformationProvider();
         var logPackageHandler = new LogPackageHandler(logDirectory, dataDirectory);
         versionUpdateLogic ??= new ClientVersionUpdateLogic(settingsManager, Path.Combine(dataDirectory, "updates"));
-        StatusProvider = new StatusProvider(new SetupLogic(), logPackageHandler, settingsManager, SecureStorage, new SystemInformationProvider(),
+        StatusProvider = new StatusProvider(new SetupLogic(setup, Sessions, settingsManager), logPackageHandler, settingsManager, SecureStorage, systemInformation,
             versionUpdateLogic, appSettings, Sessions);
-        SessionCollectionLogic = new SessionCollectionLogic(new SessionLogicFactory(), Sessions, new ClientIdleLogic());
+        SessionCollectionLogic = new SessionCollectionLogic(new SessionLogicFactory(appSettings, SecureStorage, systemInformation, new OverrideSrcIpProvider(), setup, Sessions), Sessions, new ClientIdleLogic());
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
         IncomingContractLogic = new EmpowerIncomingContractLogic(StatusProvider, Sessions);
     }

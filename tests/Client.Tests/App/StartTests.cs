@@ -14,6 +14,7 @@ using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Provider.Interfaces;
+using Client.Tests.Session;
 using Xunit;
 
 /// <summary>
@@ -21,8 +22,6 @@ using Xunit;
 /// </summary>
 public class StartTests : IAsyncDisposable
 {
-    private const string NeedsSessions = "Needs SessionCollection.Profiles/SelectedProfile from the sessions branch";
-
     private readonly string _data = Directory.CreateTempSubdirectory("start-").FullName;
     private readonly List<JsonElement> _notifications = new();
     private ClientApp _app = null!;
@@ -70,7 +69,7 @@ public class StartTests : IAsyncDisposable
     private async Task<JsonElement> StateAsync(Func<JsonElement, bool> match) =>
         (await NextAsync(m => m.TryGetProperty("method", out var n) && n.GetString() == "currentState" && match(m.GetProperty("params")))).GetProperty("params");
 
-    [Fact(Skip = NeedsSessions)]
+    [Fact]
     public async Task ReadySendsTheCurrentState()
     {
         Start();
@@ -101,7 +100,7 @@ public class StartTests : IAsyncDisposable
         }
     }
 
-    [Fact(Skip = NeedsSessions)]
+    [Fact]
     public async Task SettingsAreKeptAndShowInTheNextState()
     {
         Start();
@@ -116,14 +115,14 @@ public class StartTests : IAsyncDisposable
         Assert.True(new ClientApp(_data, new AppSettings(), new NullVersionUpdateLogic()).AppSettings.AutoStart);
     }
 
-    [Fact(Skip = NeedsSessions)]
+    [Fact]
     public async Task RemoveLoginErrorClearsTheSignInError()
     {
         Start();
-        var session = new FailedSession();
+        var session = new FakeSessionLogic(new Profile()) { LoginErrorMessage = new("Sign in failed.") };
         _app.Sessions.CurrentSessionLogic = session;
         await CallAsync("ready", false, null);
-        Assert.Equal("Sign in failed.", (await StateAsync(_ => true)).GetProperty("loginError").GetString());
+        Assert.Equal("Sign in failed.", (await StateAsync(s => s.GetProperty("loginError").ValueKind == JsonValueKind.String)).GetProperty("loginError").GetString());
 
         await CallAsync("removeLoginError");
 
@@ -157,34 +156,5 @@ public class StartTests : IAsyncDisposable
     {
         Directory.Delete(_data, true);
         return ValueTask.CompletedTask;
-    }
-
-    /// <summary>
-    /// A session whose sign-in failed; only the login error is used.
-    /// </summary>
-    private class FailedSession : ISessionLogic
-    {
-        public ErrorMessage? LoginErrorMessage { get; private set; } = new("Sign in failed.");
-        public void ClearLoginErrorMessage() => LoginErrorMessage = null;
-        public SessionDetailsHandler SessionDetailsHandler { get; } = new();
-        public ConnectionStatus ConnectionStatus => ConnectionStatus.Idle;
-        public IActionCenter ActionCenter => null!;
-        public ControllerDefinedClientSettings ClientSettings => new();
-        public string HelpUrl => "";
-        public Profile Profile => new();
-        public bool IsSuspended => false;
-        public DateTimeOffset UnavailableAt => default;
-        public ITokenProvider TokenProvider => throw new NotSupportedException();
-        public void LogExtraInfo(string systemTempDir) { }
-        public Task ProcessAsync(Time currentTime) => Task.CompletedTask;
-        public Task SuspendAsync(bool value) => Task.CompletedTask;
-        public void Resume() { }
-        public void Logout(bool removeCredentials, ErrorMessage? errorMessage) { }
-        public bool IsLicenseExpiredErrorMessage() => false;
-        public void ResetAllSitesDownTimeStamp() { }
-        public void PortalBannerShown() { }
-        public Task HandleProfileConfigurationChangedAsync(Func<Task> applyProfileConfiguration) => Task.CompletedTask;
-        public Task AbortPendingUserActionsAsync(Type userActionType) => Task.CompletedTask;
-        public ValueTask DisposeAsync() => ValueTask.CompletedTask;
     }
 }

@@ -30,7 +30,7 @@ public class ControllerLogicTests
     public ControllerLogicTests()
     {
         _certificates = new CertificateProvider(null!, _tokens, null!);
-        var api = new ControllerApi(null!, null!, _certificates, _tokens, new Setup(), _claims, new OverrideSrcIpProvider(), 5);
+        var api = new ControllerApi(null!, null!, _certificates, _tokens, null!, _claims, new OverrideSrcIpProvider(), 5);
         _logic = new ControllerLogic(new ControllerUrl("https://127.0.0.1:1"), null, api, new UserActionLifeCycleLogic(new ActionCenter(), () => null, api, api), _tokens, _certificates, _sites, 60);
     }
 

@@ -4,8 +4,8 @@ using Shared.Base.Types;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
-using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Logic.Components.Ui.Interfaces;
+using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
 
 /// <summary>
@@ -14,16 +14,24 @@ using Shared.Client.Logic.Components.Ui.Types;
 public interface ISessionLogic : IAsyncDisposable
 {
     IActionCenter ActionCenter { get; }
-    ControllerDefinedClientSettings ClientSettings { get; }
-    string HelpUrl { get; }
+    ControllerDefinedClientSettings? ClientSettings { get; }
+    string? HelpUrl { get; }
     Profile Profile { get; }
     SessionDetailsHandler SessionDetailsHandler { get; }
     ConnectionStatus ConnectionStatus { get; }
     bool IsSuspended { get; }
+    /// <summary>
+    /// When the session became unavailable (controller unreachable, all sites down); MinValue while it is not.
+    /// </summary>
     DateTimeOffset UnavailableAt { get; }
     ITokenProvider TokenProvider { get; }
-    /// <summary>The last sign-in error shown to the user, until cleared.</summary>
     ErrorMessage? LoginErrorMessage { get; }
+
+    /// <summary>
+    /// The inactivity timeout the controller sent; null when it sent none.
+    /// </summary>
+    TimeSpan? InactivityTimeout { get; }
+    DateTimeOffset LastActivity { get; }
 
     void LogExtraInfo(string systemTempDir);
     Task ProcessAsync(Time currentTime);
