@@ -19,5 +19,8 @@ public static class DisplayMessages
     public static string PleaseContactYourAdministrator => "Please contact your administrator.";
     public static string LicenseError => "The license limit of the Controller has been reached. Please contact your administrator.";
     public static string LoginFailed => "Sign in failed.";
+    public static string InvalidOtp => "The one-time password is not valid.";
+    public static string PushFailed => "The push notification was declined or has expired.";
+    public static string Fido2Failed => "The security key authentication failed.";
     public static string OnBoardingFailedError => "Device on-boarding failed. Please contact your administrator.";
 }

@@ -11,7 +11,12 @@ public class SecureCertificate
     public string Id { get; set; } = string.Empty;
 
     /// <summary>
+    /// Pin cached for the certificate (when pin caching is on).
+    /// </summary>
+    public string? Pin { get; set; }
+
+    /// <summary>
     /// Forgets the cached pin of the certificate.
     /// </summary>
-    public void RemoveCertificatePin() => throw new NotImplementedException();
+    public void RemoveCertificatePin() => Pin = null;
 }

@@ -11,9 +11,26 @@ public class CertificateProvider : IdentityProvider
 {
     public SecureCertificate SecureCertificate { get; set; } = new();
 
-    public override bool RequireUiAction => throw new NotImplementedException();
+    /// <summary>
+    /// Data signed with the selected certificate for the next sign-in.
+    /// </summary>
+    public SignedData? SignedData { get; set; }
 
-    public override void DiscardToken(bool value) => throw new NotImplementedException();
+    public override bool RequireUiAction => true;
 
-    public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) => throw new NotImplementedException();
+    public override void DiscardToken(bool value)
+    {
+        SignedData = null;
+        if (value)
+        {
+            SecureCertificate.RemoveCertificatePin();
+        }
+    }
+
+    public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
+    {
+        var contract = base.CreateAuthenticationContract(deviceInfo);
+        contract.SignedData = SignedData;
+        return contract;
+    }
 }

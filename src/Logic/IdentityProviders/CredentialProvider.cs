@@ -9,9 +9,26 @@ public class CredentialProvider : IdentityProvider
 {
     public Credentials Credentials { get; set; } = new();
 
-    public override bool RequireUiAction => throw new NotImplementedException();
+    /// <summary>
+    /// The kept password signs in again without asking the user.
+    /// </summary>
+    public override bool RequireUiAction => string.IsNullOrEmpty(Credentials.Password);
 
-    public override void DiscardToken(bool value) => throw new NotImplementedException();
+    public override void DiscardToken(bool value)
+    {
+        if (value)
+        {
+            Credentials.Password = string.Empty;
+            Credentials.SecurePassword?.Dispose();
+            Credentials.SecurePassword = null;
+        }
+    }
 
-    public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) => throw new NotImplementedException();
+    public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
+    {
+        var contract = base.CreateAuthenticationContract(deviceInfo);
+        contract.Username = Credentials.Username;
+        contract.Password = Credentials.Password;
+        return contract;
+    }
 }

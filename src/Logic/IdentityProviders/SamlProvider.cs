@@ -7,9 +7,19 @@ using Shared.Client.Logic.Components.Controller.Contracts;
 /// </summary>
 public class SamlProvider : IdentityProvider
 {
-    public override bool RequireUiAction => throw new NotImplementedException();
+    /// <summary>
+    /// The identity provider's answer the browser brought back; good for one sign-in.
+    /// </summary>
+    public string? SamlResponse { get; set; }
 
-    public override void DiscardToken(bool value) => throw new NotImplementedException();
+    public override bool RequireUiAction => true;
 
-    public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) => throw new NotImplementedException();
+    public override void DiscardToken(bool value) => SamlResponse = null;
+
+    public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
+    {
+        var contract = base.CreateAuthenticationContract(deviceInfo);
+        contract.SamlResponse = SamlResponse;
+        return contract;
+    }
 }

@@ -1,5 +1,7 @@
 namespace Shared.Client.Logic.Provider;
 
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using Shared.Client.Logic.Provider.Interfaces;
 
 /// <summary>
@@ -7,7 +9,19 @@ using Shared.Client.Logic.Provider.Interfaces;
 /// </summary>
 public class SslProvider : ISslProvider
 {
-    public KeyPair GenerateKeyPair() => throw new NotImplementedException();
+    public KeyPair GenerateKeyPair()
+    {
+        using var rsa = RSA.Create(2048);
+        return new KeyPair(rsa.ExportSubjectPublicKeyInfoPem(), rsa.ExportPkcs8PrivateKeyPem());
+    }
 
-    public string CreateCertificate(KeyPair keyPair, string certificate) => throw new NotImplementedException();
+    /// <summary>
+    /// The controller-signed PEM certificate with the private key, as base64 PKCS#12 without a
+    /// password (the client certificate of the site configuration).
+    /// </summary>
+    public string CreateCertificate(KeyPair keyPair, string certificate)
+    {
+        using var withKey = X509Certificate2.CreateFromPem(certificate, keyPair.PrivateKey);
+        return Convert.ToBase64String(withKey.Export(X509ContentType.Pkcs12));
+    }
 }
