@@ -1,1 +1,34 @@
-namespace Stubs; public static class Program { public static int Main(string[] args) => 0; }
+namespace Stubs;
+
+using System.Text.Json.Nodes;
+using Stubs.Controller;
+
+public static class Program
+{
+    /// <summary>
+    /// Starts the stand-ins with the settings file given first (default stubs/stubs.json); later
+    /// arguments "section.key=value" override a setting. Ctrl+C stops them.
+    /// </summary>
+    public static int Main(string[] args)
+    {
+        var settingsFile = args.Length > 0 && !args[0].Contains('=') ? args[0] : "stubs/stubs.json";
+        var settings = JsonNode.Parse(File.ReadAllText(settingsFile))!;
+        foreach (var setting in args.Where(arg => arg.Contains('=')).Select(arg => arg.Split('=', 2)))
+        {
+            var name = setting[0].Split('.', 2);
+            settings[name[0]]![name[1]] = JsonNode.Parse(setting[1]) ?? setting[1];
+        }
+
+        var controllerSettings = settings["controller"]!;
+        using var controller = ControllerStub.Start(
+            (string)controllerSettings["dataFile"]!, (string)controllerSettings["stateDir"]!,
+            (int?)controllerSettings["port"] ?? 0, (int?)controllerSettings["minApiVersion"] ?? 1,
+            (bool?)controllerSettings["serveNextCa"] ?? false);
+        Console.WriteLine($"Controller stand-in: URL {controller.BaseUrl} CA fingerprint {controller.CaFingerprint}");
+
+        using var stop = new ManualResetEventSlim();
+        Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
+        stop.Wait();
+        return 0;
+    }
+}
