@@ -302,7 +302,7 @@ public sealed class ControllerStub : IDisposable
         return (200, new
         {
             entitlementTokens = tokens,
-            siteEntitlements = sites.Select(site => new { siteName = (string?)site!["name"], entitlements = site["entitlements"] }),
+            siteEntitlements = sites.Select(site => new { siteName = (string?)site!["name"], entitlements = site["entitlements"] ?? new JsonArray() }),
             messageOfTheDay = (string?)user["motd"],
         });
     }

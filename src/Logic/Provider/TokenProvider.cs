@@ -11,6 +11,23 @@ public class TokenProvider : ITokenProvider
     public ClaimsToken? ClaimsToken { get; set; }
     public TokenValidity ClaimsTokenValidity { get; set; }
     public TokenValidity EntitlementTokensValidity { get; set; }
-    public AuthenticationData? AuthenticationData { get; set; }
+    private AuthenticationData? _authenticationData;
+
+    /// <summary>
+    /// A new authentication also brings the claims token the session uses from then on.
+    /// </summary>
+    public AuthenticationData? AuthenticationData
+    {
+        get => _authenticationData;
+        set
+        {
+            _authenticationData = value;
+            if (value != null)
+            {
+                ClaimsToken = value.ClaimsToken;
+            }
+        }
+    }
+
     public AuthorizationData? AuthorizationData { get; set; }
 }
