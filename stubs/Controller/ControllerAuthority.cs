@@ -23,8 +23,8 @@ public sealed class ControllerAuthority : IDisposable
     /// </summary>
     public static X509Certificate2 IssueServerCertificate(X509Certificate2 issuer)
     {
-        using var key = RSA.Create(2048);
-        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        using var key = ECDsa.Create(ECCurve.NamedCurves.nistP256);
+        var request = new CertificateRequest("CN=localhost", key, HashAlgorithmName.SHA256);
         var names = new SubjectAlternativeNameBuilder();
         names.AddDnsName("localhost");
         names.AddIpAddress(IPAddress.Loopback);
@@ -49,8 +49,12 @@ public sealed class ControllerAuthority : IDisposable
         return certificate.ExportCertificatePem();
     }
 
-    private static X509Certificate2 Issue(CertificateRequest request, X509Certificate2 issuer) =>
-        request.Create(issuer, DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), RandomNumberGenerator.GetBytes(12));
+    private static X509Certificate2 Issue(CertificateRequest request, X509Certificate2 issuer)
+    {
+        using var issuerKey = issuer.GetRSAPrivateKey()!;
+        return request.Create(issuer.SubjectName, X509SignatureGenerator.CreateForRSA(issuerKey, RSASignaturePadding.Pkcs1),
+            DateTimeOffset.UtcNow.AddDays(-1), DateTimeOffset.UtcNow.AddYears(1), RandomNumberGenerator.GetBytes(12));
+    }
 
     private static X509Certificate2 LoadOrCreate(string stateDir, string name, string commonName)
     {

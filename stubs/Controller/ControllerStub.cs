@@ -166,6 +166,11 @@ public sealed class ControllerStub : IDisposable
                 return Authenticate(data, body, clientIp, false);
             case ("POST", "/authentication/on-boarding/otp/"):
                 return Authenticate(data, body, clientIp, true);
+            case ("POST", "/saml/login"):
+                var samlUser = CheckLogin(data, new JsonObject { ["username"] = (string?)body["username"], ["password"] = (string?)body["password"] });
+                return samlUser == null
+                    ? (401, new { message = "Invalid username or password." })
+                    : (200, new { samlResponse = Sign(new JsonObject { ["samlUser"] = (string?)samlUser["username"] }) });
             case ("POST", "/authentication/on-boarding/otp/initialize/"):
                 var loginUser = CheckLogin(data, body);
                 return loginUser == null ? (401, new { message = "Invalid username or password.", failureType = "Login" }) : (200, Seed(loginUser));
@@ -354,8 +359,28 @@ public sealed class ControllerStub : IDisposable
         return value == (string?)otp["code"];
     }
 
-    private static JsonNode? CheckLogin(JsonNode data, JsonObject body)
+    /// <summary>
+    /// The user of a login contract: by username and password; by a SAML response, which this
+    /// stand-in issues itself as the identity provider (POST /saml/login); or by signed data whose
+    /// certificate this stand-in's CA issued (CN = username) and whose signature verifies.
+    /// </summary>
+    private JsonNode? CheckLogin(JsonNode data, JsonObject body)
     {
+        if (body["samlResponse"] is { } samlResponse)
+        {
+            return FindUser(data, (string?)ReadToken((string?)samlResponse)?["samlUser"]);
+        }
+        if (body["signedData"] is JsonObject signedData)
+        {
+            using var certificate = X509Certificate2.CreateFromPem((string)signedData["certificate"]!);
+            using var chain = new X509Chain { ChainPolicy = { TrustMode = X509ChainTrustMode.CustomRootTrust, RevocationMode = X509RevocationMode.NoCheck } };
+            chain.ChainPolicy.CustomTrustStore.Add(_ca);
+            using var key = certificate.GetRSAPublicKey()!;
+            return chain.Build(certificate) && key.VerifyData(Encoding.UTF8.GetBytes((string)signedData["data"]!),
+                Convert.FromBase64String((string)signedData["signature"]!), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1)
+                ? FindUser(data, certificate.GetNameInfo(X509NameType.SimpleName, false))
+                : null;
+        }
         var user = FindUser(data, (string?)body["username"]);
         return user != null && (string?)user["password"] == (string?)body["password"] ? user : null;
     }

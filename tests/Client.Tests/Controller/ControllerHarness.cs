@@ -12,14 +12,15 @@ using Shared.Client.Tokens;
 using Stubs.Controller;
 
 /// <summary>
-/// The controller stand-in on a free port with its own data and state folder, and the sign-in
-/// classes joined as a session joins them.
+/// The controller stand-in on a free port with its own data file (its CA state folder is shared by
+/// the tests of a class), and the sign-in classes joined as a session joins them.
 /// </summary>
 public sealed class ControllerHarness : IDisposable, ISystemInformationProvider, IDeviceClaimsHandler
 {
     private const string Site = """{"name":"Office","routes":["10.10.0.0/16"],"gateways":[{"name":"gw1","host":"gw1.localhost:47301","vpnProtocol":"Tls","weight":1}]}""";
 
     public readonly string Dir = Directory.CreateTempSubdirectory().FullName;
+    public readonly string StateDir;
     public readonly ControllerStub Stub;
     public readonly MemorySecureStorage Storage = new();
     public readonly TokenProvider Tokens = new();
@@ -28,8 +29,9 @@ public sealed class ControllerHarness : IDisposable, ISystemInformationProvider,
     public readonly ControllerApi Api;
     public readonly ControllerLoginApi LoginApi;
 
-    public ControllerHarness(int minApiVersion = 1, bool requireStoredCa = false)
+    public ControllerHarness(string stateDir, int minApiVersion = 1, bool requireStoredCa = false)
     {
+        StateDir = stateDir;
         File.WriteAllText(Path.Combine(Dir, "users.json"), $$"""
             {"userLimit":1,"providers":[{"id":"6f1c2a8e-3b7d-4c1a-9e55-0a1b2c3d4e5f","name":"local","type":"Credentials"}],"users":[
             {"username":"alice","password":"pw","motd":"hi","otp":{"type":"Secret","code":"123456"},"sites":[{{Site}}]},
@@ -37,7 +39,7 @@ public sealed class ControllerHarness : IDisposable, ISystemInformationProvider,
             {"username":"carol","password":"pw"},
             {"username":"dave","password":"pw","sites":[{{Site}}]}]}
             """);
-        Stub = ControllerStub.Start(Path.Combine(Dir, "users.json"), Dir, minApiVersion: minApiVersion);
+        Stub = ControllerStub.Start(Path.Combine(Dir, "users.json"), stateDir, minApiVersion: minApiVersion);
         Certificates = new(Storage, Tokens);
         Api = new ControllerApi(Storage, this, Certificates, Tokens, new Shared.Client.Logic.Components.Setup.Setup(), this, SrcIp, 5);
         LoginApi = new ControllerLoginApi(Api, Certificates, Storage, Tokens, requireStoredCa);

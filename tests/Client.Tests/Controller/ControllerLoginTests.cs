@@ -14,12 +14,12 @@ using Shared.Client.Tokens;
 using Shared.Ssl.Exceptions;
 using Xunit;
 
-public class ControllerLoginTests
+public class ControllerLoginTests(TempFolder state) : IClassFixture<TempFolder>
 {
     [Fact]
     public async Task GoodCredentialsEndWithTokensAndAVpnCertificate()
     {
-        using var h = new ControllerHarness();
+        using var h = new ControllerHarness(state.Path);
 
         var loginData = await h.LoginAsync("alice");
 
@@ -38,7 +38,7 @@ public class ControllerLoginTests
     [Fact]
     public async Task AWrongPasswordEndsWithTheAuthenticationFailedText()
     {
-        using var h = new ControllerHarness();
+        using var h = new ControllerHarness(state.Path);
 
         var error = await Assert.ThrowsAsync<ErrorMessageException>(() => h.LoginAsync("alice", "wrong"));
 
@@ -49,7 +49,7 @@ public class ControllerLoginTests
     [Fact]
     public void TheCaFingerprintMustMatchTheProfileOrItsNextCa()
     {
-        using var h = new ControllerHarness();
+        using var h = new ControllerHarness(state.Path);
         var wrong = new string('0', 64);
 
         var error = Assert.Throws<ErrorMessageException>(() => h.Initialize(wrong));
@@ -63,7 +63,7 @@ public class ControllerLoginTests
     [Fact]
     public void AStoredCaIsUsedWithoutFetchingAndIsRequiredWhenTheSystemMustHoldIt()
     {
-        using var h = new ControllerHarness(requireStoredCa: true);
+        using var h = new ControllerHarness(state.Path, requireStoredCa: true);
         Assert.Equal(DisplayMessages.InvalidCertificateError, Assert.Throws<ErrorMessageException>(() => h.Initialize()).Message);
 
         h.Storage.Ca["localhost"] = h.Stub.CaPem;
@@ -76,10 +76,10 @@ public class ControllerLoginTests
     [Fact]
     public void AServerOutsideTheTrustedCaIsRejectedAsAnInvalidCa()
     {
-        using var h = new ControllerHarness();
+        using var h = new ControllerHarness(state.Path);
         var core = new ControllerCoreApi(h.SrcIp, 5);
 
-        var error = Assert.Throws<CertificateInvalidException>(() => core.Initialize(h.Url, File.ReadAllText(Path.Combine(h.Dir, "next-ca.pem"))));
+        var error = Assert.Throws<CertificateInvalidException>(() => core.Initialize(h.Url, File.ReadAllText(Path.Combine(h.StateDir, "next-ca.pem"))));
 
         Assert.True(error.InvalidCa);
         Assert.False(core.IsInitialized);
@@ -88,7 +88,7 @@ public class ControllerLoginTests
     [Fact]
     public async Task OnBoardingOtpIsAskedForThenFinishesTheSignInAndIsRememberedByCookie()
     {
-        using var h = new ControllerHarness();
+        using var h = new ControllerHarness(state.Path);
 
         var otpRequired = await Assert.ThrowsAsync<OnBoardingOtpException>(() => h.LoginAsync("bob"));
         Assert.Equal("bob", otpRequired.Username);
@@ -108,7 +108,7 @@ public class ControllerLoginTests
     [Fact]
     public async Task AnApiVersionTheControllerRefusesShowsTheIncompatibleText()
     {
-        using var h = new ControllerHarness(minApiVersion: ControllerCoreApi.DefaultApiVersion + 1);
+        using var h = new ControllerHarness(state.Path, minApiVersion: ControllerCoreApi.DefaultApiVersion + 1);
 
         var error = await Assert.ThrowsAsync<ErrorMessageException>(() => h.LoginAsync("alice"));
 
@@ -118,7 +118,7 @@ public class ControllerLoginTests
     [Fact]
     public async Task NoEntitlementsEndTheSignInWithTheirText()
     {
-        using var h = new ControllerHarness();
+        using var h = new ControllerHarness(state.Path);
 
         var error = await Assert.ThrowsAsync<ErrorMessageException>(() => h.LoginAsync("carol"));
 
@@ -129,7 +129,7 @@ public class ControllerLoginTests
     [Fact]
     public async Task TheLicenceLimitRefusesAnotherUserUntilASeatIsLoggedOut()
     {
-        using var h = new ControllerHarness();
+        using var h = new ControllerHarness(state.Path);
         await h.LoginAsync("alice");
         var alice = h.Tokens.ClaimsToken;
 
@@ -146,7 +146,7 @@ public class ControllerLoginTests
     [Fact]
     public async Task TheStoredVpnCertificateIsReusedUnlessRenewalIsForced()
     {
-        using var h = new ControllerHarness();
+        using var h = new ControllerHarness(state.Path);
         await h.LoginAsync("alice");
         var first = h.Certificates.VpnCertificate;
 
@@ -163,7 +163,7 @@ public class ControllerLoginTests
     [Fact]
     public async Task RemediesGetANewClaimsTokenOnlyForTheRightAnswer()
     {
-        using var h = new ControllerHarness();
+        using var h = new ControllerHarness(state.Path);
         await h.LoginAsync("alice");
         var provider = h.Initialize();
         var remedy = new RemedyProperties("mfa", Guid.NewGuid(), "otp");
@@ -180,9 +180,23 @@ public class ControllerLoginTests
     }
 
     [Fact]
+    public async Task UploadedLogsReachTheControllerAndTheZipIsRemoved()
+    {
+        using var h = new ControllerHarness(state.Path);
+        await h.LoginAsync("alice");
+        var zip = Path.Combine(h.Dir, "upload.zip");
+        File.WriteAllText(zip, "logs");
+
+        await h.Api.UploadLogsAsync("request-1", "localhost", zip);
+
+        Assert.Equal("logs", File.ReadAllText(Path.Combine(h.StateDir, "logs", "request-1.zip")));
+        Assert.False(File.Exists(zip));
+    }
+
+    [Fact]
     public async Task TheConnectionUsesTheOverrideSourceAddressAndFollowsItsChange()
     {
-        using var h = new ControllerHarness();
+        using var h = new ControllerHarness(state.Path);
 
         h.SrcIp.OverrideSrcIp = "127.0.0.2";
         await h.LoginAsync("alice");
