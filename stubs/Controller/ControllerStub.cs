@@ -411,6 +411,7 @@ public sealed class ControllerStub : IDisposable
     {
         _app.StopAsync().GetAwaiter().GetResult();
         ((IDisposable)_app).Dispose();
+        _tokenKey.Dispose();
         _authority.Dispose();
     }
 }

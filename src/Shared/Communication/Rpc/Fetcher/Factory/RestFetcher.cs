@@ -144,6 +144,14 @@ public class RestFetcher : IRestFetcher
 
     private HttpClient GetClient()
     {
+        lock (_ca ?? (object)_baseUrl)
+        {
+            return GetOrCreateClient();
+        }
+    }
+
+    private HttpClient GetOrCreateClient()
+    {
         var sourceIp = _sourceIp();
         if (_client != null && sourceIp == _boundIp)
         {
