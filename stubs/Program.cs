@@ -1,15 +1,32 @@
 namespace Stubs;
 
 using System.Text.Json.Nodes;
+using Stubs.Controller;
 using Stubs.VpnDriver;
 
 public static class Program
 {
-    // Starts the stand-ins with the settings file given (default stubs/stubs.json); Ctrl+C stops them.
+    /// <summary>
+    /// Starts the stand-ins with the settings file given first (default stubs/stubs.json); later
+    /// arguments "section.key=value" override a setting. Ctrl+C stops them.
+    /// </summary>
     public static int Main(string[] args)
     {
-        var settings = JsonNode.Parse(File.ReadAllText(args.Length > 0 ? args[0] : "stubs/stubs.json"))!;
-        using var vpnDriver = VpnDriverStub.Start(settings["vpnDriver"]?["port"]?.GetValue<int>() ?? 47100);
+        var settingsFile = args.Length > 0 && !args[0].Contains('=') ? args[0] : "stubs/stubs.json";
+        var settings = JsonNode.Parse(File.ReadAllText(settingsFile))!;
+        foreach (var setting in args.Where(arg => arg.Contains('=')).Select(arg => arg.Split('=', 2)))
+        {
+            var name = setting[0].Split('.', 2);
+            settings[name[0]]![name[1]] = JsonNode.Parse(setting[1]) ?? setting[1];
+        }
+
+        var controllerSettings = settings["controller"]!;
+        using var controller = ControllerStub.Start(
+            (string)controllerSettings["dataFile"]!, (string)controllerSettings["stateDir"]!,
+            (int?)controllerSettings["port"] ?? 0, (int?)controllerSettings["minApiVersion"] ?? 1,
+            (bool?)controllerSettings["serveNextCa"] ?? false);
+        Console.WriteLine($"Controller stand-in: URL {controller.BaseUrl} CA fingerprint {controller.CaFingerprint}");
+        using var vpnDriver = VpnDriverStub.Start((int?)settings["vpnDriver"]?["port"] ?? 47100);
         Console.WriteLine($"VPN driver stand-in on 127.0.0.1:{vpnDriver.Port}");
 
         using var stop = new ManualResetEventSlim();
