@@ -41,7 +41,7 @@ public sealed class ControllerHarness : IDisposable, ISystemInformationProvider,
             """);
         Stub = ControllerStub.Start(Path.Combine(Dir, "users.json"), stateDir, minApiVersion: minApiVersion);
         Certificates = new(Storage, Tokens);
-        Api = new ControllerApi(Storage, this, Certificates, Tokens, new Shared.Client.Logic.Components.Setup.Setup(), this, SrcIp, 5);
+        Api = new ControllerApi(Storage, this, Certificates, Tokens, new Shared.Client.Logic.Components.Setup.Setup(stateDir), this, SrcIp, 5);
         LoginApi = new ControllerLoginApi(Api, Certificates, Storage, Tokens, requireStoredCa);
     }
 
