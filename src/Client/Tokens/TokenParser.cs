@@ -16,5 +16,7 @@ public static class TokenParser
     /// <summary>
     /// Encodes the device claims as the (unsigned) token sent along the claims token.
     /// </summary>
-    public static string CreateDeviceClaimsToken(DeviceClaimsToken deviceClaimsToken) => throw new NotImplementedException();
+    public static string CreateDeviceClaimsToken(DeviceClaimsToken deviceClaimsToken) =>
+        System.Buffers.Text.Base64Url.EncodeToString("{\"alg\":\"none\"}"u8) + "." +
+        System.Buffers.Text.Base64Url.EncodeToString(System.Text.Json.JsonSerializer.SerializeToUtf8Bytes(deviceClaimsToken.Claims)) + ".";
 }
