@@ -154,12 +154,12 @@ namespace Shared.Client.Logic.Components.ControlChannel
             {
                 // This custom code lets the gateway tell "unsupported" apart from the generic
                 // failure code -32000 used below.
-                throw new RemoteInvocationException("Log collection is not supported on this Client.", -33000, null);
+                throw new RemoteInvocationException("Log collection is not supported on this Client.", -33000, errorData: null);
             }
             catch (Exception e)
             {
                 Log.Error("Failed to collect logs. " + e);
-                throw new RemoteInvocationException("Failed to collect logs. " + e.Message, -32000, null);
+                throw new RemoteInvocationException("Failed to collect logs. " + e.Message, -32000, errorData: null);
             }
         }
 
@@ -179,7 +179,7 @@ namespace Shared.Client.Logic.Components.ControlChannel
             T c = System.Text.Json.JsonSerializer.Deserialize<T>(node);
             if (c != null) { return c; }
             Log.Warn("Failed to convert control channel contract.");
-            throw new RemoteInvocationException("Invalid request", -32600, null);
+            throw new RemoteInvocationException("Invalid request", -32600, errorData: null);
         }
     }
 }

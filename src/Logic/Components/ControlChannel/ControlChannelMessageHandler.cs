@@ -3,6 +3,7 @@ namespace Shared.Client.Logic.Components.ControlChannel;
 using System.Buffers;
 using System.Text;
 using Shared.Base.Stream.Interfaces;
+using Shared.Client.Logic.Components.ControlChannel.Interfaces;
 using StreamJsonRpc;
 using StreamJsonRpc.Protocol;
 
@@ -21,6 +22,17 @@ public class ControlChannelMessageHandler : IJsonRpcMessageHandler
         _channel = channel;
     }
 
+    /// <summary>
+    /// The site's client over the channel, listening, with the gateway's calls going to events.
+    /// </summary>
+    public static ControlChannelClient Connect(ITextMessageCommunication channel, IControlChannelRemedyEvents events, int apiVersion, string siteName)
+    {
+        var rpc = new ControlChannelRpc(new ControlChannelMessageHandler(channel), new ControlChannelClientRpcService(events));
+        var client = new ControlChannelClient(rpc, apiVersion, siteName);
+        rpc.StartListening();
+        return client;
+    }
+
     public bool CanRead => true;
 
     public bool CanWrite => true;
@@ -30,7 +42,11 @@ public class ControlChannelMessageHandler : IJsonRpcMessageHandler
     public async ValueTask<JsonRpcMessage?> ReadAsync(CancellationToken cancellationToken)
     {
         var text = await _channel.ReadMessageAsync().WaitAsync(cancellationToken).ConfigureAwait(false);
-        return _formatter.Deserialize(new ReadOnlySequence<byte>(Encoding.UTF8.GetBytes(text)), Encoding.UTF8);
+        var message = _formatter.Deserialize(new ReadOnlySequence<byte>(Encoding.UTF8.GetBytes(text)), Encoding.UTF8);
+        // A call without arguments reaches its method with a null payload, an invalid request.
+        return message is JsonRpcRequest { ArgumentCount: 0 } request
+            ? new JsonRpcRequest { RequestId = request.RequestId, Method = request.Method, ArgumentsList = [null] }
+            : message;
     }
 
     public ValueTask WriteAsync(JsonRpcMessage content, CancellationToken cancellationToken)

@@ -11,7 +11,6 @@ using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
 using Shared.Communication;
 using Shared.Debug;
-using StreamJsonRpc;
 
 /// <summary>
 /// The control channels of one session: one per site the driver reports connected, signed in to
@@ -53,9 +52,7 @@ public class SiteControlChannels
             if (state == SiteState.Connected)
             {
                 var channel = new VpnDriverControlChannel(_driver, siteId);
-                var rpc = new JsonRpc(new ControlChannelMessageHandler(channel), new ControlChannelClientRpcService(_createRemedyEvents(siteId)));
-                var site = new SiteChannel(channel, new ControlChannelClient(rpc, ApiVersion, siteId));
-                rpc.StartListening();
+                var site = new SiteChannel(channel, ControlChannelMessageHandler.Connect(channel, _createRemedyEvents(siteId), ApiVersion, siteId));
                 _channels[siteId] = site;
                 Login(siteId, site);
             }
