@@ -82,6 +82,24 @@ public sealed class ControlChannelTests : IDisposable
         WaitUntil(() => _actions.Find<ReasonAction>() is { Id: "office-reason", Message: "Office: reason" });
     }
 
+    [Fact]
+    public async Task TokensThatChangeGoToTheGatewayAgain()
+    {
+        _data = JsonNode.Parse("""{ "users": [ { "username": "alice", "sites": [ { "id": "office", "name": "Office", "remedy": "reason" } ] } ] }""");
+        _tokens.ClaimsToken = Claims(-60, Key);
+        _channels.OnSiteStateChanged("office", SiteState.Connected);
+
+        // The failed login is tried again with the new claims token.
+        _tokens.ClaimsToken = Claims(3600, Key);
+        ProcessUntil(() => _actions.Find<ReasonAction>() != null);
+
+        // Signed in, a new claims token goes with update-tokens; still without the claim, the
+        // gateway asks again.
+        await _actions.RemoveAsync(typeof(ReasonAction));
+        _tokens.ClaimsToken = Claims(3600, Key);
+        ProcessUntil(() => _actions.Find<ReasonAction>() != null);
+    }
+
     [Theory]
     [InlineData(3600, false, null)]
     [InlineData(-60, false, typeof(NewClaimsTokenRequiredException))]
@@ -138,6 +156,12 @@ public sealed class ControlChannelTests : IDisposable
         using var client = new CertificateRequest("CN=alice", key, HashAlgorithmName.SHA256).Create(ca, now.AddHours(-1), now.AddHours(1), [1]);
         return (ca.ExportCertificatePem(), client.ExportCertificatePem());
     }
+
+    private void ProcessUntil(Func<bool> done) => WaitUntil(() =>
+    {
+        _channels.Process();
+        return done();
+    });
 
     private static void WaitUntil(Func<bool> done)
     {
