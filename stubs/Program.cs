@@ -2,6 +2,7 @@ namespace Stubs;
 
 using System.Text.Json.Nodes;
 using Stubs.Controller;
+using Stubs.Gateway;
 using Stubs.VpnDriver;
 
 public static class Program
@@ -28,6 +29,9 @@ public static class Program
         Console.WriteLine($"Controller stand-in: URL {controller.BaseUrl} CA fingerprint {controller.CaFingerprint}");
         using var vpnDriver = VpnDriverStub.Start((int?)settings["vpnDriver"]?["port"] ?? 47100);
         Console.WriteLine($"VPN driver stand-in on 127.0.0.1:{vpnDriver.Port}");
+        // The gateways behind the VPN driver check the tokens with the controller stand-in's key.
+        var dataFile = (string)controllerSettings["dataFile"]!;
+        vpnDriver.GatewayRelay = new GatewayRelay(vpnDriver, controller.TokenPublicKeyPem, () => JsonNode.Parse(File.ReadAllText(dataFile)));
 
         using var stop = new ManualResetEventSlim();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
