@@ -28,10 +28,12 @@ public class SessionLogicFactory
     private readonly OverrideSrcIpProvider _overrideSrcIpProvider;
     private readonly Components.Setup.Setup _setup;
     private readonly SessionCollection _sessionCollection;
+    private readonly LogPackageHandler? _logPackageHandler;
 
     public SessionLogicFactory(AppSettings appSettings, ISecureStorage secureStorage, ISystemInformationProvider systemInformationProvider,
-        OverrideSrcIpProvider overrideSrcIpProvider, Components.Setup.Setup setup, SessionCollection sessionCollection)
+        OverrideSrcIpProvider overrideSrcIpProvider, Components.Setup.Setup setup, SessionCollection sessionCollection, LogPackageHandler? logPackageHandler = null)
     {
+        _logPackageHandler = logPackageHandler;
         _appSettings = appSettings;
         _secureStorage = secureStorage;
         _systemInformationProvider = systemInformationProvider;
@@ -44,8 +46,9 @@ public class SessionLogicFactory
     {
         var tokenProvider = new TokenProvider();
         var certificateProvider = new CertificateProvider(_secureStorage, tokenProvider);
+        var deviceClaimsHandler = new DeviceClaimsHandler();
         var controllerApi = new ControllerApi(_secureStorage, _systemInformationProvider, certificateProvider, tokenProvider, _setup,
-            new DeviceClaimsHandler(), _overrideSrcIpProvider, ConnectionTimeoutSeconds);
+            deviceClaimsHandler, _overrideSrcIpProvider, ConnectionTimeoutSeconds);
         var loginApi = new ControllerLoginApi(controllerApi, certificateProvider, _secureStorage, tokenProvider, false);
         var siteStatusProvider = new SiteStatusProvider(tokenProvider, certificateProvider);
         IVpnDriver vpnDriver = _appSettings.UseProxyDriver
@@ -54,6 +57,6 @@ public class SessionLogicFactory
         var vpnDriverLogic = new VpnDriverLogic(vpnDriver, new RetryTimer(VpnDriverRetrySeconds, RetryTimer.Behavior.Inactive), siteStatusProvider, certificateProvider);
 
         return Task.FromResult<ISessionLogic>(new SessionLogic(profile, _setup, _sessionCollection, controllerApi, loginApi,
-            tokenProvider, certificateProvider, siteStatusProvider, new ActionCenter(), vpnDriverLogic, _appSettings));
+            tokenProvider, certificateProvider, siteStatusProvider, new ActionCenter(), vpnDriverLogic, _appSettings, vpnDriver, deviceClaimsHandler, _logPackageHandler));
     }
 }

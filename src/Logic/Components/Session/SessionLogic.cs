@@ -3,6 +3,8 @@ namespace Shared.Client.Logic.Components.Session;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
+using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Types;
@@ -15,6 +17,7 @@ using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Client.Logic.Components.UserAction;
 using Shared.Client.Logic.Components.VpnDriver;
+using Shared.Client.Logic.Components.VpnDriver.Interfaces;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
@@ -41,6 +44,10 @@ public class SessionLogic : ISessionLogic
     private readonly ActionCenter _actionCenter;
     private readonly AppSettings _appSettings;
     private readonly VpnDriverLogic _vpnDriverLogic;
+    private readonly IVpnDriver _vpnDriver;
+    private readonly IDeviceClaimsHandler _deviceClaimsHandler;
+    private readonly LogPackageHandler? _logPackageHandler;
+    private SiteControlChannels? _controlChannels;
     private readonly RetryTimer _initializeRetryTimer = new RetryTimerIncreasing(1, 60, RetryTimer.Behavior.Inactive);
     private readonly Dictionary<string, SiteState> _siteStates = new();
     private ControllerLogic? _controllerLogic;
@@ -53,8 +60,12 @@ public class SessionLogic : ISessionLogic
 
     public SessionLogic(Profile profile, Setup.Setup setup, SessionCollection sessionCollection,
         ControllerApi controllerApi, ControllerLoginApi loginApi, ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
-        SiteStatusProvider siteStatusProvider, ActionCenter actionCenter, VpnDriverLogic vpnDriverLogic, AppSettings appSettings)
+        SiteStatusProvider siteStatusProvider, ActionCenter actionCenter, VpnDriverLogic vpnDriverLogic, AppSettings appSettings,
+        IVpnDriver vpnDriver, IDeviceClaimsHandler deviceClaimsHandler, LogPackageHandler? logPackageHandler)
     {
+        _vpnDriver = vpnDriver;
+        _deviceClaimsHandler = deviceClaimsHandler;
+        _logPackageHandler = logPackageHandler;
         Profile = profile;
         _setup = setup;
         _sessionCollection = sessionCollection;
@@ -109,6 +120,7 @@ public class SessionLogic : ISessionLogic
         // Also runs while suspended or signed out: without prerequisites the driver logic undeploys.
         _vpnDriverLogic.Process(currentTime);
         UpdateSites(currentTime);
+        _controlChannels?.Process();
     }
 
     /// <summary>
@@ -203,6 +215,10 @@ public class SessionLogic : ISessionLogic
         _controllerLogic = new ControllerLogic(loginData.ControllerUrl, loginData.IdentityProvider, _controllerApi, _userActionLifeCycleLogic!,
             _tokenProvider, _certificateProvider, _siteStatusProvider, UpdateDeviceClaimsFrequencySeconds);
         _controllerLogic.OnLogout += Logout;
+        var controllerLogic = _controllerLogic;
+        _controlChannels = new SiteControlChannels(_vpnDriver, _tokenProvider, _deviceClaimsHandler, controllerLogic,
+            site => new ControlChannelRemedyEvents(site, _controlChannels!, _tokenProvider, _userActionLifeCycleLogic!,
+                _actionCenter.AppShortcutStore, controllerLogic, _controllerApi, _logPackageHandler));
         _controllerLogic.OnCollectiveFailoverTriggeredAsync += () => Task.FromResult(Profile.Grouping != null);
         ConnectionStatus = ConnectionStatus.LoggedIn;
         LoginErrorMessage = null;
@@ -274,6 +290,7 @@ public class SessionLogic : ISessionLogic
     private void HandleSiteStateChanged(string site, SiteState state)
     {
         Log.Info($"Site '{site}' of {Profile.ToLogString()} is {state}.");
+        _controlChannels?.OnSiteStateChanged(site, state);
     }
 
     private void HandleNetworkIdleStatus(uint secondsIdle)
@@ -304,6 +321,8 @@ public class SessionLogic : ISessionLogic
 
     private async Task SignOutAsync()
     {
+        _controlChannels?.CloseAll();
+        _controlChannels = null;
         var controllerLogic = _controllerLogic;
         _controllerLogic = null;
         if (controllerLogic != null)
