@@ -99,7 +99,7 @@ public class ClientApp
     }
 
     /// <summary>
-    /// What the UI shows: connection, profiles, pending actions, settings, update and login error.
+    /// What the UI shows: connection, profiles, pending actions, settings, update, login error and sites.
     /// </summary>
     public object CurrentState() => new
     {
@@ -125,7 +125,20 @@ public class ClientApp
         update = AppSettings.UpdateClientData,
         hasPendingVersionUpdate = StatusProvider.HasPendingVersionUpdate,
         loginError = Sessions.CurrentSessionLogic?.LoginErrorMessage?.Message,
+        sites = Sites(),
     };
+
+    // The current session's sites as the driver reports them, named by their entitlement tokens.
+    private List<object> Sites()
+    {
+        var session = Sessions.CurrentSessionLogic;
+        return session?.SiteStates.Select(site => (object)new
+        {
+            id = site.Key,
+            name = session.TokenProvider.AuthorizationData?.Tokens.Find(token => token.SiteInfo.Id == site.Key)?.SiteInfo.Name,
+            state = site.Value,
+        }).ToList() ?? new();
+    }
 
     /// <summary>
     /// Sends a RemoteInvocationException's own error code (e.g. -10 for calls refused on web).

@@ -16,7 +16,7 @@ namespace Shared.Client.Logic.Provider
         /// </summary>
         public static Site CreateSite(EntitlementToken entitlementToken, SpaConfigWithMode spaConfigWithMode)
         {
-            var id = entitlementToken.SiteInfo.Name;
+            var id = entitlementToken.SiteInfo.Id;
             var routes = entitlementToken.SiteInfo.Routes ?? new List<string>();
             var excludedRoutes = entitlementToken.SiteInfo.ExcludedRoutes ?? new List<string>();
             var allocatedIpv4 = entitlementToken.TokenInfo.AllocatedIpv4;

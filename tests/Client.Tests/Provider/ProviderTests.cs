@@ -30,7 +30,7 @@ public class ProviderTests
             TokenInfo = { AllocatedIpv4 = "10.8.0.2" },
             SiteInfo =
             {
-                Name = "office",
+                Id = "office", Name = "Office",
                 Gateways = { new GatewayInfo { Name = "gw1", Host = "gw1.localhost:8443", VpnProtocol = VpnProtocol.Dtls, Weight = 3 } },
                 ConnectionBrokers = { new ConnectionBrokerInfo { Name = "b", Host = "broker.localhost" } },
             },

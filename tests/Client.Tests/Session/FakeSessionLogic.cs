@@ -5,6 +5,7 @@ using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
+using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -26,6 +27,7 @@ public class FakeSessionLogic(Profile profile) : ISessionLogic
     public bool IsSuspended { get; set; }
     public DateTimeOffset UnavailableAt { get; set; } = DateTimeOffset.MinValue;
     public ErrorMessage? LoginErrorMessage { get; set; }
+    public IReadOnlyDictionary<string, SiteState> SiteStates { get; } = new Dictionary<string, SiteState>();
     public TimeSpan? InactivityTimeout { get; set; }
     public DateTimeOffset LastActivity { get; set; }
 

@@ -116,6 +116,7 @@ public class SiteControlChannels
         switch (result.Exception)
         {
             case null when result.Result:
+                Log.Info($"'{siteId}': signed in to the gateway.");
                 site.LoggedIn = true;
                 break;
             case NewClaimsTokenRequiredException:

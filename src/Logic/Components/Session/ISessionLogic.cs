@@ -4,6 +4,7 @@ using Shared.Base.Types;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -26,6 +27,10 @@ public interface ISessionLogic : IAsyncDisposable
     DateTimeOffset UnavailableAt { get; }
     ITokenProvider TokenProvider { get; }
     ErrorMessage? LoginErrorMessage { get; }
+    /// <summary>
+    /// The state of each site the driver reports, by site id.
+    /// </summary>
+    IReadOnlyDictionary<string, SiteState> SiteStates { get; }
 
     /// <summary>
     /// The inactivity timeout the controller sent; null when it sent none.

@@ -92,6 +92,7 @@ public class SessionLogic : ISessionLogic
     public bool IsSuspended { get; private set; }
     public DateTimeOffset UnavailableAt { get; private set; } = DateTimeOffset.MinValue;
     public ErrorMessage? LoginErrorMessage { get; private set; }
+    public IReadOnlyDictionary<string, SiteState> SiteStates { get; private set; } = new Dictionary<string, SiteState>();
     public DateTimeOffset LastActivity { get; private set; } = DateTimeOffset.Now;
 
     public TimeSpan? InactivityTimeout =>
@@ -173,7 +174,7 @@ public class SessionLogic : ISessionLogic
         {
             ConnectionStatus = ConnectionStatus.Idle;
             data.OnBoardingOtpSeed = _loginApi.InitializeOnBoardingOtpSeed();
-            var otpAction = new OnboardingOtpLoginAction { OtpMessage = e.OtpMessage, Seed = data.OnBoardingOtpSeed };
+            var otpAction = new OnboardingOtpLoginAction { Message = e.OtpMessage ?? "", OtpMessage = e.OtpMessage, Seed = data.OnBoardingOtpSeed };
             await _actionCenter.AddAsync(otpAction, _ => QueueLogin(d => _loginApi.LoginWithOnBoardingOtpAsync(d, otpAction.GetOtp(), () => !_actionCenter.IsPending(otpAction)))).ConfigureAwait(false);
             done.TrySetResult(true);
         }
@@ -225,6 +226,7 @@ public class SessionLogic : ISessionLogic
         UnavailableAt = DateTimeOffset.MinValue;
         LastActivity = currentTime.ToDateTimeOffset();
         Log.Info($"Signed in to {Profile.ToLogString()}.");
+        await _actionCenter.RemoveAsync(typeof(OnboardingOtpLoginAction)).ConfigureAwait(false);
         foreach (var consumable in loginData.Consumables)
         {
             await _userActionLifeCycleLogic!.ConsumeAsync(consumable).ConfigureAwait(false);
@@ -290,6 +292,8 @@ public class SessionLogic : ISessionLogic
     private void HandleSiteStateChanged(string site, SiteState state)
     {
         Log.Info($"Site '{site}' of {Profile.ToLogString()} is {state}.");
+        SiteStates = new Dictionary<string, SiteState>(_siteStates);
+        _actionCenter.SendCurrentState();
         _controlChannels?.OnSiteStateChanged(site, state);
     }
 

@@ -19,4 +19,9 @@ public interface IActionCenter
     IUserAction? GetUserActionFromId(string id);
 
     void ResetLoginActionProcessing();
+
+    /// <summary>
+    /// Completes a waiting SAML sign-in with the URL the browser handed back; false when none waits.
+    /// </summary>
+    bool SetSamlAnswer(string answer);
 }

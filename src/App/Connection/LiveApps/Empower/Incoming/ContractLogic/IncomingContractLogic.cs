@@ -32,7 +32,8 @@ public abstract class IncomingContractLogic<TContract>
 
     /// <summary>
     /// Answers the pending action of type TAction with the given id (any id when null): fill sets
-    /// the answer, then the action is submitted. An unknown id is refused.
+    /// the answer, then the action is submitted. An unknown id is refused; an answer the session
+    /// rejected fails with its error.
     /// </summary>
     protected static async Task<object> AnswerAsync<TAction>(StatusProvider statusProvider, string? id, Action<TAction>? fill = null) where TAction : UserAction
     {
@@ -46,6 +47,6 @@ public abstract class IncomingContractLogic<TContract>
 
         fill?.Invoke(action);
         await (action is ProcessingAction processing ? processing.SubmitWithProcessingAsync() : action.SubmitAsync()).ConfigureAwait(false);
-        return ContractResult.Ok;
+        return action.Error is { } error ? ContractResult.Fail(error.Message) : ContractResult.Ok;
     }
 }

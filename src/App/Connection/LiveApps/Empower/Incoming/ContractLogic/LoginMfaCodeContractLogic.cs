@@ -10,5 +10,5 @@ public class LoginMfaCodeContractLogic : IncomingContractLogic<LoginMfaCodeContr
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => AnswerAsync<MfaAction>(statusProvider, null, action => action.Otp = Contract.Pin);
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => AnswerAsync<OnboardingOtpLoginAction>(statusProvider, null, action => action.Otp = Contract.Pin);
 }

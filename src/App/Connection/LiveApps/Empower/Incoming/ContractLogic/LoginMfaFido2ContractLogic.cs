@@ -10,5 +10,5 @@ public class LoginMfaFido2ContractLogic : IncomingContractLogic<EmptyContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => AnswerAsync<MfaAction>(statusProvider, null, action => action.Fido2 = true);
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => AnswerAsync<OnboardingOtpLoginAction>(statusProvider, null, action => action.Fido2 = true);
 }

@@ -11,7 +11,7 @@ public class LoginMfaFido2PinContractLogic : IncomingContractLogic<LoginMfaCodeC
     }
 
     public override Task<object> ExecuteAsync(StatusProvider statusProvider) =>
-        AnswerAsync<MfaAction>(statusProvider, null, action =>
+        AnswerAsync<OnboardingOtpLoginAction>(statusProvider, null, action =>
         {
             action.Fido2 = true;
             action.Pin = Contract.Pin;

@@ -10,5 +10,5 @@ public class LoginMfaPushContractLogic : IncomingContractLogic<EmptyContract>
     {
     }
 
-    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => AnswerAsync<MfaAction>(statusProvider, null, action => action.Push = true);
+    public override Task<object> ExecuteAsync(StatusProvider statusProvider) => AnswerAsync<OnboardingOtpLoginAction>(statusProvider, null, action => action.Push = true);
 }

@@ -11,6 +11,12 @@ public class SetMimeUrlContractLogic : IncomingContractLogic<UrlContract>
 
     public override Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
+        // The answer of a waiting SAML sign-in; any other URL is a profile.
+        if (Sessions.CurrentSessionLogic?.ActionCenter.SetSamlAnswer(Contract.Url) == true)
+        {
+            return Ok;
+        }
+
         if (!statusProvider.SetupLogic.AddProfileFromUrl(Contract.Url, false))
         {
             return Task.FromResult<object>(ContractResult.Fail($"'{Contract.Url}' is not a valid profile URL."));
