@@ -2,19 +2,15 @@ namespace Client.Tests.App;
 
 using System.IO.Compression;
 using System.Text.Json;
+using System.Text.Json.Nodes;
 using Nerdbank.Streams;
 using Shared.Base.Types;
 using Shared.Client.App;
-using Shared.Client.App.Connection;
 using Shared.Client.App.Connection.LiveApps.Contract.OutgoingContracts;
 using Shared.Client.Logic.Components.AutoUpdate;
-using Shared.Client.Logic.Components.Controller.Contracts;
-using Shared.Client.Logic.Components.Profiles;
-using Shared.Client.Logic.Components.Session;
-using Shared.Client.Logic.Components.Ui.Interfaces;
-using Shared.Client.Logic.Components.Ui.Types;
-using Shared.Client.Logic.Provider.Interfaces;
-using Client.Tests.Session;
+using Client.Tests.Controller;
+using Stubs.Gateway;
+using Stubs.VpnDriver;
 using Xunit;
 
 /// <summary>
@@ -29,13 +25,47 @@ public class StartTests : IAsyncDisposable
     private StreamWriter _writer = null!;
     private int _id;
 
-    private void Start(bool isWeb = false)
+    private readonly CancellationTokenSource _stop = new();
+    private readonly List<IDisposable> _standIns = new();
+
+    private void Start(bool isWeb = false, string vpnDriverEndpoint = "127.0.0.1:47100")
     {
-        _app = new ClientApp(_data, new AppSettings { ClientType = isWeb ? ClientType.Web : ClientType.Desktop }, new NullVersionUpdateLogic());
+        _app = new ClientApp(_data, new AppSettings { ClientType = isWeb ? ClientType.Web : ClientType.Desktop, VpnDriverEndpoint = vpnDriverEndpoint },
+            new NullVersionUpdateLogic());
         var (ui, program) = FullDuplexStream.CreatePair();
         _app.Serve(program, program, isWeb);
         _reader = new StreamReader(ui);
         _writer = new StreamWriter(ui) { AutoFlush = true };
+    }
+
+    /// <summary>
+    /// The stand-ins as stubs/Program.cs starts them (controller with stubs/data/users.json), and
+    /// the program with Main's processing loop; returns the profile URL.
+    /// </summary>
+    private string StartWithStandIns()
+    {
+        var controller = new ControllerHarness(Path.Combine(_data, "controller"));
+        var dataFile = Path.Combine(controller.Dir, "users.json");
+        var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/data/users.json")))!;
+        // Each site's gateway sends a message at login: its control-channel login went through.
+        foreach (var site in data["users"]!.AsArray().SelectMany(user => user!["sites"]!.AsArray()))
+        {
+            site!["remedy"] = "display-message";
+        }
+        File.WriteAllText(dataFile, data.ToJsonString());
+        var driver = VpnDriverStub.Start(0);
+        driver.GatewayRelay = new GatewayRelay(driver, controller.Stub.TokenPublicKeyPem, () => JsonNode.Parse(File.ReadAllText(dataFile)));
+        _standIns.AddRange([driver, controller]);
+        Start(vpnDriverEndpoint: $"127.0.0.1:{driver.Port}");
+        _ = Task.Run(async () =>
+        {
+            while (!_stop.IsCancellationRequested)
+            {
+                await _app.SessionCollectionLogic.ProcessAsync(Time.Now);
+                await Task.Delay(20);
+            }
+        });
+        return $"{controller.Stub.BaseUrl}?caFingerprint={controller.Stub.CaFingerprint}&idp=local";
     }
 
     private async Task<JsonElement> CallAsync(string method, params object?[] args)
@@ -115,19 +145,42 @@ public class StartTests : IAsyncDisposable
         Assert.True(new ClientApp(_data, new AppSettings(), new NullVersionUpdateLogic()).AppSettings.AutoStart);
     }
 
-    [Fact]
-    public async Task RemoveLoginErrorClearsTheSignInError()
+    [Theory]
+    [InlineData("alice", null, "Office")]
+    [InlineData("bob", "654321", "Lab")]
+    public async Task AProfileUrlAndCredentialsSignInWithTheSitesUp(string user, string? otp, string site)
     {
-        Start();
-        var session = new FakeSessionLogic(new Profile()) { LoginErrorMessage = new("Sign in failed.") };
-        _app.Sessions.CurrentSessionLogic = session;
-        await CallAsync("ready", false, null);
-        Assert.Equal("Sign in failed.", (await StateAsync(s => s.GetProperty("loginError").ValueKind == JsonValueKind.String)).GetProperty("loginError").GetString());
+        await CallAsync("setProvidedUrl", StartWithStandIns());
+        await StateAsync(s => s.GetProperty("pendingActions").EnumerateArray().Any(a => a.GetProperty("type").GetString() == "credentialsLogin"));
+
+        Assert.True((await CallAsync("loginCredentials", user, $"{user}-password")).GetProperty("result").GetProperty("success").GetBoolean());
+        if (otp != null)
+        {
+            // The on-boarding OTP the controller asks for is answered with loginMfaCode.
+            await StateAsync(s => s.GetProperty("pendingActions").EnumerateArray().Any(a => a.GetProperty("type").GetString() == "onboardingOtpLogin"));
+            Assert.True((await CallAsync("loginMfaCode", otp)).GetProperty("result").GetProperty("success").GetBoolean());
+        }
+
+        var state = await StateAsync(s => s.GetProperty("pendingActions").EnumerateArray().Any(a => a.GetProperty("message").GetString() == $"{site}: display-message"));
+        Assert.Equal("loggedIn", state.GetProperty("connectionStatus").GetString());
+        var shown = Assert.Single(state.GetProperty("sites").EnumerateArray());
+        Assert.Equal((site, "connected"), (shown.GetProperty("name").GetString(), shown.GetProperty("state").GetString()));
+        Assert.DoesNotContain(state.GetProperty("pendingActions").EnumerateArray(), a => a.GetProperty("type").GetString() == "onboardingOtpLogin");
+    }
+
+    [Fact]
+    public async Task AWrongPasswordShowsTheLoginErrorUntilRemoved()
+    {
+        await CallAsync("setProvidedUrl", StartWithStandIns());
+        await StateAsync(s => s.GetProperty("pendingActions").GetArrayLength() > 0);
+
+        var result = (await CallAsync("loginCredentials", "alice", "wrong")).GetProperty("result");
+        Assert.False(result.GetProperty("success").GetBoolean());
+        var error = (await StateAsync(s => s.GetProperty("loginError").ValueKind == JsonValueKind.String)).GetProperty("loginError").GetString();
+        Assert.Equal(result.GetProperty("error").GetString(), error);
 
         await CallAsync("removeLoginError");
-
         await StateAsync(s => s.GetProperty("loginError").ValueKind == JsonValueKind.Null);
-        Assert.Null(session.LoginErrorMessage);
     }
 
     [Fact]
@@ -152,9 +205,14 @@ public class StartTests : IAsyncDisposable
         Assert.NotNull(zip.GetEntry("shortcuts.json"));
     }
 
-    public ValueTask DisposeAsync()
+    public async ValueTask DisposeAsync()
     {
+        _stop.Cancel();
+        if (_standIns.Count > 0)
+        {
+            await _app.SessionCollectionLogic.DisposeAsync();
+        }
+        _standIns.ForEach(standIn => standIn.Dispose());
         Directory.Delete(_data, true);
-        return ValueTask.CompletedTask;
     }
 }
