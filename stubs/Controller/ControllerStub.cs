@@ -38,7 +38,8 @@ public sealed class ControllerStub : IDisposable
         _servesNextCa = serveNextCa;
         _authority = new ControllerAuthority(stateDir);
         _ca = serveNextCa ? _authority.NextCa : _authority.Ca;
-        _tokenKey = _ca.GetRSAPrivateKey()!;
+        // Tokens keep their key across a CA change, so sessions signed in before it stay valid.
+        _tokenKey = _authority.Ca.GetRSAPrivateKey()!;
 
         var builder = WebApplication.CreateSlimBuilder();
         builder.Logging.ClearProviders();

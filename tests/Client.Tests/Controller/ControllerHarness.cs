@@ -21,7 +21,8 @@ public sealed class ControllerHarness : IDisposable, ISystemInformationProvider,
 
     public readonly string Dir = Directory.CreateTempSubdirectory().FullName;
     public readonly string StateDir;
-    public readonly ControllerStub Stub;
+    public ControllerStub Stub;
+    public readonly Shared.Client.Logic.Components.Setup.Setup Setup;
     public readonly MemorySecureStorage Storage = new();
     public readonly TokenProvider Tokens = new();
     public readonly OverrideSrcIpProvider SrcIp = new();
@@ -41,7 +42,7 @@ public sealed class ControllerHarness : IDisposable, ISystemInformationProvider,
             """);
         Stub = ControllerStub.Start(Path.Combine(Dir, "users.json"), stateDir, minApiVersion: minApiVersion);
         Certificates = new(Storage, Tokens);
-        Api = new ControllerApi(Storage, this, Certificates, Tokens, new Shared.Client.Logic.Components.Setup.Setup(stateDir), this, SrcIp, 5);
+        Api = new ControllerApi(Storage, this, Certificates, Tokens, Setup = new Shared.Client.Logic.Components.Setup.Setup(stateDir), this, SrcIp, 5);
         LoginApi = new ControllerLoginApi(Api, Certificates, Storage, Tokens, requireStoredCa);
     }
 
