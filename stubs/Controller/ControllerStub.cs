@@ -29,6 +29,7 @@ public sealed class ControllerStub : IDisposable
     private readonly HashSet<string> _seats = new();
     private readonly Dictionary<string, string> _onBoardingCookies = new();
     private readonly Dictionary<string, string> _radiusStates = new();
+    private readonly string _updateUrl;
 
     private ControllerStub(string dataFile, string stateDir, int port, int minApiVersion, bool serveNextCa)
     {
@@ -45,11 +46,16 @@ public sealed class ControllerStub : IDisposable
         builder.Logging.ClearProviders();
         var serverCertificate = ControllerAuthority.IssueServerCertificate(_ca);
         builder.WebHost.ConfigureKestrel(kestrel =>
-            kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(serverCertificate)));
+        {
+            kestrel.Listen(IPAddress.Loopback, port, listen => listen.UseHttps(serverCertificate));
+            // Plain HTTP on a free port serves only the offered client update (its checksum is in the offer).
+            kestrel.Listen(IPAddress.Loopback, 0);
+        });
         _app = builder.Build();
         _app.Run(HandleAsync);
         _app.StartAsync().GetAwaiter().GetResult();
-        BaseUrl = $"https://localhost:{new Uri(_app.Urls.First()).Port}/";
+        BaseUrl = $"https://localhost:{new Uri(_app.Urls.First(u => u.StartsWith("https"))).Port}/";
+        _updateUrl = $"http://127.0.0.1:{new Uri(_app.Urls.First(u => u.StartsWith("http:"))).Port}/updates/";
     }
 
     /// <summary>
@@ -117,6 +123,12 @@ public sealed class ControllerStub : IDisposable
         var path = request.Path.Value ?? "/";
         var claims = ReadBearer(request.Headers.Authorization.ToString());
         (int Status, object? Body) reply;
+
+        if (!request.IsHttps || path.StartsWith("/updates/"))
+        {
+            await ServeUpdateAsync(context, path);
+            return;
+        }
 
         var version = Regex.Match(request.Headers.Accept.ToString(), @"version=(\d+)");
         if (version.Success && int.Parse(version.Groups[1].Value) < _minApiVersion)
@@ -310,7 +322,33 @@ public sealed class ControllerStub : IDisposable
             entitlementTokens = tokens,
             siteEntitlements = sites.Select(site => new { siteName = (string?)site!["name"], entitlements = site["entitlements"] ?? new JsonArray() }),
             messageOfTheDay = (string?)user["motd"],
+            clientSettings = data["clientUpdate"] is { } update
+                ? new { clientUpdateUrl = $"{_updateUrl}{Path.GetFileName((string)update["file"]!)}#sha256={UpdateSha256(update)}", forceClientUpdate = (bool?)update["force"] ?? false }
+                : null,
         });
+    }
+
+    private string UpdateFile(JsonNode update) => Path.Combine(Path.GetDirectoryName(Path.GetFullPath(_dataFile))!, (string)update["file"]!);
+
+    private string UpdateSha256(JsonNode update) => Convert.ToHexStringLower(SHA256.HashData(File.ReadAllBytes(UpdateFile(update))));
+
+    /// <summary>
+    /// GET or HEAD of the data file's "clientUpdate" installer by its name, with its checksum as ETag; 404 otherwise.
+    /// </summary>
+    private async Task ServeUpdateAsync(HttpContext context, string path)
+    {
+        var update = JsonNode.Parse(await File.ReadAllTextAsync(_dataFile))!["clientUpdate"];
+        if (update == null || path != "/updates/" + Path.GetFileName((string)update["file"]!) || context.Request.Method is not ("GET" or "HEAD"))
+        {
+            context.Response.StatusCode = 404;
+            return;
+        }
+        context.Response.Headers.ETag = $"\"{UpdateSha256(update)}\"";
+        context.Response.ContentType = "application/octet-stream";
+        if (context.Request.Method == "GET")
+        {
+            await context.Response.SendFileAsync(UpdateFile(update));
+        }
     }
 
     /// <summary>

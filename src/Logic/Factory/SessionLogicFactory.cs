@@ -4,6 +4,7 @@ using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;
 using Shared.Client.DeviceClaims;
+using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Session;
@@ -29,10 +30,13 @@ public class SessionLogicFactory
     private readonly Components.Setup.Setup _setup;
     private readonly SessionCollection _sessionCollection;
     private readonly LogPackageHandler? _logPackageHandler;
+    private readonly IVersionUpdateLogic? _versionUpdateLogic;
 
     public SessionLogicFactory(AppSettings appSettings, ISecureStorage secureStorage, ISystemInformationProvider systemInformationProvider,
-        OverrideSrcIpProvider overrideSrcIpProvider, Components.Setup.Setup setup, SessionCollection sessionCollection, LogPackageHandler? logPackageHandler = null)
+        OverrideSrcIpProvider overrideSrcIpProvider, Components.Setup.Setup setup, SessionCollection sessionCollection, LogPackageHandler? logPackageHandler = null,
+        IVersionUpdateLogic? versionUpdateLogic = null)
     {
+        _versionUpdateLogic = versionUpdateLogic;
         _logPackageHandler = logPackageHandler;
         _appSettings = appSettings;
         _secureStorage = secureStorage;
@@ -57,6 +61,6 @@ public class SessionLogicFactory
         var vpnDriverLogic = new VpnDriverLogic(vpnDriver, new RetryTimer(VpnDriverRetrySeconds, RetryTimer.Behavior.Inactive), siteStatusProvider, certificateProvider);
 
         return Task.FromResult<ISessionLogic>(new SessionLogic(profile, _setup, _sessionCollection, controllerApi, loginApi,
-            tokenProvider, certificateProvider, siteStatusProvider, new ActionCenter(), vpnDriverLogic, _appSettings, vpnDriver, deviceClaimsHandler, _logPackageHandler));
+            tokenProvider, certificateProvider, siteStatusProvider, new ActionCenter(), vpnDriverLogic, _appSettings, vpnDriver, deviceClaimsHandler, _logPackageHandler, _versionUpdateLogic));
     }
 }

@@ -4,6 +4,7 @@ using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Connection;
 using Shared.Client.DeviceClaims.Interfaces;
+using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
@@ -47,6 +48,8 @@ public class SessionLogic : ISessionLogic
     private readonly IVpnDriver _vpnDriver;
     private readonly IDeviceClaimsHandler _deviceClaimsHandler;
     private readonly LogPackageHandler? _logPackageHandler;
+    private readonly IVersionUpdateLogic? _versionUpdateLogic;
+    private string? _triggeredUpdateUrl;
     private SiteControlChannels? _controlChannels;
     private readonly RetryTimer _initializeRetryTimer = new RetryTimerIncreasing(1, 60, RetryTimer.Behavior.Inactive);
     private readonly Dictionary<string, SiteState> _siteStates = new();
@@ -61,8 +64,9 @@ public class SessionLogic : ISessionLogic
     public SessionLogic(Profile profile, Setup.Setup setup, SessionCollection sessionCollection,
         ControllerApi controllerApi, ControllerLoginApi loginApi, ITokenProvider tokenProvider, ICertificateProvider certificateProvider,
         SiteStatusProvider siteStatusProvider, ActionCenter actionCenter, VpnDriverLogic vpnDriverLogic, AppSettings appSettings,
-        IVpnDriver vpnDriver, IDeviceClaimsHandler deviceClaimsHandler, LogPackageHandler? logPackageHandler)
+        IVpnDriver vpnDriver, IDeviceClaimsHandler deviceClaimsHandler, LogPackageHandler? logPackageHandler, IVersionUpdateLogic? versionUpdateLogic = null)
     {
+        _versionUpdateLogic = versionUpdateLogic;
         _vpnDriver = vpnDriver;
         _deviceClaimsHandler = deviceClaimsHandler;
         _logPackageHandler = logPackageHandler;
@@ -110,6 +114,7 @@ public class SessionLogic : ISessionLogic
             if (ConnectionStatus.IsLoggedIn())
             {
                 await _controllerLogic!.ProcessAsync(currentTime).ConfigureAwait(false);
+                await TriggerClientUpdateAsync().ConfigureAwait(false);
             }
             else
             {
@@ -229,6 +234,21 @@ public class SessionLogic : ISessionLogic
         {
             await _userActionLifeCycleLogic!.ConsumeAsync(consumable).ConfigureAwait(false);
         }
+
+        await TriggerClientUpdateAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Hands a client update the controller offers (with the sign-in or an entitlement update) to
+    /// the update logic, once per offered URL.
+    /// </summary>
+    private async Task TriggerClientUpdateAsync()
+    {
+        var settings = ClientSettings;
+        if (_versionUpdateLogic == null || string.IsNullOrEmpty(settings?.ClientUpdateUrl) || settings.ClientUpdateUrl == _triggeredUpdateUrl) return;
+        _triggeredUpdateUrl = settings.ClientUpdateUrl;
+        Log.Info($"Client update offered by {Profile.ToLogString()}: {settings.ClientUpdateUrl}");
+        await _versionUpdateLogic.TriggerVersionUpdateAsync(settings.ClientUpdateUrl, settings.ForceClientUpdate).ConfigureAwait(false);
     }
 
     /// <summary>
