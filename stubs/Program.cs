@@ -18,7 +18,15 @@ public static class Program
         foreach (var setting in args.Where(arg => arg.Contains('=')).Select(arg => arg.Split('=', 2)))
         {
             var name = setting[0].Split('.', 2);
-            settings[name[0]]![name[1]] = JsonNode.Parse(setting[1]) ?? setting[1];
+            // A value that is not JSON (e.g. a path) is taken as a string.
+            try
+            {
+                settings[name[0]]![name[1]] = JsonNode.Parse(setting[1]) ?? setting[1];
+            }
+            catch (System.Text.Json.JsonException)
+            {
+                settings[name[0]]![name[1]] = setting[1];
+            }
         }
 
         var controllerSettings = settings["controller"]!;
@@ -32,10 +40,19 @@ public static class Program
         // The gateways behind the VPN driver check the tokens with the controller stand-in's key.
         var dataFile = (string)controllerSettings["dataFile"]!;
         vpnDriver.GatewayRelay = new GatewayRelay(vpnDriver, controller.TokenPublicKeyPem, () => JsonNode.Parse(File.ReadAllText(dataFile)));
+        // The gateways the data file names take the proxy driver's tunnels on their loopback ports.
+        var gateways = JsonNode.Parse(File.ReadAllText(dataFile))!["users"]!.AsArray()
+            .SelectMany(user => user!["sites"]!.AsArray()).SelectMany(site => site!["gateways"]!.AsArray())
+            .DistinctBy(gateway => int.Parse(((string)gateway!["host"]!).Split(':')[^1]))
+            .Select(gateway => GatewayServer.Start((string)gateway!["name"]!, int.Parse(((string)gateway["host"]!).Split(':')[^1]))
+                .UseControlChannels(controller.TokenPublicKeyPem, () => JsonNode.Parse(File.ReadAllText(dataFile))))
+            .ToList();
+        gateways.ForEach(gateway => Console.WriteLine($"Gateway stand-in {gateway.Name} on 127.0.0.1:{gateway.Port}"));
 
         using var stop = new ManualResetEventSlim();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
         stop.Wait();
+        gateways.ForEach(gateway => gateway.Dispose());
         return 0;
     }
 }

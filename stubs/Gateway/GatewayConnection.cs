@@ -33,6 +33,9 @@ public sealed class GatewayConnection
 
     public string Site { get; }
 
+    // The gateway's control logic for this tunnel's client (see GatewayServer.UseControlChannels).
+    public GatewayControlChannel? ControlChannel { get; set; }
+
     public void Close() => _client.Dispose();
 
     public void SendPing() => Send(Ping, Array.Empty<byte>());

@@ -49,9 +49,9 @@ public sealed class GatewayControlChannel
             }
             return;
         }
-        Console.Error.WriteLine($"gateway {_siteId}: {method}");
         var id = message["id"]?.DeepClone();
         var (code, error) = Handle(method, message["params"] as JsonObject);
+        Console.Error.WriteLine($"gateway {_siteId}: {method}: {error ?? "ok"}");
         if (id != null)
         {
             Send(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, [code == null ? "result" : "error"] = code == null ? true : new JsonObject { ["code"] = code, ["message"] = error } });
@@ -93,7 +93,7 @@ public sealed class GatewayControlChannel
                 {
                     return expired ? (ClaimsTokenExpired, "Claims token expired") : (ClaimsTokenInvalid, "Claims token invalid");
                 }
-                if ((login || parameters?["entitlementToken"] != null) && ((entitlement = Read(parameters?["entitlementToken"], out expired)) == null || (string?)entitlement["id"] != _siteId))
+                if ((login || parameters?["entitlementToken"] != null) && ((entitlement = Read(parameters?["entitlementToken"], out expired)) == null || (string?)entitlement["name"] != _siteId))
                 {
                     return expired ? (EntitlementTokenExpired, "Entitlement token expired") : (EntitlementTokenInvalid, "Entitlement token invalid");
                 }
@@ -152,7 +152,7 @@ public sealed class GatewayControlChannel
     {
         var data = _data();
         var user = data?["users"]?.AsArray().FirstOrDefault(u => (string?)u?["username"] == (string?)_claims!["username"]);
-        var site = user?["sites"]?.AsArray().FirstOrDefault(s => ((string?)s?["id"] ?? (string?)s?["name"]) == _siteId);
+        var site = user?["sites"]?.AsArray().FirstOrDefault(s => (string?)s?["name"] == _siteId);
         var kinds = site?["remedy"] switch
         {
             JsonArray list => list.Select(kind => (string)kind!).ToList(),

@@ -53,6 +53,15 @@ public sealed class GatewayServer : IDisposable
     // Port 0 picks a free port.
     public static GatewayServer Start(string name, int port = 0) => new(name, port);
 
+    // Each tunnel's JSON-RPC messages go to its own gateway control logic, which answers through
+    // the tunnel; tokens are checked with the controller's key and data file (see GatewayRelay).
+    public GatewayServer UseControlChannels(string tokenPublicKeyPem, Func<JsonNode?> data)
+    {
+        OnConnected += connection => connection.ControlChannel = new GatewayControlChannel(tokenPublicKeyPem, data, connection.Site, connection.SendJsonRpc);
+        OnJsonRpcMessage += (connection, message) => connection.ControlChannel?.Receive(message);
+        return this;
+    }
+
     public void Dispose()
     {
         _listener.Stop();

@@ -94,7 +94,11 @@ public class SiteStatusProvider : ISiteStatusProvider
                 return SiteParser.CreateSite(token, new SpaConfigWithMode { Name = spa.Name, Key = spa.Key });
             }).ToList(),
             ClientCertificateP12 = certificate,
-            CaCert = _certificateProvider.CaCertificate ?? ""
+            CaCert = _certificateProvider.CaCertificate ?? "",
+            DnsServers = _tokenProvider.AuthenticationData?.DnsServers,
+            SearchDomains = _tokenProvider.AuthenticationData?.DnsSearchDomains,
+            ProxyAutoConfigUrl = _tokenProvider.AuthorizationData?.ProxyAutoConfigUrl,
+            ProxyAutoConfigUrlPersist = _tokenProvider.AuthorizationData?.ProxyAutoConfigPersist ?? false
         };
     }
 

@@ -54,7 +54,7 @@ public sealed class ControlChannelTests : IDisposable
         });
 
         _tokens.ClaimsToken = Claims(3600, Key);
-        _tokens.AuthorizationData = new AuthorizationData { Tokens = { new EntitlementToken { Raw = Jwt(Key, new { id = "office", exp = Expiry(3600) }), SiteInfo = { Id = "office" } } } };
+        _tokens.AuthorizationData = new AuthorizationData { Tokens = { new EntitlementToken { Raw = Jwt(Key, new { name = "office", exp = Expiry(3600) }), SiteInfo = { Name = "office" } } } };
         var certificates = new CertificateProvider(null!, _tokens, null!);
         var deviceClaims = new DeviceClaimsHandler();
         var api = new ControllerApi(null!, null!, certificates, _tokens, null!, deviceClaims, new OverrideSrcIpProvider(), 5);
@@ -74,17 +74,17 @@ public sealed class ControlChannelTests : IDisposable
     [Fact]
     public void ASiteThatComesUpLogsInAndTheGatewaysReasonRemedyBecomesAPendingUserAction()
     {
-        _data = JsonNode.Parse("""{ "users": [ { "username": "alice", "sites": [ { "id": "office", "name": "Office", "remedy": "reason" } ] } ] }""");
+        _data = JsonNode.Parse("""{ "users": [ { "username": "alice", "sites": [ { "name": "office", "remedy": "reason" } ] } ] }""");
 
         _channels.OnSiteStateChanged("office", SiteState.Connected);
 
-        WaitUntil(() => _actions.Find<ReasonAction>() is { Id: "office-reason", Message: "Office: reason" });
+        WaitUntil(() => _actions.Find<ReasonAction>() is { Id: "office-reason", Message: "office: reason" });
     }
 
     [Fact]
     public async Task TokensThatChangeGoToTheGatewayAgain()
     {
-        _data = JsonNode.Parse("""{ "users": [ { "username": "alice", "sites": [ { "id": "office", "name": "Office", "remedy": "reason" } ] } ] }""");
+        _data = JsonNode.Parse("""{ "users": [ { "username": "alice", "sites": [ { "name": "office", "remedy": "reason" } ] } ] }""");
         _tokens.ClaimsToken = Claims(-60, Key);
         _channels.OnSiteStateChanged("office", SiteState.Connected);
 

@@ -48,7 +48,7 @@ public class ControlChannelRemedyEvents : IControlChannelRemedyEvents
     /// </summary>
     public void HandleGatewayConfigRelay(GatewayConfigRelay gatewayConfigRelay)
     {
-        var site = _tokenProvider.AuthorizationData?.Tokens.Find(token => token.SiteInfo.Id == _siteId)?.SiteInfo;
+        var site = _tokenProvider.AuthorizationData?.Tokens.Find(token => token.SiteInfo.Name == _siteId)?.SiteInfo;
         if (site != null)
         {
             site.Gateways = gatewayConfigRelay.Gateways.Select(gateway => Serializer.ToObject<GatewayInfo>(Serializer.ToJson(gateway))).ToList();

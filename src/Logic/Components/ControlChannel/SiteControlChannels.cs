@@ -116,6 +116,10 @@ public class SiteControlChannels
         switch (result.Exception)
         {
             case null when result.Result:
+                if (!site.LoggedIn)
+                {
+                    Log.Info($"'{siteId}': logged in to the gateway.");
+                }
                 site.LoggedIn = true;
                 break;
             case NewClaimsTokenRequiredException:
@@ -176,7 +180,7 @@ public class SiteControlChannels
         _tokenProvider.ClaimsToken != site.Claims || _deviceClaimsHandler.DeviceClaimsToken != site.DeviceClaims || EntitlementToken(siteId)?.Raw != site.Entitlement;
 
     private EntitlementToken? EntitlementToken(string siteId) =>
-        _tokenProvider.AuthorizationData?.Tokens.Find(token => token.SiteInfo.Id == siteId);
+        _tokenProvider.AuthorizationData?.Tokens.Find(token => token.SiteInfo.Name == siteId);
 
     private void Close(string siteId)
     {
