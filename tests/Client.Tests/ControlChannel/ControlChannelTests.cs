@@ -20,12 +20,15 @@ using Shared.Client.Logic.Components.VpnDriver;
 using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Tokens;
+using Shared.Proxy;
 using Stubs.Gateway;
 using Stubs.VpnDriver;
 using Xunit;
 
 // The control channel of a site deployed to the VPN driver stand-in, with the gateway stand-in
-// behind it checking tokens signed by a test key.
+// behind it checking tokens signed by a test key. One test runs over the proxy driver, whose
+// statics the proxy tests share.
+[Collection("Proxy")]
 public sealed class ControlChannelTests : IDisposable
 {
     private static readonly RSA Key = RSA.Create(2048);
@@ -37,6 +40,7 @@ public sealed class ControlChannelTests : IDisposable
     private readonly ActionCenter _actions = new();
     private readonly Func<string, IControlChannelRemedyEvents> _events;
     private readonly SiteControlChannels _channels;
+    private readonly ControllerLogic _controller;
     private JsonNode? _data;
 
     public ControlChannelTests()
@@ -59,7 +63,7 @@ public sealed class ControlChannelTests : IDisposable
         var deviceClaims = new DeviceClaimsHandler();
         var api = new ControllerApi(null!, null!, certificates, _tokens, null!, deviceClaims, new OverrideSrcIpProvider(), 5);
         var lifeCycle = new UserActionLifeCycleLogic(_actions, () => null, api, api);
-        var controller = new ControllerLogic(new ControllerUrl("https://127.0.0.1:1"), null, api, lifeCycle, _tokens, certificates, new SiteStatusProvider(_tokens, certificates), 60);
+        var controller = _controller = new ControllerLogic(new ControllerUrl("https://127.0.0.1:1"), null, api, lifeCycle, _tokens, certificates, new SiteStatusProvider(_tokens, certificates), 60);
         _events = site => new ControlChannelRemedyEvents(site, _channels!, _tokens, lifeCycle, _actions.AppShortcutStore, controller, api, null);
         _channels = new SiteControlChannels(_driver, _tokens, deviceClaims, controller, _events);
     }
@@ -97,6 +101,32 @@ public sealed class ControlChannelTests : IDisposable
         await _actions.RemoveAsync(typeof(ReasonAction));
         _tokens.ClaimsToken = Claims(3600, Key);
         ProcessUntil(() => _actions.Find<ReasonAction>() != null);
+    }
+
+    [Fact]
+    public void OverTheProxyDriverASiteLogsInToItsGatewayThroughTheTunnel()
+    {
+        _data = JsonNode.Parse("""{ "users": [ { "username": "alice", "sites": [ { "name": "office", "remedy": "reason" } ] } ] }""");
+        using var gateway = GatewayServer.Start("gw").UseControlChannels(Key.ExportSubjectPublicKeyInfoPem(), () => _data);
+        using var driver = new ProxyVpnDriver(new NullProxyAutoConfig());
+        SiteStatus? status = null;
+        driver.OnSiteStatusChanged += (sites, _, _) => status = sites.Statuses?.GetValueOrDefault("office");
+        var (ca, client) = Certificates();
+        driver.Connect();
+        driver.SynchronizeSiteConfig(new SiteConfig
+        {
+            Sites = { new Site("office", "10.8.0.2", "", [new Gateway("gw", $"127.0.0.1:{gateway.Port}", "tls", 1)], [], false, [], [], null!) },
+            CaCert = ca,
+            ClientCertificateP12 = client,
+        });
+        var channels = new SiteControlChannels(driver, _tokens, new DeviceClaimsHandler(), _controller, _events);
+
+        WaitUntil(() => status?.SiteState == SiteState.Connected);
+        channels.OnSiteStateChanged("office", SiteState.Connected);
+
+        // The gateway raises its remedy only after a login it accepted.
+        WaitUntil(() => _actions.Find<ReasonAction>() is { Id: "office-reason" });
+        channels.CloseAll();
     }
 
     [Theory]
