@@ -12,6 +12,7 @@ using System.Text.RegularExpressions;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.WebUtilities;
 using Microsoft.Extensions.Logging;
 
 public sealed class ControllerStub : IDisposable
@@ -144,9 +145,18 @@ public sealed class ControllerStub : IDisposable
             }
             reply = (200, new { });
         }
+        else if (request.Method == "GET" && path.StartsWith("/saml/"))
+        {
+            // The identity provider's sign-in page that the session's SAML link opens in the browser.
+            context.Response.ContentType = "text/html";
+            await context.Response.WriteAsync("""<form method="post" action="/saml/login"><input name="username"><input name="password" type="password"><button>Sign in</button></form>""");
+            return;
+        }
         else
         {
-            var body = request.ContentLength > 0 ? (await JsonNode.ParseAsync(request.Body))?.AsObject() : null;
+            var body = request.HasFormContentType
+                ? new JsonObject((await request.ReadFormAsync()).Select(f => KeyValuePair.Create(f.Key, (JsonNode?)f.Value.ToString())))
+                : request.ContentLength > 0 ? (await JsonNode.ParseAsync(request.Body))?.AsObject() : null;
             var data = JsonNode.Parse(await File.ReadAllTextAsync(_dataFile))!;
             lock (_lock)
             {
@@ -156,7 +166,11 @@ public sealed class ControllerStub : IDisposable
         }
 
         context.Response.StatusCode = reply.Status;
-        if (reply.Body != null)
+        if (reply.Body is Uri location)
+        {
+            context.Response.Headers.Location = location.ToString();
+        }
+        else if (reply.Body != null)
         {
             await context.Response.WriteAsJsonAsync(reply.Body);
         }
@@ -183,7 +197,7 @@ public sealed class ControllerStub : IDisposable
                 var samlUser = CheckLogin(data, new JsonObject { ["username"] = (string?)body["username"], ["password"] = (string?)body["password"] });
                 return samlUser == null
                     ? (401, new { message = "Invalid username or password." })
-                    : (200, new { samlResponse = Sign(new JsonObject { ["samlUser"] = (string?)samlUser["username"] }) });
+                    : (302, new Uri($"{BaseUrl}saml/answer?samlResponse={Sign(new JsonObject { ["samlUser"] = (string?)samlUser["username"] })}"));
             case ("POST", "/authentication/on-boarding/otp/initialize/"):
                 var loginUser = CheckLogin(data, body);
                 return loginUser == null ? (401, new { message = "Invalid username or password.", failureType = "Login" }) : (200, Seed(loginUser));
@@ -407,7 +421,10 @@ public sealed class ControllerStub : IDisposable
     {
         if (body["samlResponse"] is { } samlResponse)
         {
-            return FindUser(data, (string?)ReadToken((string?)samlResponse)?["samlUser"]);
+            // The answer URL the browser was sent to, as the client hands it on, or the response itself.
+            var answer = (string)samlResponse!;
+            var token = Uri.TryCreate(answer, UriKind.Absolute, out var url) ? QueryHelpers.ParseQuery(url.Query)["samlResponse"].ToString() : answer;
+            return FindUser(data, (string?)ReadToken(token)?["samlUser"]);
         }
         if (body["signedData"] is JsonObject signedData)
         {

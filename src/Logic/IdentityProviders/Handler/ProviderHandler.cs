@@ -1,8 +1,10 @@
 namespace Shared.Client.Logic.IdentityProviders.Handler;
 
 using System.Security;
+using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -148,7 +150,9 @@ public class ProviderHandler
             login.CleanPin = false;
         }
         certificate.Pin = login.Pin ?? certificate.Pin;
-        ((CertificateProvider)IdentityProvider).SecureCertificate = certificate;
+        var provider = (CertificateProvider)IdentityProvider;
+        provider.SecureCertificate = certificate;
+        provider.SignedData = SignData(certificate.Id, DateTimeOffset.UtcNow.ToString("O"));
         return true;
     }
 
@@ -161,6 +165,20 @@ public class ProviderHandler
         }
         secure.MakeReadOnly();
         return secure;
+    }
+
+    /// <summary>
+    /// Data signed (RSA, SHA-256) with the key of the personal store's certificate of that thumbprint.
+    /// </summary>
+    private static SignedData SignData(string thumbprint, string data)
+    {
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadOnly);
+        using var certificate = store.Certificates.Find(X509FindType.FindByThumbprint, thumbprint, false).FirstOrDefault()
+            ?? throw new ErrorMessageException(DisplayMessages.CertificateFailed);
+        using var key = certificate.GetRSAPrivateKey() ?? throw new ErrorMessageException(DisplayMessages.CertificateFailed);
+        var signature = key.SignData(Encoding.UTF8.GetBytes(data), HashAlgorithmName.SHA256, RSASignaturePadding.Pkcs1);
+        return new SignedData { Data = data, Signature = Convert.ToBase64String(signature), Certificate = certificate.ExportCertificatePem() };
     }
 
     /// <summary>

@@ -1,0 +1,77 @@
+namespace Client.Tests.App;
+
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using Client.Tests.Controller;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Stubs.Controller;
+using Xunit;
+
+/// <summary>
+/// Sign-in through the stand-in's SAML identity provider and with a client certificate.
+/// </summary>
+public class SamlCertificateTests : ClientAppTestBase
+{
+    private async Task<ControllerHarness> StartAsync(string idp, string actionType)
+    {
+        await CallAsync("setProvidedUrl", StartWithStandIns().Replace("idp=local", $"idp={idp}"));
+        await StateAsync(s => s.GetProperty("pendingActions").EnumerateArray().Any(a => a.GetProperty("type").GetString() == actionType));
+        return _standIns.OfType<ControllerHarness>().Single();
+    }
+
+    private async Task<JsonElement> SignedInAsync() =>
+        await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "loggedIn" && s.GetProperty("sites").GetArrayLength() > 0);
+
+    private static bool Succeeded(JsonElement answer) => answer.GetProperty("result").GetProperty("success").GetBoolean();
+
+    [Fact]
+    public async Task LoginSamlSendsTheLinkAndTheBrowsersAnswerSignsIn()
+    {
+        await StartAsync("sso", "externalLogin");
+        var id = ++_id;
+        await _writer.WriteLineAsync(JsonSerializer.Serialize(new { jsonrpc = "2.0", id, method = "loginSaml", @params = Array.Empty<object>() }));
+        var link = (await NextAsync(m => m.TryGetProperty("method", out var n) && n.GetString() == "samlLink")).GetProperty("params").GetProperty("url").GetString()!;
+
+        // The browser: the link's sign-in page, the credentials posted, the redirect to the answer.
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        Assert.Contains("/saml/login", await browser.GetStringAsync(link));
+        var reply = await browser.PostAsync(new Uri(new Uri(link), "/saml/login"),
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "alice", ["password"] = "alice-password" }));
+        Assert.Equal(HttpStatusCode.Redirect, reply.StatusCode);
+
+        Assert.True(Succeeded(await CallAsync("setMimeUrl", reply.Headers.Location!.ToString(), false)));
+        Assert.True(Succeeded(await NextAsync(m => m.TryGetProperty("id", out var i) && i.GetInt32() == id)));
+        Assert.Equal("Office", (await SignedInAsync()).GetProperty("sites")[0].GetProperty("name").GetString());
+    }
+
+    [Fact]
+    public async Task LoginCertificateSignsInWithAStoreCertificateListedByRefresh()
+    {
+        var controller = await StartAsync("certificate", "certificateLogin");
+        using var authority = new ControllerAuthority(controller.StateDir);
+        using var key = RSA.Create(2048);
+        using var issued = X509Certificate2.CreateFromPem(ControllerAuthority.SignClientKey(authority.Ca, key.ExportSubjectPublicKeyInfoPem(), "CN=alice"));
+        using var certificate = X509CertificateLoader.LoadPkcs12(issued.CopyWithPrivateKey(key).Export(X509ContentType.Pkcs12), null,
+            X509KeyStorageFlags.PersistKeySet | X509KeyStorageFlags.Exportable);
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(certificate);
+        try
+        {
+            // Added after the action listed the store: unknown until refreshed.
+            Assert.False(Succeeded(await CallAsync("loginCertificate", certificate.Thumbprint)));
+            Assert.True(Succeeded(await CallAsync("loginCertificateRefresh")));
+            var action = _app.StatusProvider.GetPendingConsumerActions().OfType<CertificateLoginAction>().Single();
+            Assert.Contains(action.Certificates, c => c.Id == certificate.Thumbprint);
+
+            Assert.True(Succeeded(await CallAsync("loginCertificate", certificate.Thumbprint)));
+            Assert.Equal("Office", (await SignedInAsync()).GetProperty("sites")[0].GetProperty("name").GetString());
+        }
+        finally
+        {
+            store.Remove(certificate);
+        }
+    }
+}
