@@ -9,7 +9,7 @@ public static class Program
 {
     /// <summary>
     /// Starts the stand-ins with the settings file given first (default stubs/stubs.json); later
-    /// arguments "section.key=value" override a setting. Ctrl+C stops them.
+    /// arguments "section.key=value" override a setting. Ctrl+C or SIGTERM stops them.
     /// </summary>
     public static int Main(string[] args)
     {
@@ -51,6 +51,7 @@ public static class Program
 
         using var stop = new ManualResetEventSlim();
         Console.CancelKeyPress += (_, e) => { e.Cancel = true; stop.Set(); };
+        using var sigterm = System.Runtime.InteropServices.PosixSignalRegistration.Create(System.Runtime.InteropServices.PosixSignal.SIGTERM, c => { c.Cancel = true; stop.Set(); });
         stop.Wait();
         gateways.ForEach(gateway => gateway.Dispose());
         return 0;

@@ -52,6 +52,7 @@ public class ClientApp
         SessionCollectionLogic = new SessionCollectionLogic(new SessionLogicFactory(appSettings, SecureStorage, systemInformation, new OverrideSrcIpProvider(), setup, Sessions, logPackageHandler, versionUpdateLogic), Sessions, new ClientIdleLogic());
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
         IncomingContractLogic = new EmpowerIncomingContractLogic(StatusProvider, Sessions);
+        StatusProvider.OnSendCurrentState += AutoLogin;
     }
 
     public AppSettings AppSettings { get; }
@@ -66,6 +67,22 @@ public class ClientApp
     /// Completes once the shutdown notification went out.
     /// </summary>
     public Task Shutdown => _shutdown.Task;
+
+    /// <summary>
+    /// Auto-login asked by ready or setMimeUrl: the next pending sign-in is answered once, with
+    /// the configured credentials (credentials.json).
+    /// </summary>
+    private void AutoLogin()
+    {
+        lock (ConfiguratorManager)
+        {
+            if (!StatusProvider.ShouldAutoLogin || StatusProvider.GetPendingConsumerActions().OfType<AuthenticationLoginAction>().FirstOrDefault() is not { } login) return;
+            StatusProvider.ShouldAutoLogin = false;
+            login.AutoLoginOngoing = true;
+            Task.Run(() => login.ServiceResponseAsync(ConfiguratorManager))
+                .ContinueWith(t => Log.Warn($"Auto-login failed: {t.Exception?.InnerException?.Message}"), TaskContinuationOptions.OnlyOnFaulted);
+        }
+    }
 
     /// <summary>
     /// Serves EmpowerRpcService over newline-delimited JSON-RPC and forwards the status provider's

@@ -25,8 +25,9 @@ public class FileConfiguratorManager : IConfiguratorManager
         {
             return null;
         }
-        var credentials = Serializer.ToObject<Credentials>(File.ReadAllText(_path));
-        credentials.SecurePassword = new SecureBytes(Encoding.UTF8.GetBytes(credentials.Password));
-        return credentials;
+        // Read as plain strings: Credentials itself does not deserialize (SecureBytes).
+        var values = Serializer.ToObject<Dictionary<string, string>>(File.ReadAllText(_path));
+        var password = values.GetValueOrDefault("password", "");
+        return new Credentials { Username = values.GetValueOrDefault("username", ""), Password = password, SecurePassword = new SecureBytes(Encoding.UTF8.GetBytes(password)) };
     }
 }

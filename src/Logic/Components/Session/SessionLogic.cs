@@ -272,6 +272,7 @@ public class SessionLogic : ISessionLogic
         }
 
         LoginErrorMessage = e is ErrorMessageException error ? new ErrorMessage(error.Message, error.Code) : new ErrorMessage(DisplayMessages.LoginFailed);
+        _actionCenter.SendCurrentState();
     }
 
     /// <summary>
@@ -280,7 +281,7 @@ public class SessionLogic : ISessionLogic
     /// </summary>
     private void UpdateSites(Time currentTime)
     {
-        var statuses = ConnectionStatus.IsLoggedIn() ? _siteStatusProvider.Sites.Statuses ?? new() : new();
+        var statuses = ConnectionStatus.IsLoggedIn() && !IsSuspended ? _siteStatusProvider.Sites.Statuses ?? new() : new();
         foreach (var (site, status) in statuses)
         {
             if (!_siteStates.TryGetValue(site, out var previous) || previous != status.SiteState)

@@ -1,0 +1,187 @@
+namespace Client.Tests.App;
+
+using System.Net;
+using System.Net.Sockets;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Client.Tests.Controller;
+using Shared.Client.App.Connection;
+using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Stubs.VpnDriver;
+using Xunit;
+
+/// <summary>
+/// Profiles, auto-login, sign-out, suspend and entitlements through the UI's JSON-RPC service.
+/// </summary>
+public class ProfileSessionTests : ClientAppTestBase
+{
+    private static bool Pending(JsonElement state, string type) =>
+        state.GetProperty("pendingActions").EnumerateArray().Any(a => a.GetProperty("type").GetString() == type);
+
+    private static bool Up(JsonElement state) =>
+        state.GetProperty("connectionStatus").GetString() == "loggedIn" && state.GetProperty("sites").EnumerateArray().Any(s => s.GetProperty("state").GetString() == "connected");
+
+    private static bool Success(JsonElement answer) => answer.GetProperty("result").GetProperty("success").GetBoolean();
+
+    private async Task SignInAsync(string url, string user = "alice")
+    {
+        await CallAsync("setProvidedUrl", url);
+        await StateAsync(s => Pending(s, "credentialsLogin"));
+        Assert.True(Success(await CallAsync("loginCredentials", user, $"{user}-password")));
+    }
+
+    /// <summary>
+    /// Drops the states read so far, so the next match is a state sent after them.
+    /// </summary>
+    private Task<JsonElement> FreshCallAsync(string method, params object?[] args)
+    {
+        _notifications.Clear();
+        return CallAsync(method, args);
+    }
+
+    private static async Task UntilAsync(Func<bool> condition)
+    {
+        for (var i = 0; !condition(); i++)
+        {
+            Assert.True(i < 250);
+            await Task.Delay(20);
+        }
+    }
+
+    private void WriteCredentials() => File.WriteAllText(Path.Combine(_data, "credentials.json"), """{"username":"alice","password":"alice-password"}""");
+
+    [Fact]
+    public async Task ReadyAppliesTheStoredSettingsAndSignsInWithTheConfiguredCredentials()
+    {
+        WriteCredentials();
+        var url = StartWithStandIns();
+        await CallAsync("ready", true, """{"settings/AutoSaml":"true","settings/NoIntroMessage":"true"}""");
+        await StateAsync(s => s.GetProperty("settings").GetProperty("autoSaml").GetBoolean() && s.GetProperty("settings").GetProperty("noIntroMessage").GetBoolean());
+
+        await CallAsync("setProvidedUrl", url);
+        await StateAsync(Up);
+    }
+
+    [Fact]
+    public async Task ValidateUrlTellsAProfileUrlAndSetMimeUrlWithAutoLoginSignsIn()
+    {
+        WriteCredentials();
+        var url = StartWithStandIns();
+        Assert.False((await CallAsync("validateUrl", "https://localhost/?idp=local")).GetProperty("result").GetBoolean());
+        Assert.True((await CallAsync("validateUrl", url)).GetProperty("result").GetBoolean());
+        Assert.Empty(_app.Sessions.Profiles);
+
+        Assert.True(Success(await CallAsync("setMimeUrl", url, true)));
+        var state = await StateAsync(Up);
+        Assert.Equal(state.GetProperty("profiles")[0].GetProperty("id").GetString(), state.GetProperty("selectedProfile").GetString());
+    }
+
+    [Fact]
+    public async Task ProfilesAreSwitchedRemovedAndReloaded()
+    {
+        var url = StartWithStandIns();
+        var other = url.Replace("/?", "/other/?");
+        await CallAsync("setProvidedUrl", url);
+        await CallAsync("setProvidedUrl", other);
+        var ids = (await StateAsync(s => s.GetProperty("profiles").GetArrayLength() == 2)).GetProperty("profiles").EnumerateArray().Select(p => p.GetProperty("id").GetString()).ToList();
+        await StateAsync(s => s.GetProperty("selectedProfile").GetString() == ids[1]);
+
+        await FreshCallAsync("setProfile", ids[0]);
+        await StateAsync(s => s.GetProperty("selectedProfile").GetString() == ids[0]);
+        Assert.True(Success(await FreshCallAsync("removeProfile", ids[0])));
+        await StateAsync(s => s.GetProperty("profiles").GetArrayLength() == 1 && s.GetProperty("selectedProfile").GetString() == ids[1]);
+
+        // A profile file changed outside the program is read again.
+        var file = Path.Combine(_data, "profiles.json");
+        var stored = JsonNode.Parse(File.ReadAllText(file))!;
+        stored["profiles"]!.AsArray().Add(JsonNode.Parse(stored["profiles"]![0]!.ToJsonString().Replace(ids[1]!, "0123456789abcdef")));
+        File.WriteAllText(file, stored.ToJsonString());
+        await CallAsync("reloadWebProfiles");
+        await StateAsync(s => s.GetProperty("profiles").EnumerateArray().Any(p => p.GetProperty("id").GetString() == "0123456789abcdef"));
+    }
+
+    [Fact]
+    public async Task AbortProfileSelectionKeepsTheProfileWhileTheGroupIsUnavailable()
+    {
+        StartWithStandIns();
+        var listener = new TcpListener(IPAddress.Loopback, 0);
+        listener.Start();
+        var closed = $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
+        listener.Stop();
+        // Both profiles of the group fail to reach their controller, so a switch to the group waits.
+        JsonElement state = default;
+        foreach (var (path, priority) in new[] { ("a", 0), ("b", 1) })
+        {
+            await FreshCallAsync("setProvidedUrl", $"{closed}/{path}/?caFingerprint=00&idp=local&group=g&priority={priority}");
+            state = await StateAsync(s => s.GetProperty("loginError").ValueKind == JsonValueKind.String && s.GetProperty("profiles").GetArrayLength() > priority &&
+                s.GetProperty("selectedProfile").GetString() == s.GetProperty("profiles")[priority].GetProperty("id").GetString());
+        }
+        var selected = state.GetProperty("selectedProfile").GetString();
+
+        await FreshCallAsync("setProfile", state.GetProperty("profiles")[0].GetProperty("id").GetString());
+        // The switch has started (not only been queued) and waits.
+        await UntilAsync(() => !_app.Sessions.HasQueuedSessionSelections() && _app.StatusProvider.ProfileSelectionOngoing);
+        await CallAsync("abortProfileSelection");
+        state = await StateAsync(s => s.GetProperty("profileSwitch").GetString() == "done");
+        Assert.Equal(selected, state.GetProperty("selectedProfile").GetString());
+    }
+
+    [Fact]
+    public async Task CancelAutoLoginLeavesTheSignInToTheUser()
+    {
+        WriteCredentials();
+        var url = StartWithStandIns();
+        await CallAsync("ready", true, null);
+        await CallAsync("cancelAutoLogin");
+        await CallAsync("setProvidedUrl", url);
+        await StateAsync(s => Pending(s, "credentialsLogin"));
+        await Task.Delay(300);
+
+        Assert.True(Success(await CallAsync("cancelLogin")));
+        Assert.Equal(ConnectionStatus.Idle, _app.StatusProvider.ConnectionStatus);
+        Assert.Single(_app.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>());
+    }
+
+    [Fact]
+    public async Task LogoutSignsOutOfTheControllerAndUndeploys()
+    {
+        var url = StartWithStandIns();
+        // One seat: the next user signs in only if logout gave it back.
+        var dataFile = Path.Combine(_standIns.OfType<ControllerHarness>().Single().Dir, "users.json");
+        var data = JsonNode.Parse(File.ReadAllText(dataFile))!;
+        data["userLimit"] = 1;
+        data["users"]![2]!["sites"] = data["users"]![0]!["sites"]!.DeepClone();
+        File.WriteAllText(dataFile, data.ToJsonString());
+        await SignInAsync(url);
+        await StateAsync(Up);
+
+        await FreshCallAsync("logout");
+        await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "idle" && s.GetProperty("sites").GetArrayLength() == 0 && Pending(s, "credentialsLogin"));
+        await UntilAsync(() => _standIns.OfType<VpnDriverStub>().Single().Undeploys > 0);
+        Assert.True(Success(await CallAsync("loginCredentials", "carol", "carol-password")));
+    }
+
+    [Fact]
+    public async Task SuspendTakesTheSitesDownUntilResume()
+    {
+        await SignInAsync(StartWithStandIns());
+        await StateAsync(Up);
+
+        await FreshCallAsync("suspend");
+        await StateAsync(s => s.GetProperty("suspended").GetBoolean() && s.GetProperty("sites").GetArrayLength() == 0);
+        await UntilAsync(() => _standIns.OfType<VpnDriverStub>().Single().Undeploys > 0);
+        await FreshCallAsync("resume");
+        await StateAsync(s => !s.GetProperty("suspended").GetBoolean() && Up(s));
+    }
+
+    [Fact]
+    public async Task GetEntitlementsReturnsTheSignedInUsersEntitlements()
+    {
+        await SignInAsync(StartWithStandIns());
+        await StateAsync(Up);
+
+        var site = Assert.Single((await CallAsync("getEntitlements")).GetProperty("result").EnumerateArray());
+        Assert.Equal("Office", site.GetProperty("siteName").GetString());
+        Assert.Equal("Intranet", site.GetProperty("entitlements")[0].GetProperty("name").GetString());
+    }
+}
