@@ -200,7 +200,8 @@ public sealed class ControllerStub : IDisposable
             case (_, "/authentication/otp/initialize/"):
                 return (200, Seed(user));
             case ("POST", "/authentication/otp/"):
-                return CheckOtp(user, (string?)body["otp"], (string?)body["state"])
+                // A reason comes as an OTP without a provider: any text is accepted.
+                return ((string?)body["providerId"] == Guid.Empty.ToString() ? !string.IsNullOrEmpty((string?)body["otp"]) : CheckOtp(user, (string?)body["otp"], (string?)body["state"]))
                     ? (200, new { claimsToken = ClaimsToken(user, claims!, (string?)body["claimSuffix"]) })
                     : (401, new { message = "The one-time password is not valid." });
             case ("POST", "/authentication/enter-password"):

@@ -33,6 +33,9 @@ public sealed class GatewayControlChannel
         _sendToClient = sendToClient;
     }
 
+    // The payload of the claims token the client last logged in or updated with.
+    public JsonObject? Claims => _claims;
+
     // A message from the client: a request gets its answer, an answer completes the call it answers.
     public void Receive(string text)
     {

@@ -41,9 +41,10 @@ public abstract class ClientAppTestBase : IAsyncDisposable
 
     /// <summary>
     /// The stand-ins as stubs/Program.cs starts them (controller with stubs/data/users.json), and
-    /// the program with Main's processing loop; returns the profile URL.
+    /// the program with Main's processing loop; returns the profile URL. remedy is the one each
+    /// site's gateway raises (display-message when null).
     /// </summary>
-    protected string StartWithStandIns()
+    protected string StartWithStandIns(JsonNode? remedy = null)
     {
         var controller = new ControllerHarness(Path.Combine(_data, "controller"));
         var dataFile = Path.Combine(controller.Dir, "users.json");
@@ -51,7 +52,7 @@ public abstract class ClientAppTestBase : IAsyncDisposable
         // Each site's gateway sends a message at login: its control-channel login went through.
         foreach (var site in data["users"]!.AsArray().SelectMany(user => user!["sites"]!.AsArray()))
         {
-            site!["remedy"] = "display-message";
+            site!["remedy"] = remedy?.DeepClone() ?? "display-message";
         }
         File.WriteAllText(dataFile, data.ToJsonString());
         var driver = VpnDriverStub.Start(0);

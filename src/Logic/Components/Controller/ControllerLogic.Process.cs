@@ -117,6 +117,7 @@ public partial class ControllerLogic
         {
             // Rejected credentials are not sent again: a provider with a user step asks anew.
             Log.Warn($"Claims token update rejected by controller '{_controllerUrl}'.");
+            _identityProvider!.DiscardToken(true);
             UpdateOrRenewClaimsToken();
             throw;
         }
