@@ -14,10 +14,21 @@ public class RemedyTests : ClientAppTestBase
 {
     private GatewayControlChannel Gateway => ((GatewayRelay)_standIns.OfType<VpnDriverStub>().Single().GatewayRelay!)["Office"];
 
-    // Signs alice in with the remedy on her site; returns the id of the first pending action of type.
-    private async Task<string> SignInAsync(JsonNode? remedy, string type)
+    // Edits the controller's data file in one step (the stand-ins read it on every request).
+    private void EditData(string from, string to)
     {
-        await CallAsync("setProvidedUrl", StartWithStandIns(remedy));
+        var dataFile = Path.Combine(_standIns.OfType<ControllerHarness>().Single().Dir, "users.json");
+        File.WriteAllText(dataFile + ".new", File.ReadAllText(dataFile).Replace(from, to));
+        File.Move(dataFile + ".new", dataFile, true);
+    }
+
+    // Signs alice in with the remedy on her site (and her OTP of otpType); returns the id of the
+    // first pending action of type.
+    private async Task<string> SignInAsync(JsonNode? remedy, string type, string otpType = "Secret")
+    {
+        var url = StartWithStandIns(remedy);
+        EditData("\"type\":\"Secret\"", $"\"type\":\"{otpType}\"");
+        await CallAsync("setProvidedUrl", url);
         await StateAsync(s => Pending(s, "credentialsLogin") != null);
         Assert.True(Success(await CallAsync("loginCredentials", "alice", "alice-password")));
         return Pending(await StateAsync(s => Pending(s, type) != null), type)!.Value.GetProperty("id").GetString()!;
@@ -42,11 +53,13 @@ public class RemedyTests : ClientAppTestBase
     [InlineData("reason", "reason", "respondReason", "Fixing the build server")]
     [InlineData("otp-authentication", "mfa", "respondMfaCode", "123456")]
     [InlineData("password-authentication", "enterPasswordCredentials", "respondEnterPassword", "alice-password")]
-    public async Task AnsweredRemedyBringsAClaimsTokenTheGatewayAccepts(string remedy, string type, string method, string answer)
+    // A push approval sends the kept password.
+    [InlineData("otp-authentication", "mfa", "respondMfaPush", null, "Push")]
+    public async Task AnsweredRemedyBringsAClaimsTokenTheGatewayAccepts(string remedy, string type, string method, string? answer, string otpType = "Secret")
     {
-        var id = await SignInAsync(remedy, type);
+        var id = await SignInAsync(remedy, type, otpType);
 
-        Assert.True(Success(await CallAsync(method, id, answer)));
+        Assert.True(Success(await (answer == null ? CallAsync(method, id) : CallAsync(method, id, answer))));
 
         await StateAsync(s => Pending(s, type) == null);
         await GatewayClaimsAsync(claims => claims["claims"]!.AsArray().Any(claim => (string?)claim == remedy));
@@ -79,8 +92,7 @@ public class RemedyTests : ClientAppTestBase
     public async Task ARevokedClaimsTokenWithAChangedPasswordIsRenewedThroughThePrompt()
     {
         await SignInAsync(null, "displayMessage");
-        var dataFile = Path.Combine(_standIns.OfType<ControllerHarness>().Single().Dir, "users.json");
-        File.WriteAllText(dataFile, File.ReadAllText(dataFile).Replace("\"alice-password\"", "\"alice-new\""));
+        EditData("\"alice-password\"", "\"alice-new\"");
         var revoked = (string)Gateway.Claims!["tokenId"]!;
 
         await Gateway.CallAsync("token-revocation", new JsonObject { ["id"] = revoked, ["reason"] = "password changed", ["timeLeft"] = 0 });
