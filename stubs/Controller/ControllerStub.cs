@@ -219,7 +219,9 @@ public sealed class ControllerStub : IDisposable
                     ? (200, new { claimsToken = ClaimsToken(user, claims!, (string?)body["claimSuffix"]) })
                     : (401, new { message = "The one-time password is not valid." });
             case ("POST", "/authentication/enter-password"):
-                return (string?)body["password"] == (string?)user["password"]
+                // The user's password, SAML response or signed data, as at sign-in.
+                body["username"] = (string?)user["username"];
+                return CheckLogin(data, body) == user
                     ? (200, new { claimsToken = ClaimsToken(user, claims!, (string?)body["claimSuffix"]) })
                     : (401, new { message = "The password is not valid." });
             case ("POST", "/authentication/logout/"):

@@ -1,8 +1,12 @@
 namespace Client.Tests.App;
 
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using System.Text.Json.Nodes;
 using Client.Tests.Controller;
+using Stubs.Controller;
 using Stubs.Gateway;
 using Stubs.VpnDriver;
 using Xunit;
@@ -101,5 +105,69 @@ public class RemedyTests : ClientAppTestBase
 
         await StateAsync(s => Pending(s, "renewCredentials") == null);
         await GatewayClaimsAsync(claims => (string?)claims["tokenId"] != revoked);
+    }
+
+    // Sends a request whose answer is read later (NextAsync by its id).
+    private async Task<int> SendAsync(string method, params object?[] args)
+    {
+        var id = ++_id;
+        await _writer.WriteLineAsync(JsonSerializer.Serialize(new { jsonrpc = "2.0", id, method, @params = args }));
+        return id;
+    }
+
+    // The browser: the SAML link's sign-in page posts alice's credentials; setMimeUrl gets the answer it redirects to.
+    private async Task BrowserSignInAsync()
+    {
+        var link = (await NextAsync(m => m.TryGetProperty("method", out var n) && n.GetString() == "samlLink")).GetProperty("params").GetProperty("url").GetString()!;
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        var reply = await browser.PostAsync(new Uri(new Uri(link), "/saml/login"),
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "alice", ["password"] = "alice-password" }));
+        Assert.Equal(HttpStatusCode.Redirect, reply.StatusCode);
+        Assert.True(Success(await CallAsync("setMimeUrl", reply.Headers.Location!.ToString(), false)));
+    }
+
+    [Fact]
+    public async Task RespondEnterPasswordExternalAnswersThroughTheBrowser()
+    {
+        await CallAsync("setProvidedUrl", StartWithStandIns("password-authentication").Replace("idp=local", "idp=sso"));
+        await StateAsync(s => Pending(s, "externalLogin") != null);
+        var login = await SendAsync("loginSaml");
+        await BrowserSignInAsync();
+        Assert.True(Success(await NextAsync(m => m.TryGetProperty("id", out var i) && i.GetInt32() == login)));
+
+        var id = Pending(await StateAsync(s => Pending(s, "enterPasswordExternal") != null), "enterPasswordExternal")!.Value.GetProperty("id").GetString();
+        var answer = await SendAsync("respondEnterPasswordExternal", id);
+        await BrowserSignInAsync();
+
+        Assert.True(Success(await NextAsync(m => m.TryGetProperty("id", out var i) && i.GetInt32() == answer)));
+        await GatewayClaimsAsync(claims => claims["claims"]!.AsArray().Any(claim => (string?)claim == "password-authentication"));
+    }
+
+    [Fact]
+    public async Task RespondEnterPasswordCertificateSignsWithTheSignInCertificate()
+    {
+        await CallAsync("setProvidedUrl", StartWithStandIns("password-authentication").Replace("idp=local", "idp=certificate"));
+        await StateAsync(s => Pending(s, "certificateLogin") != null);
+        using var authority = new ControllerAuthority(_standIns.OfType<ControllerHarness>().Single().StateDir);
+        using var key = RSA.Create(2048);
+        using var issued = X509Certificate2.CreateFromPem(ControllerAuthority.SignClientKey(authority.Ca, key.ExportSubjectPublicKeyInfoPem(), "CN=alice"));
+        using var certificate = X509CertificateLoader.LoadPkcs12(issued.CopyWithPrivateKey(key).Export(X509ContentType.Pkcs12), null, X509KeyStorageFlags.PersistKeySet);
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(certificate);
+        try
+        {
+            await CallAsync("loginCertificateRefresh");
+            Assert.True(Success(await CallAsync("loginCertificate", certificate.Thumbprint)));
+            // Without a cached PIN the prompt asks for one.
+            var id = Pending(await StateAsync(s => Pending(s, "enterPasswordCertificatePin") != null), "enterPasswordCertificatePin")!.Value.GetProperty("id").GetString();
+
+            Assert.True(Success(await CallAsync("respondEnterPasswordCertificate", id, "1234")));
+            await GatewayClaimsAsync(claims => claims["claims"]!.AsArray().Any(claim => (string?)claim == "password-authentication"));
+        }
+        finally
+        {
+            store.Remove(certificate);
+        }
     }
 }

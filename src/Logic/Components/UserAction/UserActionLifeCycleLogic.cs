@@ -2,6 +2,7 @@ namespace Shared.Client.Logic.Components.UserAction;
 
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Controller;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Ui;
@@ -125,6 +126,8 @@ public class UserActionLifeCycleLogic
         UserAction action = _identityProvider() switch
         {
             CredentialProvider => new EnterPasswordCredentialsAction { Id = remedy.ActionIdentifier, Message = remedy.Message, GroupId = remedy.GroupId, RemedyProperties = remedy.RemedyProperties },
+            CertificateProvider c when c.SecureCertificate.Pin != null => new EnterPasswordCertificateAction { Id = remedy.ActionIdentifier, Message = remedy.Message, GroupId = remedy.GroupId, RemedyProperties = remedy.RemedyProperties, CreateSignedDataFunction = () => Sign(c) },
+            CertificateProvider c => new EnterPasswordCertificatePinAction { Id = remedy.ActionIdentifier, Message = remedy.Message, GroupId = remedy.GroupId, RemedyProperties = remedy.RemedyProperties, CreateSignedDataFunction = _ => Sign(c) },
             SamlProvider => new EnterPasswordExternalAction { Id = remedy.ActionIdentifier, Message = remedy.Message, GroupId = remedy.GroupId, RemedyProperties = remedy.RemedyProperties, Name = remedy.RemedyProperties.Name },
             _ => throw new ProviderNotSupportedException($"Password remedy is not supported for {_identityProvider()}"),
         };
@@ -134,6 +137,14 @@ public class UserActionLifeCycleLogic
             if (a is EnterPasswordCredentialsAction credentials)
             {
                 info.Password = credentials.Password;
+            }
+            else if (a is EnterPasswordCertificateAction certificate)
+            {
+                info.SignedData = certificate.CreateSignedDataFunction();
+            }
+            else if (a is EnterPasswordCertificatePinAction pinned)
+            {
+                info.SignedData = pinned.CreateSignedDataFunction(pinned.Pin);
             }
             else
             {
@@ -147,6 +158,9 @@ public class UserActionLifeCycleLogic
         };
         return _actionCenter.AddAsync(action);
     }
+
+    // Data signed with the certificate the session signed in with.
+    private static SignedData Sign(CertificateProvider provider) => ProviderHandler.SignData(provider.SecureCertificate.Id, DateTimeOffset.UtcNow.ToString("O"));
 
     private Task ValidateOtpAsync(OtpRequestInformation info, UserAction action) =>
         _remedyActionHandler.ValidateOtpAsync(Provider, info, () => !_actionCenter.IsPending(action));

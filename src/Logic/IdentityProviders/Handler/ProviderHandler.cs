@@ -170,7 +170,7 @@ public class ProviderHandler
     /// <summary>
     /// Data signed (RSA, SHA-256) with the key of the personal store's certificate of that thumbprint.
     /// </summary>
-    private static SignedData SignData(string thumbprint, string data)
+    internal static SignedData SignData(string thumbprint, string data)
     {
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadOnly);
