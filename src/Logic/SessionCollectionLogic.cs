@@ -245,6 +245,28 @@ namespace Shared.Client.Logic
             }
             
             Log.Info($"Switched to {CurrentSessionLogic?.Profile?.ToLogString() ?? "[NO PROFILE]"}.");
+            await OfferPreferredProfileAsync().ConfigureAwait(false);
+        }
+
+        /// <summary>
+        /// On a fallback profile the user is offered to reconnect to the group's preferred one,
+        /// which is then tried again at once.
+        /// </summary>
+        private Task OfferPreferredProfileAsync()
+        {
+            if (!IsFallbackSession() || !_sessionCollection.TryGetSessionLogics(CurrentSessionLogic.Profile, out var group)
+                || group.MinBy(s => s.Profile.Grouping?.Priority ?? 0) is not { } preferred || preferred == CurrentSessionLogic
+                || CurrentSessionLogic.ActionCenter is not ActionCenter actionCenter)
+            {
+                return Task.CompletedTask;
+            }
+
+            return actionCenter.AddAsync(new ReconnectFallbackProfileAction($"Connected to the fallback profile '{CurrentSessionLogic.Profile.Name}'. Reconnect to '{preferred.Profile.Name}'?", () =>
+            {
+                preferred.ResetAllSitesDownTimeStamp();
+                _sessionCollection.QueueSessionSelection(preferred.Profile);
+                return Task.CompletedTask;
+            }));
         }
 
         /// <summary>

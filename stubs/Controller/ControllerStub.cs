@@ -325,6 +325,7 @@ public sealed class ControllerStub : IDisposable
             clientSettings = data["clientUpdate"] is { } update
                 ? new { clientUpdateUrl = $"{_updateUrl}{Path.GetFileName((string)update["file"]!)}#sha256={UpdateSha256(update)}", forceClientUpdate = (bool?)update["force"] ?? false }
                 : null,
+            profileSettings = data["profileSettings"],
         });
     }
 

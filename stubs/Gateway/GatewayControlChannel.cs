@@ -1,6 +1,6 @@
 // Stand-in for a gateway's control-channel logic with one client (JSON-RPC, one message per
 // text): checks the tokens of login and update-tokens, and raises the remedy the controller
-// stand-in's data file sets on the user's site ("remedy"). Written for this project.
+// stand-in's data file sets on the user's site ("remedy"), and sends its "apps" at login. Written for this project.
 namespace Stubs.Gateway;
 
 using System.Buffers.Text;
@@ -153,6 +153,10 @@ public sealed class GatewayControlChannel
         var data = _data();
         var user = data?["users"]?.AsArray().FirstOrDefault(u => (string?)u?["username"] == (string?)_claims!["username"]);
         var site = user?["sites"]?.AsArray().FirstOrDefault(s => (string?)s?["name"] == _siteId);
+        if (login && site?["apps"] is JsonObject apps)
+        {
+            _ = CallAsync("app-update", new JsonObject { ["apps"] = apps.DeepClone() });
+        }
         var kinds = site?["remedy"] switch
         {
             JsonArray list => list.Select(kind => (string)kind!).ToList(),

@@ -28,11 +28,12 @@ public abstract class ClientAppTestBase : IAsyncDisposable
 
     protected readonly CancellationTokenSource _stop = new();
     protected readonly List<IDisposable> _standIns = new();
+    protected IVersionUpdateLogic _versionUpdateLogic = new NullVersionUpdateLogic();
 
     protected void Start(bool isWeb = false, string vpnDriverEndpoint = "127.0.0.1:47100")
     {
         _app = new ClientApp(_data, new AppSettings { ClientType = isWeb ? ClientType.Web : ClientType.Desktop, VpnDriverEndpoint = vpnDriverEndpoint },
-            new NullVersionUpdateLogic());
+            _versionUpdateLogic);
         var (ui, program) = FullDuplexStream.CreatePair();
         _app.Serve(program, program, isWeb);
         _reader = new StreamReader(ui);

@@ -87,7 +87,11 @@ public class ControlChannelRemedyEvents : IControlChannelRemedyEvents
         _channels.Login(_siteId);
     }
 
-    public void HandleAppUpdate(AppsContract apps) => _appShortcutStore.Apps = apps.Apps;
+    public void HandleAppUpdate(AppsContract apps)
+    {
+        _appShortcutStore.Apps = apps.Apps;
+        _ = _userActionLifeCycleLogic.HandleAppUpdateAsync(apps.Apps);
+    }
 
     /// <summary>
     /// Builds the log package and uploads it to the controller for the gateway's request id.

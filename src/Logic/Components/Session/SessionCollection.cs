@@ -1,6 +1,7 @@
 namespace Shared.Client.Logic.Components.Session;
 
 using System.Collections.Concurrent;
+using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 
 /// <summary>
@@ -25,6 +26,15 @@ public class SessionCollection
     /// </summary>
     public event Action<ISessionLogic?>? OnSessionChanging;
     public event Action? OnStartProfileSwitch;
+
+    /// <summary>
+    /// Raised with a profile configuration a session's controller sent, its collective, and
+    /// whether to apply it directly.
+    /// </summary>
+    public event Func<ProfileSettingsContract, Setup.ConfiguringCollectiveIdentifier, bool, Task>? OnProfileConfigurationReceivedAsync;
+
+    public Task ReceiveProfileConfigurationAsync(ProfileSettingsContract settings, string caFingerprint) =>
+        OnProfileConfigurationReceivedAsync.InvokeAsync(settings, new Setup.ConfiguringCollectiveIdentifier { CaFingerprint = caFingerprint }, false);
 
     public ISessionLogic? CurrentSessionLogic
     {

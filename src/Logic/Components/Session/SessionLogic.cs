@@ -26,6 +26,7 @@ using Shared.Client.Logic.Provider;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Resources;
 using Shared.Debug;
+using Shared.Utility.Json;
 
 /// <summary>
 /// The sign-in and connection of one profile, driven by ProcessAsync: first connection to the
@@ -50,6 +51,7 @@ public class SessionLogic : ISessionLogic
     private readonly LogPackageHandler? _logPackageHandler;
     private readonly IVersionUpdateLogic? _versionUpdateLogic;
     private string? _triggeredUpdateUrl;
+    private string? _receivedProfileSettings;
     private SiteControlChannels? _controlChannels;
     private readonly RetryTimer _initializeRetryTimer = new RetryTimerIncreasing(1, 60, RetryTimer.Behavior.Inactive);
     private readonly Dictionary<string, SiteState> _siteStates = new();
@@ -116,6 +118,7 @@ public class SessionLogic : ISessionLogic
             {
                 await _controllerLogic!.ProcessAsync(currentTime).ConfigureAwait(false);
                 await TriggerClientUpdateAsync().ConfigureAwait(false);
+                await ReceiveProfileSettingsAsync().ConfigureAwait(false);
             }
             else
             {
@@ -238,6 +241,19 @@ public class SessionLogic : ISessionLogic
         }
 
         await TriggerClientUpdateAsync().ConfigureAwait(false);
+        await ReceiveProfileSettingsAsync().ConfigureAwait(false);
+    }
+
+    /// <summary>
+    /// Hands a profile configuration the controller sends with the entitlements on, once per content.
+    /// </summary>
+    private async Task ReceiveProfileSettingsAsync()
+    {
+        var settings = _tokenProvider.AuthorizationData?.ProfileSettings;
+        var json = settings == null ? null : Serializer.ToJson(settings);
+        if (json == null || json == _receivedProfileSettings) return;
+        _receivedProfileSettings = json;
+        await _sessionCollection.ReceiveProfileConfigurationAsync(settings!, Profile.CaFingerprint).ConfigureAwait(false);
     }
 
     /// <summary>
@@ -272,6 +288,7 @@ public class SessionLogic : ISessionLogic
         }
 
         LoginErrorMessage = e is ErrorMessageException error ? new ErrorMessage(error.Message, error.Code) : new ErrorMessage(DisplayMessages.LoginFailed);
+        _actionCenter.SendCurrentState();
     }
 
     /// <summary>

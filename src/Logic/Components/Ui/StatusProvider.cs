@@ -135,6 +135,7 @@ namespace Shared.Client.Logic.Components.Ui
             _sessionCollection = sessionCollection;
             _sessionCollection.OnSessionChanging += HandleSessionChanging;
             _sessionCollection.OnStartProfileSwitch += HandleOnStartProfileSwitch;
+            _sessionCollection.OnProfileConfigurationReceivedAsync += NotifyOnProfileConfigurationsUpdatedAsync;
         }
 
         public List<IAction> GetPendingConsumerActions()

@@ -1,5 +1,7 @@
 namespace Shared.Client.Logic.Components.UserAction;
 
+using System.Text.Json;
+using Shared.Client.Logic.Components.ControlChannel.Contracts;
 using Shared.Client.Logic.Components.ControlChannel.Types;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Exceptions;
@@ -75,6 +77,19 @@ public class UserActionLifeCycleLogic
             MotdConsumable motd => _actionCenter.AddAsync(new MessageOfTheDayAction(motd.Collective, motd.Message)),
             _ => throw new ArgumentException($"Unknown consumable {consumable.GetType().Name}"),
         };
+    }
+
+    /// <summary>
+    /// The gateway's apps replace the app shortcuts offered on the interface.
+    /// </summary>
+    public async Task HandleAppUpdateAsync(Dictionary<string, AppContract> apps)
+    {
+        string? Text(AppContract app, string name) => app.Properties.TryGetValue(name, out var value) && value.ValueKind == JsonValueKind.String ? value.GetString() : null;
+        await _actionCenter.RemoveAsync(typeof(AppAction)).ConfigureAwait(false);
+        foreach (var (id, app) in apps)
+        {
+            await _actionCenter.AddAsync(new AppAction(id, Text(app, "name") ?? id, Text(app, "url"))).ConfigureAwait(false);
+        }
     }
 
     public Task RemoveRequestsAsync(Type userActionType) => _actionCenter.RemoveAsync(userActionType);

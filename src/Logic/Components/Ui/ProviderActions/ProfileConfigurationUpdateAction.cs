@@ -5,7 +5,14 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions;
 /// </summary>
 public class ProfileConfigurationUpdateAction : UserAction
 {
-    public ProfileConfigurationUpdateAction(Func<Task> applyProfileConfigurationAsync) => throw new NotImplementedException();
+    public ProfileConfigurationUpdateAction(Func<Task> applyProfileConfigurationAsync) : base("profile-configuration-update", "A new profile configuration is available.")
+    {
+        AnswerAsync = async _ =>
+        {
+            await applyProfileConfigurationAsync().ConfigureAwait(false);
+            return true;
+        };
+    }
 
     public override string Type => "profileConfigurationUpdate";
 }
