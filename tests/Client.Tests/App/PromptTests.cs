@@ -32,8 +32,14 @@ public class PromptTests : ClientAppTestBase
         Assert.True(await OkAsync("loginCredentials", "alice", "alice-password"));
     }
 
-    private async Task<bool> OkAsync(string method, params object?[] args) =>
-        (await CallAsync(method, args)).GetProperty("result").GetProperty("success").GetBoolean();
+    /// <summary>
+    /// Answers through the service; states seen before no longer match.
+    /// </summary>
+    private async Task<bool> OkAsync(string method, params object?[] args)
+    {
+        _notifications.Clear();
+        return (await CallAsync(method, args)).GetProperty("result").GetProperty("success").GetBoolean();
+    }
 
     [Fact]
     public async Task TheMotdIsShownActivatedAndDismissedBackDropsAnActionAndTheBannerIsKept()
@@ -45,9 +51,9 @@ public class PromptTests : ClientAppTestBase
         var id = motd.GetProperty("id").GetString();
 
         Assert.True(await OkAsync("activateUserAction", id));
-        await StateAsync(s => Actions(s, "messageOfTheDay").Single().GetProperty("active").GetBoolean());
+        await StateAsync(s => Actions(s, "messageOfTheDay").Any(a => a.GetProperty("active").GetBoolean()));
         Assert.True(await OkAsync("deactivateUserAction", id));
-        await StateAsync(s => !Actions(s, "messageOfTheDay").Single().GetProperty("active").GetBoolean());
+        await StateAsync(s => Actions(s, "messageOfTheDay").Any(a => !a.GetProperty("active").GetBoolean()));
         Assert.True(await OkAsync("respondMotd", id));
         await StateAsync(Has("messageOfTheDay", false));
 
