@@ -1,5 +1,6 @@
 namespace Shared.Client.Logic.Factory;
 
+using Shared.Base.Stream;
 using Shared.Base.Types;
 using Shared.Client.App;
 using Shared.Client.App.Interfaces;

@@ -1,5 +1,6 @@
 namespace Client.Tests.ControlChannel;
 
+using Shared.Base.Stream;
 using System.Buffers.Text;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;

@@ -1,5 +1,6 @@
 namespace Client.Tests.VpnDriver;
 
+using Shared.Base.Stream;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using Shared.Base.Exceptions;

@@ -1,4 +1,4 @@
-namespace Shared.Client.Logic.Components.VpnDriver;
+namespace Shared.Base.Stream;
 
 using System.Net.Sockets;
 using Shared.Service.Interfaces;
@@ -18,7 +18,7 @@ public class LocalTextCommunicationFactory : ITextCommunicationFactory
         _port = int.Parse(endpoint[(separator + 1)..]);
     }
 
-    public Stream Open()
+    public System.IO.Stream Open()
     {
         var client = new TcpClient();
         try
