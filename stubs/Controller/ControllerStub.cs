@@ -30,6 +30,9 @@ public sealed class ControllerStub : IDisposable
     private readonly HashSet<string> _seats = new();
     private readonly Dictionary<string, string> _onBoardingCookies = new();
     private readonly Dictionary<string, string> _radiusStates = new();
+    // FIDO2 challenges issued (to their user) and the public key each user registered.
+    private readonly Dictionary<string, string> _fido2Challenges = new();
+    private readonly Dictionary<string, string> _fido2Keys = new();
     private readonly string _updateUrl;
 
     private ControllerStub(string dataFile, string stateDir, int port, int minApiVersion, bool serveNextCa)
@@ -386,6 +389,10 @@ public sealed class ControllerStub : IDisposable
                 return new { type = "RadiusChallenge", responseMessage = (string?)otp!["message"] ?? "Enter the code.", state, timeout = 60, inputType = "numeric" };
             case "Push":
                 return new { type = "Push", sendPassword = true, timeout = 30 };
+            case "Fido2":
+                var challenge = Guid.NewGuid().ToString("N");
+                _fido2Challenges[challenge] = (string)user["username"]!;
+                return new { type = "Fido2", challenge, isRegistrationFlow = !_fido2Keys.ContainsKey((string)user["username"]!) };
             default:
                 return new { inputType = "numeric" };
         }
@@ -406,6 +413,8 @@ public sealed class ControllerStub : IDisposable
         {
             case "Push":
                 return value == (string?)user["password"];
+            case "Fido2":
+                return CheckFido2((string)user["username"]!, value);
             case "RadiusChallenge":
                 if (state == null || !_radiusStates.Remove(state, out var owner) || owner != (string?)user["username"])
                 {
@@ -414,6 +423,29 @@ public sealed class ControllerStub : IDisposable
                 break;
         }
         return value == (string?)otp["code"];
+    }
+
+    /// <summary>
+    /// A FIDO2 answer (challenge, signature, publicKey when registering) must sign a challenge
+    /// issued to the user with the key the user registered; the first answer registers its key.
+    /// </summary>
+    private bool CheckFido2(string username, string value)
+    {
+        var answer = value.StartsWith('{') ? JsonNode.Parse(value)! : new JsonObject();
+        var challenge = (string?)answer["challenge"] ?? "";
+        var publicKey = _fido2Keys.GetValueOrDefault(username) ?? (string?)answer["publicKey"];
+        if (!_fido2Challenges.Remove(challenge, out var owner) || owner != username || publicKey == null)
+        {
+            return false;
+        }
+        using var key = ECDsa.Create();
+        key.ImportSubjectPublicKeyInfo(Convert.FromBase64String(publicKey), out _);
+        if (!key.VerifyData(Encoding.UTF8.GetBytes(challenge), Convert.FromBase64String((string?)answer["signature"] ?? ""), HashAlgorithmName.SHA256))
+        {
+            return false;
+        }
+        _fido2Keys[username] = publicKey;
+        return true;
     }
 
     /// <summary>

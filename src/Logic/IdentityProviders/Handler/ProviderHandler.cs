@@ -99,8 +99,11 @@ public class ProviderHandler
                 break;
             case CertificateLoginAction login:
                 return ApplyCertificate(login);
-            case RenewCertificatePinAction renew:
-                ((CertificateProvider)IdentityProvider).SecureCertificate.Pin = ToSecureString(renew.Pin ?? "");
+            case RenewCertificateAction or RenewCertificatePinAction:
+                // The sign-in's signed data was used up: the certificate signs anew.
+                var certificateProvider = (CertificateProvider)IdentityProvider;
+                if (action is RenewCertificatePinAction pinned) certificateProvider.SecureCertificate.Pin = ToSecureString(pinned.Pin ?? "");
+                certificateProvider.SignedData = SignData(certificateProvider.SecureCertificate.Id, DateTimeOffset.UtcNow.ToString("O"));
                 break;
             case ExternalLoginAction login:
                 login.LoginInProgress = true;
@@ -115,6 +118,7 @@ public class ProviderHandler
                 break;
             case RenewExternalAction:
                 SamlAnswer = await _actionCenter.RequestSamlAnswerAsync(null).ConfigureAwait(false);
+                if (IdentityProvider is SamlProvider saml) saml.SamlResponse = SamlAnswer;
                 break;
         }
         return true;

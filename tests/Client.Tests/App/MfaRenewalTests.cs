@@ -1,0 +1,132 @@
+namespace Client.Tests.App;
+
+using System.Net;
+using System.Security.Cryptography;
+using System.Security.Cryptography.X509Certificates;
+using System.Text.Json;
+using System.Text.Json.Nodes;
+using Client.Tests.Controller;
+using Stubs.Controller;
+using Stubs.Gateway;
+using Stubs.VpnDriver;
+using Xunit;
+
+/// <summary>
+/// The second factor at sign-in by push and FIDO2, and the renewal prompts of SAML and certificate sessions.
+/// </summary>
+public class MfaRenewalTests : ClientAppTestBase
+{
+    private GatewayControlChannel Gateway => ((GatewayRelay)_standIns.OfType<VpnDriverStub>().Single().GatewayRelay!)["Office"];
+
+    private static JsonElement? Pending(JsonElement state, string type) =>
+        state.GetProperty("pendingActions").EnumerateArray().Where(a => a.GetProperty("type").GetString() == type).Select(a => (JsonElement?)a).FirstOrDefault();
+
+    private static bool Success(JsonElement answer) => answer.GetProperty("result").GetProperty("success").GetBoolean();
+
+    private async Task<int> SendAsync(string method, params object?[] args)
+    {
+        var id = ++_id;
+        await _writer.WriteLineAsync(JsonSerializer.Serialize(new { jsonrpc = "2.0", id, method, @params = args }));
+        return id;
+    }
+
+    private Task<JsonElement> AnswerAsync(int id) => NextAsync(m => m.TryGetProperty("id", out var i) && i.GetInt32() == id);
+
+    [Theory]
+    // A push approval sends the password; FIDO2 registers the authenticator's key with its first answer.
+    [InlineData("Push", "loginMfaPush")]
+    [InlineData("Fido2", "loginMfaFido2")]
+    public async Task BobsOnBoardingIsAnsweredWithoutACode(string otpType, string method)
+    {
+        var url = StartWithStandIns();
+        var dataFile = Path.Combine(_standIns.OfType<ControllerHarness>().Single().Dir, "users.json");
+        File.WriteAllText(dataFile, File.ReadAllText(dataFile).Replace("\"type\":\"RadiusChallenge\"", $"\"type\":\"{otpType}\""));
+        await CallAsync("setProvidedUrl", url);
+        await StateAsync(s => Pending(s, "credentialsLogin") != null);
+        Assert.True(Success(await CallAsync("loginCredentials", "bob", "bob-password")));
+        await StateAsync(s => Pending(s, "onboardingOtpLogin") != null);
+
+        Assert.True(Success(await CallAsync(method)));
+
+        await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "loggedIn" && s.GetProperty("sites").GetArrayLength() > 0);
+    }
+
+    // Revokes the claims token the gateway holds; returns the id of the renewal prompt of type.
+    private async Task<(string Id, string Revoked)> RevokeAsync(string type)
+    {
+        await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "loggedIn" && s.GetProperty("sites").GetArrayLength() > 0);
+        for (var i = 0; i < 200 && Gateway.Claims == null; i++)
+        {
+            await Task.Delay(50);
+        }
+        var revoked = (string)Gateway.Claims!["tokenId"]!;
+        await Gateway.CallAsync("token-revocation", new JsonObject { ["id"] = revoked, ["reason"] = "revoked", ["timeLeft"] = 0 });
+        return (Pending(await StateAsync(s => Pending(s, type) != null), type)!.Value.GetProperty("id").GetString()!, revoked);
+    }
+
+    private async Task RenewedAsync(string type, string revoked)
+    {
+        await StateAsync(s => Pending(s, type) == null);
+        for (var i = 0; i < 200 && (string?)Gateway.Claims!["tokenId"] == revoked; i++)
+        {
+            await Task.Delay(50);
+        }
+        Assert.NotEqual(revoked, (string?)Gateway.Claims!["tokenId"]);
+    }
+
+    // The browser: the SAML link's sign-in page posts alice's credentials; setMimeUrl gets the answer.
+    private async Task BrowserSignInAsync()
+    {
+        var link = (await NextAsync(m => m.TryGetProperty("method", out var n) && n.GetString() == "samlLink")).GetProperty("params").GetProperty("url").GetString()!;
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        var reply = await browser.PostAsync(new Uri(new Uri(link), "/saml/login"),
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "alice", ["password"] = "alice-password" }));
+        Assert.Equal(HttpStatusCode.Redirect, reply.StatusCode);
+        Assert.True(Success(await CallAsync("setMimeUrl", reply.Headers.Location!.ToString(), false)));
+    }
+
+    [Fact]
+    public async Task RespondRenewExternalRenewsThroughTheBrowser()
+    {
+        await CallAsync("setProvidedUrl", StartWithStandIns().Replace("idp=local", "idp=sso"));
+        await StateAsync(s => Pending(s, "externalLogin") != null);
+        var login = await SendAsync("loginSaml");
+        await BrowserSignInAsync();
+        Assert.True(Success(await AnswerAsync(login)));
+        var (id, revoked) = await RevokeAsync("renewExternal");
+
+        var answer = await SendAsync("respondRenewExternal", id);
+        await BrowserSignInAsync();
+
+        Assert.True(Success(await AnswerAsync(answer)));
+        await RenewedAsync("renewExternal", revoked);
+    }
+
+    [Fact]
+    public async Task RespondRenewCertificatePinSignsAgainWithTheSignInCertificate()
+    {
+        await CallAsync("setProvidedUrl", StartWithStandIns().Replace("idp=local", "idp=certificate"));
+        await StateAsync(s => Pending(s, "certificateLogin") != null);
+        using var authority = new ControllerAuthority(_standIns.OfType<ControllerHarness>().Single().StateDir);
+        using var key = RSA.Create(2048);
+        using var issued = X509Certificate2.CreateFromPem(ControllerAuthority.SignClientKey(authority.Ca, key.ExportSubjectPublicKeyInfoPem(), "CN=alice"));
+        using var certificate = X509CertificateLoader.LoadPkcs12(issued.CopyWithPrivateKey(key).Export(X509ContentType.Pkcs12), null, X509KeyStorageFlags.PersistKeySet);
+        using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
+        store.Open(OpenFlags.ReadWrite);
+        store.Add(certificate);
+        try
+        {
+            await CallAsync("loginCertificateRefresh");
+            Assert.True(Success(await CallAsync("loginCertificate", certificate.Thumbprint)));
+            var (id, revoked) = await RevokeAsync("renewCertificatePin");
+
+            Assert.True(Success(await CallAsync("respondRenewCertificatePin", id, "1234")));
+
+            await RenewedAsync("renewCertificatePin", revoked);
+        }
+        finally
+        {
+            store.Remove(certificate);
+        }
+    }
+}
