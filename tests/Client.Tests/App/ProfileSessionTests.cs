@@ -104,10 +104,10 @@ public class ProfileSessionTests : ClientAppTestBase
     public async Task AbortProfileSelectionKeepsTheProfileWhileTheGroupIsUnavailable()
     {
         StartWithStandIns();
-        var listener = new TcpListener(IPAddress.Loopback, 0);
-        listener.Start();
-        var closed = $"https://127.0.0.1:{((IPEndPoint)listener.LocalEndpoint).Port}";
-        listener.Stop();
+        // A port bound but not listening refuses connections, and no other test can take it meanwhile.
+        using var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        socket.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        var closed = $"https://127.0.0.1:{((IPEndPoint)socket.LocalEndPoint!).Port}";
         // Both profiles of the group fail to reach their controller, so a switch to the group waits.
         JsonElement state = default;
         foreach (var (path, priority) in new[] { ("a", 0), ("b", 1) })

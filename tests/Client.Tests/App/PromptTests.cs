@@ -114,10 +114,10 @@ public class PromptTests : ClientAppTestBase
     public async Task OnAFallbackProfileTheUserCanReconnectToThePreferredOne()
     {
         var fallback = StartWithStandIns() + "&group=g&priority=1&weight=0";
-        var closed = new TcpListener(IPAddress.Loopback, 0);
-        closed.Start();
-        var preferred = $"https://localhost:{((IPEndPoint)closed.LocalEndpoint).Port}/?caFingerprint=ab&idp=local&group=g";
-        closed.Stop();
+        // A port bound but not listening refuses connections, and no other test can take it meanwhile.
+        using var closed = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        closed.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        var preferred = $"https://127.0.0.1:{((IPEndPoint)closed.LocalEndPoint!).Port}/?caFingerprint=ab&idp=local&group=g";
         await CallAsync("setProvidedUrl", fallback);
         var fallbackId = (await StateAsync(s => s.GetProperty("selectedProfile").ValueKind == JsonValueKind.String)).GetProperty("selectedProfile").GetString();
         // The preferred profile's controller is unreachable: the group falls back.
