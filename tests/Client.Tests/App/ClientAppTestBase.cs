@@ -27,6 +27,7 @@ public abstract class ClientAppTestBase : IAsyncDisposable
     protected int _id;
 
     protected readonly CancellationTokenSource _stop = new();
+    protected Exception? _processingError;
     protected readonly List<IDisposable> _standIns = new();
     protected IVersionUpdateLogic _versionUpdateLogic = new NullVersionUpdateLogic();
 
@@ -64,7 +65,15 @@ public abstract class ClientAppTestBase : IAsyncDisposable
         {
             while (!_stop.IsCancellationRequested)
             {
-                await _app.SessionCollectionLogic.ProcessAsync(Time.Now);
+                try
+                {
+                    await _app.SessionCollectionLogic.ProcessAsync(Time.Now);
+                }
+                catch (Exception e)
+                {
+                    // Main logs a failed pass and goes on.
+                    _processingError = e;
+                }
                 await Task.Delay(20);
             }
         });
@@ -90,7 +99,9 @@ public abstract class ClientAppTestBase : IAsyncDisposable
         }
         while (true)
         {
-            var message = JsonDocument.Parse((await _reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)))!).RootElement;
+            var line = await _reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)).ContinueWith(read => read.IsFaulted
+                ? throw new TimeoutException($"No message; last failed pass: {_processingError}") : read.Result);
+            var message = JsonDocument.Parse(line!).RootElement;
             if (match(message))
             {
                 return message;
