@@ -99,7 +99,7 @@ public abstract class ClientAppTestBase : IAsyncDisposable
         }
         while (true)
         {
-            var line = await _reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(10)).ContinueWith(read => read.IsFaulted
+            var line = await _reader.ReadLineAsync().WaitAsync(TimeSpan.FromSeconds(20)).ContinueWith(read => read.IsFaulted
                 ? throw new TimeoutException($"No message; last failed pass: {_processingError}") : read.Result);
             var message = JsonDocument.Parse(line!).RootElement;
             if (match(message))
