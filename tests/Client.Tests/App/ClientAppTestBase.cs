@@ -1,5 +1,6 @@
 namespace Client.Tests.App;
 
+using System.Net;
 using System.IO.Compression;
 using System.Text.Json;
 using System.Text.Json.Nodes;
@@ -78,6 +79,35 @@ public abstract class ClientAppTestBase : IAsyncDisposable
             }
         });
         return $"{controller.Stub.BaseUrl}?caFingerprint={controller.Stub.CaFingerprint}&idp=local";
+    }
+
+    protected GatewayControlChannel Gateway => ((GatewayRelay)_standIns.OfType<VpnDriverStub>().Single().GatewayRelay!)["Office"];
+
+    protected static JsonElement? Pending(JsonElement state, string type) =>
+        state.GetProperty("pendingActions").EnumerateArray().Where(a => a.GetProperty("type").GetString() == type).Select(a => (JsonElement?)a).FirstOrDefault();
+
+    protected static bool Success(JsonElement answer) => answer.GetProperty("result").GetProperty("success").GetBoolean();
+
+    // Sends a request whose answer is read later (AnswerAsync).
+    protected async Task<int> SendAsync(string method, params object?[] args)
+    {
+        var id = ++_id;
+        await _writer.WriteLineAsync(JsonSerializer.Serialize(new { jsonrpc = "2.0", id, method, @params = args }));
+        return id;
+    }
+
+    protected Task<JsonElement> AnswerAsync(int id) => NextAsync(m => m.TryGetProperty("id", out var i) && i.GetInt32() == id);
+
+    // The browser: the SAML link's sign-in page posts alice's credentials; setMimeUrl gets the answer it redirects to.
+    protected async Task BrowserSignInAsync()
+    {
+        var link = (await NextAsync(m => m.TryGetProperty("method", out var n) && n.GetString() == "samlLink")).GetProperty("params").GetProperty("url").GetString()!;
+        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
+        Assert.Contains("/saml/login", await browser.GetStringAsync(link));
+        var reply = await browser.PostAsync(new Uri(new Uri(link), "/saml/login"),
+            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "alice", ["password"] = "alice-password" }));
+        Assert.Equal(HttpStatusCode.Redirect, reply.StatusCode);
+        Assert.True(Success(await CallAsync("setMimeUrl", reply.Headers.Location!.ToString(), false)));
     }
 
     protected async Task<JsonElement> CallAsync(string method, params object?[] args)

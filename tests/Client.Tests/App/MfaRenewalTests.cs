@@ -16,22 +16,6 @@ using Xunit;
 /// </summary>
 public class MfaRenewalTests : ClientAppTestBase
 {
-    private GatewayControlChannel Gateway => ((GatewayRelay)_standIns.OfType<VpnDriverStub>().Single().GatewayRelay!)["Office"];
-
-    private static JsonElement? Pending(JsonElement state, string type) =>
-        state.GetProperty("pendingActions").EnumerateArray().Where(a => a.GetProperty("type").GetString() == type).Select(a => (JsonElement?)a).FirstOrDefault();
-
-    private static bool Success(JsonElement answer) => answer.GetProperty("result").GetProperty("success").GetBoolean();
-
-    private async Task<int> SendAsync(string method, params object?[] args)
-    {
-        var id = ++_id;
-        await _writer.WriteLineAsync(JsonSerializer.Serialize(new { jsonrpc = "2.0", id, method, @params = args }));
-        return id;
-    }
-
-    private Task<JsonElement> AnswerAsync(int id) => NextAsync(m => m.TryGetProperty("id", out var i) && i.GetInt32() == id);
-
     [Theory]
     // A push approval sends the password; FIDO2 registers the authenticator's key with its first answer.
     [InlineData("Push", "loginMfaPush")]
@@ -72,17 +56,6 @@ public class MfaRenewalTests : ClientAppTestBase
             await Task.Delay(50);
         }
         Assert.NotEqual(revoked, (string?)Gateway.Claims!["tokenId"]);
-    }
-
-    // The browser: the SAML link's sign-in page posts alice's credentials; setMimeUrl gets the answer.
-    private async Task BrowserSignInAsync()
-    {
-        var link = (await NextAsync(m => m.TryGetProperty("method", out var n) && n.GetString() == "samlLink")).GetProperty("params").GetProperty("url").GetString()!;
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
-        var reply = await browser.PostAsync(new Uri(new Uri(link), "/saml/login"),
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "alice", ["password"] = "alice-password" }));
-        Assert.Equal(HttpStatusCode.Redirect, reply.StatusCode);
-        Assert.True(Success(await CallAsync("setMimeUrl", reply.Headers.Location!.ToString(), false)));
     }
 
     [Fact]

@@ -15,18 +15,13 @@ using Xunit;
 /// </summary>
 public class ProfileSessionTests : ClientAppTestBase
 {
-    private static bool Pending(JsonElement state, string type) =>
-        state.GetProperty("pendingActions").EnumerateArray().Any(a => a.GetProperty("type").GetString() == type);
-
     private static bool Up(JsonElement state) =>
         state.GetProperty("connectionStatus").GetString() == "loggedIn" && state.GetProperty("sites").EnumerateArray().Any(s => s.GetProperty("state").GetString() == "connected");
-
-    private static bool Success(JsonElement answer) => answer.GetProperty("result").GetProperty("success").GetBoolean();
 
     private async Task SignInAsync(string url, string user = "alice")
     {
         await CallAsync("setProvidedUrl", url);
-        await StateAsync(s => Pending(s, "credentialsLogin"));
+        await StateAsync(s => Pending(s, "credentialsLogin") != null);
         Assert.True(Success(await CallAsync("loginCredentials", user, $"{user}-password")));
     }
 
@@ -134,7 +129,7 @@ public class ProfileSessionTests : ClientAppTestBase
         await CallAsync("ready", true, null);
         await CallAsync("cancelAutoLogin");
         await CallAsync("setProvidedUrl", url);
-        await StateAsync(s => Pending(s, "credentialsLogin"));
+        await StateAsync(s => Pending(s, "credentialsLogin") != null);
         await Task.Delay(300);
 
         Assert.True(Success(await CallAsync("cancelLogin")));
@@ -156,7 +151,7 @@ public class ProfileSessionTests : ClientAppTestBase
         await StateAsync(Up);
 
         await FreshCallAsync("logout");
-        await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "idle" && s.GetProperty("sites").GetArrayLength() == 0 && Pending(s, "credentialsLogin"));
+        await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "idle" && s.GetProperty("sites").GetArrayLength() == 0 && Pending(s, "credentialsLogin") != null);
         await UntilAsync(() => _standIns.OfType<VpnDriverStub>().Single().Undeploys > 0);
         Assert.True(Success(await CallAsync("loginCredentials", "carol", "carol-password")));
     }

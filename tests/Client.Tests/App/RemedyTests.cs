@@ -16,8 +16,6 @@ using Xunit;
 /// </summary>
 public class RemedyTests : ClientAppTestBase
 {
-    private GatewayControlChannel Gateway => ((GatewayRelay)_standIns.OfType<VpnDriverStub>().Single().GatewayRelay!)["Office"];
-
     // Edits the controller's data file in one step (the stand-ins read it on every request).
     private void EditData(string from, string to)
     {
@@ -37,11 +35,6 @@ public class RemedyTests : ClientAppTestBase
         Assert.True(Success(await CallAsync("loginCredentials", "alice", "alice-password")));
         return Pending(await StateAsync(s => Pending(s, type) != null), type)!.Value.GetProperty("id").GetString()!;
     }
-
-    private static JsonElement? Pending(JsonElement state, string type) =>
-        state.GetProperty("pendingActions").EnumerateArray().Where(a => a.GetProperty("type").GetString() == type).Select(a => (JsonElement?)a).FirstOrDefault();
-
-    private static bool Success(JsonElement answer) => answer.GetProperty("result").GetProperty("success").GetBoolean();
 
     // Waits until the gateway holds a claims token that matches.
     private async Task GatewayClaimsAsync(Func<JsonObject, bool> match)
@@ -107,25 +100,6 @@ public class RemedyTests : ClientAppTestBase
         await GatewayClaimsAsync(claims => (string?)claims["tokenId"] != revoked);
     }
 
-    // Sends a request whose answer is read later (NextAsync by its id).
-    private async Task<int> SendAsync(string method, params object?[] args)
-    {
-        var id = ++_id;
-        await _writer.WriteLineAsync(JsonSerializer.Serialize(new { jsonrpc = "2.0", id, method, @params = args }));
-        return id;
-    }
-
-    // The browser: the SAML link's sign-in page posts alice's credentials; setMimeUrl gets the answer it redirects to.
-    private async Task BrowserSignInAsync()
-    {
-        var link = (await NextAsync(m => m.TryGetProperty("method", out var n) && n.GetString() == "samlLink")).GetProperty("params").GetProperty("url").GetString()!;
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
-        var reply = await browser.PostAsync(new Uri(new Uri(link), "/saml/login"),
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "alice", ["password"] = "alice-password" }));
-        Assert.Equal(HttpStatusCode.Redirect, reply.StatusCode);
-        Assert.True(Success(await CallAsync("setMimeUrl", reply.Headers.Location!.ToString(), false)));
-    }
-
     [Fact]
     public async Task RespondEnterPasswordExternalAnswersThroughTheBrowser()
     {
@@ -133,13 +107,13 @@ public class RemedyTests : ClientAppTestBase
         await StateAsync(s => Pending(s, "externalLogin") != null);
         var login = await SendAsync("loginSaml");
         await BrowserSignInAsync();
-        Assert.True(Success(await NextAsync(m => m.TryGetProperty("id", out var i) && i.GetInt32() == login)));
+        Assert.True(Success(await AnswerAsync(login)));
 
         var id = Pending(await StateAsync(s => Pending(s, "enterPasswordExternal") != null), "enterPasswordExternal")!.Value.GetProperty("id").GetString();
         var answer = await SendAsync("respondEnterPasswordExternal", id);
         await BrowserSignInAsync();
 
-        Assert.True(Success(await NextAsync(m => m.TryGetProperty("id", out var i) && i.GetInt32() == answer)));
+        Assert.True(Success(await AnswerAsync(answer)));
         await GatewayClaimsAsync(claims => claims["claims"]!.AsArray().Any(claim => (string?)claim == "password-authentication"));
     }
 

@@ -24,25 +24,13 @@ public class SamlCertificateTests : ClientAppTestBase
     private async Task<JsonElement> SignedInAsync() =>
         await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "loggedIn" && s.GetProperty("sites").GetArrayLength() > 0);
 
-    private static bool Succeeded(JsonElement answer) => answer.GetProperty("result").GetProperty("success").GetBoolean();
-
     [Fact]
     public async Task LoginSamlSendsTheLinkAndTheBrowsersAnswerSignsIn()
     {
         await StartAsync("sso", "externalLogin");
-        var id = ++_id;
-        await _writer.WriteLineAsync(JsonSerializer.Serialize(new { jsonrpc = "2.0", id, method = "loginSaml", @params = Array.Empty<object>() }));
-        var link = (await NextAsync(m => m.TryGetProperty("method", out var n) && n.GetString() == "samlLink")).GetProperty("params").GetProperty("url").GetString()!;
-
-        // The browser: the link's sign-in page, the credentials posted, the redirect to the answer.
-        using var browser = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, ServerCertificateCustomValidationCallback = (_, _, _, _) => true });
-        Assert.Contains("/saml/login", await browser.GetStringAsync(link));
-        var reply = await browser.PostAsync(new Uri(new Uri(link), "/saml/login"),
-            new FormUrlEncodedContent(new Dictionary<string, string> { ["username"] = "alice", ["password"] = "alice-password" }));
-        Assert.Equal(HttpStatusCode.Redirect, reply.StatusCode);
-
-        Assert.True(Succeeded(await CallAsync("setMimeUrl", reply.Headers.Location!.ToString(), false)));
-        Assert.True(Succeeded(await NextAsync(m => m.TryGetProperty("id", out var i) && i.GetInt32() == id)));
+        var id = await SendAsync("loginSaml");
+        await BrowserSignInAsync();
+        Assert.True(Success(await AnswerAsync(id)));
         Assert.Equal("Office", (await SignedInAsync()).GetProperty("sites")[0].GetProperty("name").GetString());
     }
 
@@ -61,12 +49,12 @@ public class SamlCertificateTests : ClientAppTestBase
         try
         {
             // Added after the action listed the store: unknown until refreshed.
-            Assert.False(Succeeded(await CallAsync("loginCertificate", certificate.Thumbprint)));
-            Assert.True(Succeeded(await CallAsync("loginCertificateRefresh")));
+            Assert.False(Success(await CallAsync("loginCertificate", certificate.Thumbprint)));
+            Assert.True(Success(await CallAsync("loginCertificateRefresh")));
             var action = _app.StatusProvider.GetPendingConsumerActions().OfType<CertificateLoginAction>().Single();
             Assert.Contains(action.Certificates, c => c.Id == certificate.Thumbprint);
 
-            Assert.True(Succeeded(await CallAsync("loginCertificate", certificate.Thumbprint)));
+            Assert.True(Success(await CallAsync("loginCertificate", certificate.Thumbprint)));
             Assert.Equal("Office", (await SignedInAsync()).GetProperty("sites")[0].GetProperty("name").GetString());
         }
         finally
