@@ -47,4 +47,15 @@ public class ProviderTests
         Assert.Empty(site.ExcludedRoutes);
         Assert.Same(spa, site.SpaConfigWithMode);
     }
+
+    [Fact]
+    public void SpaKeyIsNamedByTheSiteWhenTheTokenGivesNoName()
+    {
+        var certificates = new CertificateProvider(null!, null!);
+        var token = new EntitlementToken { SiteInfo = { Id = "site-1", SpaKey = "key" } };
+
+        var spa = certificates.GetSpa(token);
+        Assert.Equal(("site-1", "key"), (spa.Name, spa.Key));
+        Assert.Null(certificates.GetSpa(new EntitlementToken()).Key);
+    }
 }
