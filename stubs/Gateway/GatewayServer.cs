@@ -13,8 +13,8 @@ using System.Text.Json.Nodes;
 public sealed class GatewayServer : IDisposable
 {
     // Error codes shared with the client (VpnErrorCode).
-    private const int BadClientCertificate = 1;
-    private const int BadCaCertificate = 3;
+    internal const int BadClientCertificate = 1;
+    internal const int BadCaCertificate = 3;
 
     private readonly TcpListener _listener;
     private readonly List<GatewayConnection> _connections = new();
@@ -120,7 +120,7 @@ public sealed class GatewayServer : IDisposable
     }
 
     // The client certificate (base64 PKCS#12 or PEM) must chain to the CA (PEM) the client trusts.
-    private static int CheckCertificate(string? certificate, string? caPem)
+    internal static int CheckCertificate(string? certificate, string? caPem)
     {
         X509Certificate2 ca, client;
         try

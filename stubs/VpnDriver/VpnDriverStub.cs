@@ -3,19 +3,14 @@
 // control-channel messages. Written for this project.
 namespace Stubs.VpnDriver;
 
+using Stubs.Gateway;
 using System.Net;
 using System.Net.Sockets;
-using System.Security.Cryptography;
-using System.Security.Cryptography.X509Certificates;
 using System.Text;
 using System.Text.Json.Nodes;
 
 public sealed class VpnDriverStub : IDisposable
 {
-    // Error codes shared with the client (VpnErrorCode).
-    private const int BadClientCertificate = 1;
-    private const int BadCaCertificate = 3;
-
     private readonly TcpListener _listener;
     private readonly List<Link> _links = new();
 
@@ -183,37 +178,13 @@ public sealed class VpnDriverStub : IDisposable
         }
     }
 
-    // The client certificate (base64 PKCS#12 or PEM) must chain to the deployed CA (PEM).
+    // The client certificate must chain to the deployed CA, as a gateway checks it.
     private static void CheckCertificates(JsonNode deployment)
     {
-        X509Certificate2 ca;
-        X509Certificate2 client;
-        try
+        var error = GatewayServer.CheckCertificate(deployment["clientCertificateP12"]?.GetValue<string>(), deployment["caCert"]?.GetValue<string>());
+        if (error != 0)
         {
-            ca = X509CertificateLoader.LoadCertificate(Encoding.ASCII.GetBytes(deployment["caCert"]!.GetValue<string>()));
-        }
-        catch (Exception e) when (e is CryptographicException or NullReferenceException)
-        {
-            throw new RpcFault(BadCaCertificate, "Bad CA certificate");
-        }
-        try
-        {
-            var text = deployment["clientCertificateP12"]!.GetValue<string>();
-            client = text.StartsWith("-----")
-                ? X509CertificateLoader.LoadCertificate(Encoding.ASCII.GetBytes(text))
-                : X509CertificateLoader.LoadPkcs12(Convert.FromBase64String(text), null);
-        }
-        catch (Exception e) when (e is CryptographicException or FormatException or NullReferenceException)
-        {
-            throw new RpcFault(BadClientCertificate, "Bad client certificate");
-        }
-        using var chain = new X509Chain();
-        chain.ChainPolicy.TrustMode = X509ChainTrustMode.CustomRootTrust;
-        chain.ChainPolicy.RevocationMode = X509RevocationMode.NoCheck;
-        chain.ChainPolicy.CustomTrustStore.Add(ca);
-        if (!chain.Build(client))
-        {
-            throw new RpcFault(BadClientCertificate, "Client certificate rejected: " + string.Join(", ", chain.ChainStatus.Select(s => s.StatusInformation.Trim())));
+            throw new RpcFault(error, error == GatewayServer.BadCaCertificate ? "Bad CA certificate" : "Bad client certificate");
         }
     }
 
