@@ -28,7 +28,8 @@ public class MfaRenewalTests : ClientAppTestBase
         await CallAsync("setProvidedUrl", url);
         await StateAsync(s => Pending(s, "credentialsLogin") != null);
         Assert.True(Success(await CallAsync("loginCredentials", "bob", "bob-password")));
-        await StateAsync(s => Pending(s, "onboardingOtpLogin") != null);
+        // The prompt's seed tells which answer it takes.
+        await StateAsync(s => Pending(s, "onboardingOtpLogin")?.GetProperty("seed").GetProperty("kind").GetString() == otpType.ToLowerInvariant());
 
         Assert.True(Success(await CallAsync(method)));
 
@@ -75,10 +76,15 @@ public class MfaRenewalTests : ClientAppTestBase
         await RenewedAsync("renewExternal", revoked);
     }
 
-    [Fact]
-    public async Task RespondRenewCertificatePinSignsAgainWithTheSignInCertificate()
+    [Theory]
+    // With PIN caching the PIN given at sign-in renews without asking.
+    [InlineData(true, "renewCertificate")]
+    [InlineData(false, "renewCertificatePin")]
+    public async Task ACertificateRenewalSignsAgainWithTheSignInCertificate(bool pinCaching, string type)
     {
-        await CallAsync("setProvidedUrl", StartWithStandIns().Replace("idp=local", "idp=certificate"));
+        var url = StartWithStandIns();
+        await CallAsync("setPinCaching", pinCaching);
+        await CallAsync("setProvidedUrl", url.Replace("idp=local", "idp=certificate"));
         await StateAsync(s => Pending(s, "certificateLogin") != null);
         using var authority = new ControllerAuthority(_standIns.OfType<ControllerHarness>().Single().StateDir);
         using var key = RSA.Create(2048);
@@ -90,12 +96,14 @@ public class MfaRenewalTests : ClientAppTestBase
         try
         {
             await CallAsync("loginCertificateRefresh");
+            // The PIN waits for the certificate picked next.
+            Assert.False(Success(await CallAsync("loginCertificatePin", "1234")));
             Assert.True(Success(await CallAsync("loginCertificate", certificate.Thumbprint)));
-            var (id, revoked) = await RevokeAsync("renewCertificatePin");
+            var (id, revoked) = await RevokeAsync(type);
 
-            Assert.True(Success(await CallAsync("respondRenewCertificatePin", id, "1234")));
+            Assert.True(Success(await (pinCaching ? CallAsync("respondRenewCertificate", id) : CallAsync("respondRenewCertificatePin", id, "1234"))));
 
-            await RenewedAsync("renewCertificatePin", revoked);
+            await RenewedAsync(type, revoked);
         }
         finally
         {

@@ -62,17 +62,22 @@ public class RemedyTests : ClientAppTestBase
         await GatewayClaimsAsync(claims => claims["claims"]!.AsArray().Any(claim => (string?)claim == remedy));
     }
 
-    [Fact]
-    public async Task AWrongOtpKeepsThePromptWithItsError()
+    [Theory]
+    [InlineData("Secret", "otpAuthUrl", "otpauth://totp/alice?secret=JBSWY3DPEHPK3PXP")]
+    // A wrong RADIUS answer ends its challenge; the right code answers the new one.
+    [InlineData("RadiusChallenge", "message", "Enter the code.")]
+    public async Task AWrongOtpKeepsThePromptWithItsError(string otpType, string seedField, string shown)
     {
-        var id = await SignInAsync("otp-authentication", "mfa");
+        var id = await SignInAsync("otp-authentication", "mfa", otpType);
 
         var answer = (await CallAsync("respondMfaCode", id, "000000")).GetProperty("result");
 
         Assert.False(answer.GetProperty("success").GetBoolean());
-        Assert.NotEmpty(answer.GetProperty("error").GetString()!);
+        var prompt = Pending(await StateAsync(s => Pending(s, "mfa")?.GetProperty("error").GetString() == answer.GetProperty("error").GetString()), "mfa")!.Value;
+        Assert.Equal(shown, prompt.GetProperty("seed").GetProperty(seedField).GetString());
         // The prompt stays for another try.
         Assert.True(Success(await CallAsync("respondMfaCode", id, "123456")));
+        await GatewayClaimsAsync(claims => claims["claims"]!.AsArray().Any(claim => (string?)claim == "otp-authentication"));
     }
 
     [Fact]
@@ -94,6 +99,9 @@ public class RemedyTests : ClientAppTestBase
 
         await Gateway.CallAsync("token-revocation", new JsonObject { ["id"] = revoked, ["reason"] = "password changed", ["timeLeft"] = 0 });
         var renew = Pending(await StateAsync(s => Pending(s, "renewCredentials") != null), "renewCredentials")!.Value.GetProperty("id").GetString();
+        // A password the controller refuses brings the prompt back with its message.
+        Assert.True(Success(await CallAsync("respondRenewCredentials", renew, "alice-password")));
+        renew = Pending(await StateAsync(s => Pending(s, "renewCredentials")?.GetProperty("error").GetString() == "Invalid username or password."), "renewCredentials")!.Value.GetProperty("id").GetString();
         Assert.True(Success(await CallAsync("respondRenewCredentials", renew, "alice-new")));
 
         await StateAsync(s => Pending(s, "renewCredentials") == null);

@@ -36,6 +36,7 @@ public class FakeSessionLogic(Profile profile) : ISessionLogic
     public Task SuspendAsync(bool value) { Calls.Add("suspend"); IsSuspended = true; return Task.CompletedTask; }
     public void Resume() { Calls.Add("resume"); IsSuspended = false; }
     public void Logout(bool removeCredentials, ErrorMessage? errorMessage) { Calls.Add("logout"); ConnectionStatus = ConnectionStatus.Idle; LoginErrorMessage = errorMessage; }
+    public void CancelLogin() { }
     public bool IsLicenseExpiredErrorMessage() => LoginErrorMessage?.Code == 402;
     public void ClearLoginErrorMessage() => LoginErrorMessage = null;
     public void ResetAllSitesDownTimeStamp() { }

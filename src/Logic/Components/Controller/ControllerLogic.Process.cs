@@ -3,6 +3,7 @@ namespace Shared.Client.Logic.Components.Controller;
 using Shared.Base.Types;
 using Shared.Client.Logic.Components.Controller.Contracts.Error;
 using Shared.Client.Logic.Components.Controller.Types;
+using Shared.Client.Logic.Components.Ui.Types;
 using Shared.Debug;
 using Shared.Http.Exceptions;
 using Shared.Utility.Json;
@@ -113,12 +114,17 @@ public partial class ControllerLogic
             await HandleLoginMfaAsync(error).ConfigureAwait(false);
             return;
         }
-        catch (HttpUnauthorizedException)
+        catch (HttpUnauthorizedException ex)
         {
-            // Rejected credentials are not sent again: a provider with a user step asks anew.
+            // Rejected credentials are not sent again: a provider with a user step asks anew, and a
+            // renewal the user answered comes back with the controller's message.
             Log.Warn($"Claims token update rejected by controller '{_controllerUrl}'.");
             _identityProvider!.DiscardToken(true);
             UpdateOrRenewClaimsToken();
+            if (await _userActionLifeCycleLogic.TokenRenewalResultAsync(new ErrorMessage(ex.Message, ex.StatusCode)).ConfigureAwait(false))
+            {
+                _tokenUpdateStatus = TokenUpdateStatus.TokenRenewalOngoing;
+            }
             throw;
         }
 

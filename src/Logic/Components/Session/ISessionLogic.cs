@@ -43,6 +43,7 @@ public interface ISessionLogic : IAsyncDisposable
     Task SuspendAsync(bool value);
     void Resume();
     void Logout(bool removeCredentials, ErrorMessage? errorMessage);
+    void CancelLogin();
     bool IsLicenseExpiredErrorMessage();
     void ClearLoginErrorMessage();
     void ResetAllSitesDownTimeStamp();

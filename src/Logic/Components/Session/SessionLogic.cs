@@ -8,6 +8,7 @@ using Shared.Client.Logic.Components.AutoUpdate;
 using Shared.Client.Logic.Components.ControlChannel;
 using Shared.Client.Logic.Components.Controller;
 using Shared.Client.Logic.Components.Controller.Contracts;
+using Shared.Client.Logic.Components.Controller.Exceptions;
 using Shared.Client.Logic.Components.Controller.Types;
 using Shared.Client.Logic.Components.Login;
 using Shared.Client.Logic.Components.Profiles;
@@ -175,24 +176,73 @@ public class SessionLogic : ISessionLogic
         try
         {
             await login(data).ConfigureAwait(false);
+            // A sign-in cancelled meanwhile is dropped; the sign-out that cancelled it cleans up.
+            if (_loginData != data)
+            {
+                done.TrySetResult(false);
+                return;
+            }
             await SignedInAsync(data, currentTime).ConfigureAwait(false);
             done.TrySetResult(true);
+        }
+        catch (Exception) when (_loginData != data)
+        {
+            done.TrySetResult(false);
         }
         catch (OnBoardingOtpException e)
         {
             ConnectionStatus = ConnectionStatus.Idle;
             data.OnBoardingOtpSeed = _loginApi.InitializeOnBoardingOtpSeed();
             var otpAction = new OnboardingOtpLoginAction { Message = e.OtpMessage ?? "", OtpMessage = e.OtpMessage, Seed = data.OnBoardingOtpSeed };
-            await _actionCenter.AddAsync(otpAction, _ => QueueLogin(d => _loginApi.LoginWithOnBoardingOtpAsync(d, otpAction.GetOtp(), () => !_actionCenter.IsPending(otpAction)))).ConfigureAwait(false);
+            otpAction.OnBackAsync = _ =>
+            {
+                CancelLogin();
+                return Task.CompletedTask;
+            };
+            await _actionCenter.AddAsync(otpAction, _ => QueueLogin(d => LoginWithOnBoardingOtpAsync(d, otpAction))).ConfigureAwait(false);
             done.TrySetResult(true);
         }
         catch (Exception e)
         {
             ConnectionStatus = ConnectionStatus.Idle;
-            _loginData = null;
+            // A failed on-boarding answer keeps its seed for the next answer.
+            if (data.OnBoardingOtpSeed == null)
+            {
+                _loginData = null;
+            }
             SetLoginError(e, currentTime);
             done.TrySetException(new ErrorMessageException(LoginErrorMessage?.Message ?? DisplayMessages.LoginFailed, LoginErrorMessage?.Code ?? 0));
         }
+    }
+
+    /// <summary>
+    /// A wrong RADIUS answer ends its challenge: the prompt shows the error and asks again with a
+    /// new one.
+    /// </summary>
+    private async Task LoginWithOnBoardingOtpAsync(LoginData data, OnboardingOtpLoginAction otpAction)
+    {
+        try
+        {
+            await _loginApi.LoginWithOnBoardingOtpAsync(data, otpAction.GetOtp(), () => !_actionCenter.IsPending(otpAction)).ConfigureAwait(false);
+        }
+        catch (RadiusReinitializeException e)
+        {
+            otpAction.Seed = data.OnBoardingOtpSeed = _loginApi.InitializeOnBoardingOtpSeed();
+            throw new ErrorMessageException(e.HttpMessage ?? DisplayMessages.InvalidOtp);
+        }
+    }
+
+    /// <summary>
+    /// Abandons the sign-in in progress: an answer not yet sent is dropped; a sign-in being sent
+    /// (its late result is dropped) or waiting for its second factor ends signed out, with a new
+    /// sign-in prompt.
+    /// </summary>
+    public void CancelLogin()
+    {
+        Interlocked.Exchange(ref _pendingLogin, null)?.Item2.TrySetResult(false);
+        if (_loginData == null) return;
+        _loginData = null;
+        Logout(false, null);
     }
 
     /// <summary>
@@ -372,6 +422,8 @@ public class SessionLogic : ISessionLogic
         }
 
         _loginApi.CleanUp();
+        // The signed-out user's prompts go; the next pass shows a new sign-in prompt.
+        await _actionCenter.RemoveAsync(_ => true).ConfigureAwait(false);
     }
 
     public async Task SuspendAsync(bool value)

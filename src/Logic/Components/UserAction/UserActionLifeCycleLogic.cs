@@ -16,6 +16,7 @@ using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Exceptions;
 using Shared.Client.Logic.IdentityProviders;
 using Shared.Client.Logic.IdentityProviders.Handler;
+using Shared.Client.Resources;
 using Shared.Debug;
 using Shared.Service.Exceptions;
 
@@ -46,14 +47,17 @@ public class UserActionLifeCycleLogic
 
     private IdentityProvider Provider => _identityProvider() ?? throw new InvalidOperationException("No identity provider yet");
 
+    /// <summary>
+    /// The session's handler (built with its PIN-caching setting) is kept for the same provider.
+    /// </summary>
     public ProviderHandler CreateProviderHandler(IdentityProvider identityProvider, bool usePinCaching) =>
-        _providerHandler = new ProviderHandler(identityProvider, usePinCaching, _actionCenter);
+        _providerHandler = _providerHandler?.IdentityProvider == identityProvider ? _providerHandler : new ProviderHandler(identityProvider, usePinCaching, _actionCenter);
 
     /// <summary>
     /// Ends the pending token renewal; null when it ends without a result. An error message puts
-    /// the renewal prompt back with the error.
+    /// the renewal prompt back with the error; true when it did.
     /// </summary>
-    public async Task TokenRenewalResultAsync(object? result)
+    public async Task<bool> TokenRenewalResultAsync(object? result)
     {
         foreach (var type in RenewalActions)
         {
@@ -62,9 +66,10 @@ public class UserActionLifeCycleLogic
         if (result is ErrorMessage error && _tokenRenewal != null)
         {
             await QueueTokenRenewalAsync(_tokenRenewal, error).ConfigureAwait(false);
-            return;
+            return true;
         }
         _tokenRenewal = null;
+        return false;
     }
 
     public Task ConsumeAsync(IConsumable consumable)
@@ -110,7 +115,8 @@ public class UserActionLifeCycleLogic
     }
 
     /// <summary>
-    /// The seed comes from the controller; without one the code is asked for as it stands.
+    /// The seed comes from the controller; without one the code is asked for as it stands. A wrong
+    /// RADIUS answer ends its challenge: the prompt shows the error and asks again with a new one.
     /// </summary>
     public Task HandleOtpAsync(RemedyOtp otp)
     {
@@ -118,16 +124,25 @@ public class UserActionLifeCycleLogic
         var action = new MfaAction(seed, otp.Message, otp.ActionIdentifier, otp.GroupId);
         action.AnswerAsync = async _ =>
         {
-            await ValidateOtpAsync(new OtpRequestInformation
+            try
             {
-                RemedyProperties = otp.RemedyProperties,
-                Otp = action.GetOtp(),
-                State = (seed as RadiusChallenge)?.State,
-                SendPassword = (seed as PushOtp)?.SendPassword ?? false,
-                Push = action.Push,
-                FIDO2 = action.Fido2,
-                Timeout = (seed as OtpSeedWithTimeout)?.Timeout ?? 0,
-            }, action).ConfigureAwait(false);
+                await ValidateOtpAsync(new OtpRequestInformation
+                {
+                    RemedyProperties = otp.RemedyProperties,
+                    Otp = action.GetOtp(),
+                    State = (seed as RadiusChallenge)?.State,
+                    SendPassword = (seed as PushOtp)?.SendPassword ?? false,
+                    Push = action.Push,
+                    FIDO2 = action.Fido2,
+                    Timeout = (seed as OtpSeedWithTimeout)?.Timeout ?? 0,
+                }, action).ConfigureAwait(false);
+            }
+            catch (RadiusReinitializeException e)
+            {
+                _remedyActionHandler.InitializeOtpSeed(Provider, otp.RemedyProperties.ProviderId, out seed);
+                action.Seed = seed;
+                throw new ErrorMessageException(e.HttpMessage ?? DisplayMessages.InvalidOtp);
+            }
             return true;
         };
         return _actionCenter.AddAsync(action);

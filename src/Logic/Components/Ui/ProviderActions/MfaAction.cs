@@ -15,7 +15,7 @@ public class MfaAction : ProcessingAction
         Seed = seed;
     }
 
-    public IOtpSeed? Seed { get; }
+    public IOtpSeed? Seed { get; set; }
     public string? Otp { get; set; }
     public string? Pin { get; set; }
     public bool Fido2 { get; set; }

@@ -12,6 +12,7 @@ public class CancelLoginContractLogic : IncomingContractLogic<EmptyContract>
 
     public override Task<object> ExecuteAsync(StatusProvider statusProvider)
     {
+        Sessions.CurrentSessionLogic?.CancelLogin();
         statusProvider.ActionCenter?.ResetLoginActionProcessing();
         statusProvider.SendCurrentState();
         return Ok;
