@@ -3,6 +3,7 @@ namespace Shared.Client.App;
 using System.Globalization;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Shared.Client.App.Connection.LiveApps.Contract.OutgoingContracts;
 using Shared.Client.App.Connection.LiveApps.Empower;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
 using Shared.Client.Logic;
@@ -12,6 +13,7 @@ using Shared.Client.Logic.Components.Session;
 using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Shared.Client.Logic.Components.UserAction.Types.Otp;
 using Shared.Client.Logic.Factory;
 using Shared.Client.Logic.Provider;
 using Shared.Debug;
@@ -53,6 +55,11 @@ public class ClientApp
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
         IncomingContractLogic = new EmpowerIncomingContractLogic(StatusProvider, Sessions);
         StatusProvider.OnSendCurrentState += AutoLogin;
+        // A web UI keeps the secure storage in the blob that ready hands over.
+        if (appSettings.ClientType == ClientType.Web)
+        {
+            SecureStorage.OnChanged += StatusProvider.SendStoredSettings;
+        }
     }
 
     public AppSettings AppSettings { get; }
@@ -69,14 +76,15 @@ public class ClientApp
     public Task Shutdown => _shutdown.Task;
 
     /// <summary>
-    /// Auto-login asked by ready or setMimeUrl: the next pending sign-in is answered once, with
-    /// the configured credentials (credentials.json).
+    /// Auto-login asked by ready or setMimeUrl: the pending sign-in of the current profile, once a
+    /// profile switch is over, is answered once with the configured credentials (credentials.json);
+    /// checked on each state push and after each UI request.
     /// </summary>
     private void AutoLogin()
     {
         lock (ConfiguratorManager)
         {
-            if (!StatusProvider.ShouldAutoLogin || StatusProvider.GetPendingConsumerActions().OfType<AuthenticationLoginAction>().FirstOrDefault() is not { } login) return;
+            if (!StatusProvider.ShouldAutoLogin || StatusProvider.ProfileSelectionOngoing || StatusProvider.GetPendingConsumerActions().OfType<AuthenticationLoginAction>().FirstOrDefault() is not { } login) return;
             StatusProvider.ShouldAutoLogin = false;
             login.AutoLoginOngoing = true;
             Task.Run(() => login.ServiceResponseAsync(ConfiguratorManager))
@@ -93,7 +101,7 @@ public class ClientApp
         var formatter = new SystemTextJsonFormatter();
         formatter.JsonSerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.CamelCase;
         formatter.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
-        var rpc = new UiJsonRpc(new NewLineDelimitedMessageHandler(sendingStream, receivingStream, formatter));
+        var rpc = new UiJsonRpc(new NewLineDelimitedMessageHandler(sendingStream, receivingStream, formatter), AutoLogin);
         rpc.AddLocalRpcTarget(new EmpowerRpcService(StatusProvider, IncomingContractLogic, isWeb, Guid.NewGuid()));
 
         Task Notify(string method, object? argument = null)
@@ -125,8 +133,7 @@ public class ClientApp
         profiles = Sessions.Profiles.Select(profile => new { id = profile.ExtractedId }).ToList(),
         selectedProfile = Sessions.SelectedProfile?.ExtractedId,
         profileSwitch = AppSettings.LastProfileSwitch.SwitchingStatus,
-        pendingActions = StatusProvider.GetPendingConsumerActions().OfType<UserAction>()
-            .Select(action => new { action.Id, action.Type, action.Message, action.GroupId, action.Active }).ToList(),
+        pendingActions = StatusProvider.GetPendingConsumerActions().OfType<UserAction>().Select(PendingAction).ToList(),
         settings = new
         {
             AppSettings.ClientType,
@@ -146,12 +153,54 @@ public class ClientApp
     };
 
     /// <summary>
-    /// Sends a RemoteInvocationException's own error code (e.g. -10 for calls refused on web).
+    /// A pending action with what its prompt shows: the last answer's error, whether an answer is
+    /// being processed, a certificate sign-in's certificates, and a second factor's seed.
+    /// </summary>
+    private static object PendingAction(UserAction action)
+    {
+        var login = action as CertificateLoginAction;
+        var seed = (action as MfaAction)?.Seed ?? (action as OnboardingOtpLoginAction)?.Seed;
+        return new
+        {
+            action.Id,
+            action.Type,
+            action.Message,
+            action.GroupId,
+            action.Active,
+            error = action.Error?.Message,
+            processing = (action as ProcessingAction)?.Processing,
+            certificates = login?.Certificates?.Select(certificate => new { certificate.Id, certificate.Name }).ToList(),
+            selectedCertificate = login?.SelectedCertificate?.Id,
+            showPinUi = login?.ShowPinUi,
+            seed = seed == null ? null : new
+            {
+                kind = seed switch { SecretOtp => "secret", RadiusChallenge => "radiusChallenge", PushOtp => "push", FIDO2Otp => "fido2", _ => "none" },
+                (seed as SecretOtp)?.Secret,
+                (seed as SecretOtp)?.Barcode,
+                (seed as SecretOtp)?.OtpAuthUrl,
+                (seed as RadiusChallenge)?.Message,
+            },
+        };
+    }
+
+    /// <summary>
+    /// Sends a RemoteInvocationException's own error code (e.g. -10 for calls refused on web), and
+    /// runs afterRequest once a request is answered.
     /// </summary>
     private class UiJsonRpc : JsonRpc
     {
-        public UiJsonRpc(IJsonRpcMessageHandler handler) : base(handler)
+        private readonly Action _afterRequest;
+
+        public UiJsonRpc(IJsonRpcMessageHandler handler, Action afterRequest) : base(handler)
         {
+            _afterRequest = afterRequest;
+        }
+
+        protected override async ValueTask<JsonRpcMessage> DispatchRequestAsync(JsonRpcRequest request, TargetMethod targetMethod, CancellationToken cancellationToken)
+        {
+            var answer = await base.DispatchRequestAsync(request, targetMethod, cancellationToken).ConfigureAwait(false);
+            _afterRequest();
+            return answer;
         }
 
         protected override JsonRpcError.ErrorDetail CreateErrorDetails(JsonRpcRequest request, Exception exception)

@@ -17,6 +17,11 @@ public class FileSecureStorage : ISecureStorage
 
     public event Action? OnReload;
 
+    /// <summary>
+    /// Raised with the blob after each change the program makes (not after SaveFromBlob).
+    /// </summary>
+    public event Action<string>? OnChanged;
+
     public FileSecureStorage(string path)
     {
         _path = path;
@@ -110,10 +115,18 @@ public class FileSecureStorage : ISecureStorage
         lock (_lock)
         {
             _values = Serializer.ToObject<Dictionary<string, string>>(blob);
-            Save();
+            Save(false);
         }
         OnReload?.Invoke();
     }
 
-    private void Save() => File.WriteAllText(_path, Serializer.ToJson(_values));
+    private void Save(bool changed = true)
+    {
+        var blob = Serializer.ToJson(_values);
+        File.WriteAllText(_path, blob);
+        if (changed)
+        {
+            OnChanged?.Invoke(blob);
+        }
+    }
 }

@@ -16,7 +16,7 @@ public static class I18NHelper
 
         try
         {
-            var culture = CultureInfo.GetCultureInfo(locale.Replace('_', '-'));
+            var culture = CultureInfo.GetCultureInfo(locale.Replace('_', '-'), predefinedOnly: true);
             CultureInfo.DefaultThreadCurrentUICulture = culture;
             CultureInfo.CurrentUICulture = culture;
         }

@@ -13,6 +13,11 @@ public class SecureCertificate
     public string Id { get; set; } = string.Empty;
 
     /// <summary>
+    /// The certificate's subject name, shown to the user.
+    /// </summary>
+    public string Name { get; set; } = string.Empty;
+
+    /// <summary>
     /// The pin entered for the certificate, if any.
     /// </summary>
     public SecureString? Pin { get; set; }

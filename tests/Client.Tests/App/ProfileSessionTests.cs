@@ -49,11 +49,13 @@ public class ProfileSessionTests : ClientAppTestBase
     public async Task ReadyAppliesTheStoredSettingsAndSignsInWithTheConfiguredCredentials()
     {
         WriteCredentials();
-        var url = StartWithStandIns();
+        await CallAsync("setProvidedUrl", StartWithStandIns());
+        // The sign-in prompt is already there, and no state follows it, when ready asks for auto-login.
+        await StateAsync(s => Pending(s, "credentialsLogin") != null);
+        await Task.Delay(500);
         await CallAsync("ready", true, """{"settings/AutoSaml":"true","settings/NoIntroMessage":"true"}""");
         await StateAsync(s => s.GetProperty("settings").GetProperty("autoSaml").GetBoolean() && s.GetProperty("settings").GetProperty("noIntroMessage").GetBoolean());
 
-        await CallAsync("setProvidedUrl", url);
         await StateAsync(Up);
     }
 
@@ -65,10 +67,13 @@ public class ProfileSessionTests : ClientAppTestBase
         Assert.False((await CallAsync("validateUrl", "https://localhost/?idp=local")).GetProperty("result").GetBoolean());
         Assert.True((await CallAsync("validateUrl", url)).GetProperty("result").GetBoolean());
         Assert.Empty(_app.Sessions.Profiles);
+        // Another profile's sign-in prompt is left to the user.
+        await CallAsync("setProvidedUrl", url.Replace("/?", "/other/?"));
+        await StateAsync(s => Pending(s, "credentialsLogin") != null);
 
         Assert.True(Success(await CallAsync("setMimeUrl", url, true)));
         var state = await StateAsync(Up);
-        Assert.Equal(state.GetProperty("profiles")[0].GetProperty("id").GetString(), state.GetProperty("selectedProfile").GetString());
+        Assert.Equal(state.GetProperty("profiles")[1].GetProperty("id").GetString(), state.GetProperty("selectedProfile").GetString());
     }
 
     [Fact]
@@ -138,6 +143,20 @@ public class ProfileSessionTests : ClientAppTestBase
     }
 
     [Fact]
+    public async Task CancelLoginAtTheSecondFactorGoesBackToTheSignIn()
+    {
+        await SignInAsync(StartWithStandIns(), "bob");
+        await StateAsync(s => Pending(s, "onboardingOtpLogin") != null);
+
+        Assert.True(Success(await FreshCallAsync("cancelLogin")));
+
+        var login = Pending(await StateAsync(s => Pending(s, "onboardingOtpLogin") == null && Pending(s, "credentialsLogin") != null), "credentialsLogin")!.Value;
+        Assert.False(login.GetProperty("processing").GetBoolean());
+        Assert.True(Success(await CallAsync("loginCredentials", "alice", "alice-password")));
+        await StateAsync(Up);
+    }
+
+    [Fact]
     public async Task LogoutSignsOutOfTheControllerAndUndeploys()
     {
         var url = StartWithStandIns();
@@ -151,7 +170,9 @@ public class ProfileSessionTests : ClientAppTestBase
         await StateAsync(Up);
 
         await FreshCallAsync("logout");
-        await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "idle" && s.GetProperty("sites").GetArrayLength() == 0 && Pending(s, "credentialsLogin") != null);
+        // Alice's message of the day and gateway message go; only the sign-in is left.
+        await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "idle" && s.GetProperty("sites").GetArrayLength() == 0 &&
+            s.GetProperty("pendingActions").GetArrayLength() == 1 && Pending(s, "credentialsLogin") != null);
         await UntilAsync(() => _standIns.OfType<VpnDriverStub>().Single().Undeploys > 0);
         Assert.True(Success(await CallAsync("loginCredentials", "carol", "carol-password")));
     }

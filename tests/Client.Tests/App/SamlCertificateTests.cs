@@ -5,7 +5,6 @@ using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text.Json;
 using Client.Tests.Controller;
-using Shared.Client.Logic.Components.Ui.ProviderActions;
 using Stubs.Controller;
 using Xunit;
 
@@ -51,8 +50,10 @@ public class SamlCertificateTests : ClientAppTestBase
             // Added after the action listed the store: unknown until refreshed.
             Assert.False(Success(await CallAsync("loginCertificate", certificate.Thumbprint)));
             Assert.True(Success(await CallAsync("loginCertificateRefresh")));
-            var action = _app.StatusProvider.GetPendingConsumerActions().OfType<CertificateLoginAction>().Single();
-            Assert.Contains(action.Certificates, c => c.Id == certificate.Thumbprint);
+            // The state lists it with its name, for the user to pick.
+            bool Listed(JsonElement s) => Pending(s, "certificateLogin")!.Value.GetProperty("certificates").EnumerateArray()
+                .Any(c => c.GetProperty("id").GetString() == certificate.Thumbprint && c.GetProperty("name").GetString() == "alice");
+            await StateAsync(s => Pending(s, "certificateLogin") != null && Listed(s));
 
             Assert.True(Success(await CallAsync("loginCertificate", certificate.Thumbprint)));
             Assert.Equal("Office", (await SignedInAsync()).GetProperty("sites")[0].GetProperty("name").GetString());

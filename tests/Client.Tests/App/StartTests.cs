@@ -50,6 +50,19 @@ public class StartTests : ClientAppTestBase
     }
 
     [Fact]
+    public async Task AWebUiGetsTheStorageOnEachChangeAndReadyRestoresIt()
+    {
+        Start(isWeb: true);
+        await CallAsync("setAutoSaml", true);
+        var blob = (await NextAsync(m => m.TryGetProperty("method", out var n) && n.GetString() == "storedSettings")).GetProperty("params").GetProperty("blob").GetString();
+
+        File.Delete(Path.Combine(_data, "storage.json"));
+        Start(isWeb: true);
+        await CallAsync("ready", false, blob);
+        Assert.True((await StateAsync(_ => true)).GetProperty("settings").GetProperty("autoSaml").GetBoolean());
+    }
+
+    [Fact]
     public async Task SettingsAreKeptAndShowInTheNextState()
     {
         Start();
@@ -59,6 +72,11 @@ public class StartTests : ClientAppTestBase
 
         var state = await StateAsync(s => s.GetProperty("settings").GetProperty("locale").GetString() == "de-DE");
         Assert.True(state.GetProperty("settings").GetProperty("autoStart").GetBoolean());
+        // An unknown locale is ignored.
+        await CallAsync("setLocale", "fr_FR");
+        _notifications.Clear();
+        await CallAsync("setLocale", "xx-not-a-locale");
+        Assert.Equal("fr-FR", (await StateAsync(_ => true)).GetProperty("settings").GetProperty("locale").GetString());
         Assert.True(state.GetProperty("settings").GetProperty("pinCaching").GetBoolean());
         // A restart on the same data folder finds them.
         Assert.True(new ClientApp(_data, new AppSettings(), new NullVersionUpdateLogic()).AppSettings.AutoStart);
@@ -75,8 +93,12 @@ public class StartTests : ClientAppTestBase
         Assert.True((await CallAsync("loginCredentials", user, $"{user}-password")).GetProperty("result").GetProperty("success").GetBoolean());
         if (otp != null)
         {
-            // The on-boarding OTP the controller asks for is answered with loginMfaCode.
-            await StateAsync(s => s.GetProperty("pendingActions").EnumerateArray().Any(a => a.GetProperty("type").GetString() == "onboardingOtpLogin"));
+            // The on-boarding OTP the controller asks for is answered with loginMfaCode; a wrong
+            // RADIUS answer is shown and a new challenge asked for, which the right code answers.
+            var prompt = Pending(await StateAsync(s => Pending(s, "onboardingOtpLogin") != null), "onboardingOtpLogin")!.Value;
+            Assert.Equal("radiusChallenge", prompt.GetProperty("seed").GetProperty("kind").GetString());
+            Assert.False(Success(await CallAsync("loginMfaCode", "111111")));
+            await StateAsync(s => Pending(s, "onboardingOtpLogin")?.GetProperty("error").GetString() == "The one-time password is not valid.");
             Assert.True((await CallAsync("loginMfaCode", otp)).GetProperty("result").GetProperty("success").GetBoolean());
         }
 

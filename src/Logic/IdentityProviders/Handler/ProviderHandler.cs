@@ -192,6 +192,6 @@ public class ProviderHandler
     {
         using var store = new X509Store(StoreName.My, StoreLocation.CurrentUser);
         store.Open(OpenFlags.ReadOnly);
-        return store.Certificates.Where(c => c.HasPrivateKey).Select(c => new SecureCertificate { Id = c.Thumbprint }).ToList();
+        return store.Certificates.Where(c => c.HasPrivateKey).Select(c => new SecureCertificate { Id = c.Thumbprint, Name = c.GetNameInfo(X509NameType.SimpleName, false) }).ToList();
     }
 }
