@@ -705,7 +705,7 @@ namespace Shared.Proxy
             while (_keepConnecting)
             {
                 var err = site.Connect(p12, ca);
-                if (err == VpnErrorCode.None)
+                if (err == VpnErrorCode.None && site.Tunnel != 0)
                 {
                     Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
 

@@ -1,6 +1,8 @@
 namespace Client.Tests.Proxy;
 
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -33,8 +35,14 @@ public class ProxyTests
         var received = new List<object?>();
         driver.OnControlChannelMessageReceived += (_, message) => { lock (received) received.Add(message); };
 
+        // A gateway refusing the tunnel (bound, not listening) is marked dead; the site connects through the other.
+        using var refused = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        refused.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        var config = Config("job", gateway);
+        config.Sites[0].Gateways.Insert(0, new Gateway("refused", $"127.0.0.1:{((IPEndPoint)refused.LocalEndPoint!).Port}", "tcp", 1000));
+
         driver.Connect();
-        driver.SynchronizeSiteConfig(Config("job", gateway));
+        driver.SynchronizeSiteConfig(config);
 
         WaitFor(() => Snapshot(statuses).Contains("connected"));
         Assert.Equal(["connecting", "connected"], Snapshot(statuses).Where(s => s != "disconnected").Distinct());
