@@ -566,7 +566,7 @@ public class VpnProxySite
 
         foreach (string route in to_update)
         {
-            if (!routes.Exists(x => x.Equals(route)))
+            if (!routes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
             {
                 Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Route '{route}' was removed, removing from SdpProxy"));
                 if (excluded)

@@ -55,7 +55,7 @@ public class ProxyTests
         Assert.StartsWith("http://localhost:3198/sdp_proxy_pac_", os.Last.AutoConfigUrl);
 
         var tunnel = gateway.Connections.Single();
-        tunnel.SendRoutes(["172.16.0.0/12"]);
+        tunnel.SendRoutes(["172.16.0.0/12", "10.0.0.0/8"]);
         WaitFor(() => Routes(proxy).Contains("172.16.0.0/12"));
         tunnel.SendRoutes(["192.168.5.0/24"]);
         WaitFor(() => Routes(proxy).Contains("192.168.5.0/24") && !Routes(proxy).Contains("172.16.0.0/12"));
