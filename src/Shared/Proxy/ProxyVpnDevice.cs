@@ -743,7 +743,7 @@ namespace Shared.Proxy
                         }
                     }
 
-                    foreach (var route in site.ExcludedRoutes)
+                    foreach (var route in site.ExcludedRoutes.Concat(site.DynamicExcludedRoutes))
                     {
                         var ipAndMask = route.Split('/');
                         if ((ipAndMask[0].IndexOf(':') == -1 && site.Ip4 != null) ||

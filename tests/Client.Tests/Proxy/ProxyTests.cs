@@ -60,6 +60,8 @@ public class ProxyTests
         tunnel.SendRoutes(["192.168.5.0/24"]);
         WaitFor(() => Routes(proxy).Contains("192.168.5.0/24") && !Routes(proxy).Contains("172.16.0.0/12"));
         Assert.Contains("10.0.0.0/8", Routes(proxy));
+        tunnel.SendRoutes(["10.7.0.0/16"], true);
+        WaitFor(() => Routes(proxy, true).Contains("10.7.0.0/16"));
 
         // Both ways the message is too large for one packet even compressed.
         var big = Convert.ToBase64String(RandomNumberGenerator.GetBytes(90_000));
@@ -77,6 +79,7 @@ public class ProxyTests
         WaitFor(() => Snapshot(statuses).LastOrDefault() == "connected");
         Assert.Equal("disconnected", Snapshot(statuses)[0]);
         Assert.NotEqual(id, proxy.Gateways.Values.Single().Id);
+        WaitFor(() => Routes(proxy, true).Contains("10.7.0.0/16"));
 
         driver.UnDeploy();
         Assert.Empty(proxy.Gateways);
@@ -218,10 +221,10 @@ public class ProxyTests
     private static SdpProxyWrapper.ProxyState ProxyOf(string site) =>
         SdpProxyWrapper.Proxies.Single(p => { lock (p) return p.Gateways.Values.Any(g => g.Name == site); });
 
-    private static List<string> Routes(SdpProxyWrapper.ProxyState proxy)
+    private static List<string> Routes(SdpProxyWrapper.ProxyState proxy, bool excluded = false)
     {
         lock (proxy)
-            return proxy.Routes.Select(r => r.Ip + "/" + r.Mask).ToList();
+            return (excluded ? proxy.ExcludedRoutes : proxy.Routes).Select(r => r.Ip + "/" + r.Mask).ToList();
     }
 
     private static List<T> Snapshot<T>(List<T> list)
