@@ -137,6 +137,7 @@ public static class SdpProxyWrapper
             if (routes(p).Contains(route))
                 return;
             routes(p).Add(route);
+            p.Log(LogLevel.Info, $"{(routes(p) == p.Routes ? "Route" : "Excluded route")} {route.Ip}/{route.Mask} added to gateway {route.SiteId}");
         }
         p.PacChanged();
     }
@@ -147,6 +148,7 @@ public static class SdpProxyWrapper
         {
             if (!routes(p).Remove(route))
                 return;
+            p.Log(LogLevel.Info, $"{(routes(p) == p.Routes ? "Route" : "Excluded route")} {route.Ip}/{route.Mask} removed from gateway {route.SiteId}");
         }
         p.PacChanged();
     }
