@@ -3,6 +3,7 @@ namespace Shared.Client.App;
 using Shared.Client.App.Connection.LiveApps.Contract.OutgoingContracts;
 using Shared.Client.App.Contracts;
 using Shared.Client.Logic.Components.Profiles;
+using Shared.Proxy;
 
 /// <summary>
 /// Client settings shared with the UI.
@@ -23,4 +24,6 @@ public class AppSettings
     public string VpnDriverEndpoint { get; set; } = "127.0.0.1:47100";
     /// <summary>Deploy sites to the built-in proxy driver instead of the VPN driver.</summary>
     public bool UseProxyDriver { get; set; }
+    /// <summary>The OS proxy settings that the proxy driver points at its PAC while signed in and restores at logout.</summary>
+    public IProxyAutoConfig ProxyAutoConfig { get; set; } = new NullProxyAutoConfig();
 }

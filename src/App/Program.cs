@@ -3,6 +3,7 @@ namespace Shared.Client.App;
 using Shared.Base.Types;
 using Shared.Client.App.Connection.LiveApps.Contract.OutgoingContracts;
 using Shared.Debug;
+using Shared.Proxy;
 
 public static class Program
 {
@@ -31,6 +32,10 @@ public static class Program
             }
         }
         appSettings.ClientType = isWeb ? ClientType.Web : ClientType.Desktop;
+        if (appSettings.UseProxyDriver)
+        {
+            appSettings.ProxyAutoConfig = new OsProxySettings(Path.Combine(dataDirectory, "os-proxy.json"));
+        }
 
         var logDirectory = Path.Combine(dataDirectory, "logs");
         Directory.CreateDirectory(logDirectory);

@@ -57,7 +57,7 @@ public class SessionLogicFactory
         var loginApi = new ControllerLoginApi(controllerApi, certificateProvider, _secureStorage, tokenProvider, false);
         var siteStatusProvider = new SiteStatusProvider(tokenProvider, certificateProvider);
         IVpnDriver vpnDriver = _appSettings.UseProxyDriver
-            ? new ProxyVpnDriver(new NullProxyAutoConfig())
+            ? new ProxyVpnDriver(_appSettings.ProxyAutoConfig)
             : new RpcVpnDriver(new LocalTextCommunicationFactory(_appSettings.VpnDriverEndpoint));
         var vpnDriverLogic = new VpnDriverLogic(vpnDriver, new RetryTimer(VpnDriverRetrySeconds, RetryTimer.Behavior.Inactive), siteStatusProvider, certificateProvider);
 
