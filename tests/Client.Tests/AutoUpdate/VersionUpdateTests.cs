@@ -73,13 +73,19 @@ public class VersionUpdateTests : IDisposable
     }
 
     [Fact]
-    public async Task AWrongChecksumDeletesTheInstaller()
+    public async Task AWrongChecksumDeletesTheInstallerAndTheNextOfferDownloadsItAgain()
     {
         await TriggerAsync("#sha256=00");
 
         Assert.Equal([UpdateClientState.Downloading], _states);
         Assert.False(File.Exists(_file));
         Assert.False(Logic.HasPendingVersionUpdate());
+
+        await TriggerAsync("#sha256=" + Convert.ToHexString(SHA256.HashData(_body)));
+
+        Assert.Equal(2, _gets);
+        Assert.Equal(UpdateClientState.Complete, _states[^1]);
+        Assert.Equal(_body, File.ReadAllBytes(_file));
     }
 
     [Fact]

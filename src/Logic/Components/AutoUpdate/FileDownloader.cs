@@ -66,7 +66,7 @@ public class FileDownloader
 
         try
         {
-            if (_lastETag != null)
+            if (_lastETag != null && File.Exists(filePath))
             {
                 // Only download headers, compare it to existing file, and skip download if it exists
                 Log.Info($"We already have a file with ETag: {_lastETag}. Downloading file headers only to compare tags.");
