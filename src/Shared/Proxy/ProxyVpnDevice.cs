@@ -705,7 +705,7 @@ namespace Shared.Proxy
             while (_keepConnecting)
             {
                 var err = site.Connect(p12, ca);
-                if (err == VpnErrorCode.None)
+                if (err == VpnErrorCode.None && site.Tunnel != 0)
                 {
                     Log.Info("Site '" + site.Name + "' connected. Registering in SdpProxy");
 
@@ -743,7 +743,7 @@ namespace Shared.Proxy
                         }
                     }
 
-                    foreach (var route in site.ExcludedRoutes)
+                    foreach (var route in site.ExcludedRoutes.Concat(site.DynamicExcludedRoutes))
                     {
                         var ipAndMask = route.Split('/');
                         if ((ipAndMask[0].IndexOf(':') == -1 && site.Ip4 != null) ||

@@ -1,6 +1,8 @@
 namespace Client.Tests.Proxy;
 
 using System.IO.Compression;
+using System.Net;
+using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Security.Cryptography.X509Certificates;
 using System.Text;
@@ -33,8 +35,14 @@ public class ProxyTests
         var received = new List<object?>();
         driver.OnControlChannelMessageReceived += (_, message) => { lock (received) received.Add(message); };
 
+        // A gateway refusing the tunnel (bound, not listening) is marked dead; the site connects through the other.
+        using var refused = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+        refused.Bind(new IPEndPoint(IPAddress.Loopback, 0));
+        var config = Config("job", gateway);
+        config.Sites[0].Gateways.Insert(0, new Gateway("refused", $"127.0.0.1:{((IPEndPoint)refused.LocalEndPoint!).Port}", "tcp", 1000));
+
         driver.Connect();
-        driver.SynchronizeSiteConfig(Config("job", gateway));
+        driver.SynchronizeSiteConfig(config);
 
         WaitFor(() => Snapshot(statuses).Contains("connected"));
         Assert.Equal(["connecting", "connected"], Snapshot(statuses).Where(s => s != "disconnected").Distinct());
@@ -47,11 +55,13 @@ public class ProxyTests
         Assert.StartsWith("http://localhost:3198/sdp_proxy_pac_", os.Last.AutoConfigUrl);
 
         var tunnel = gateway.Connections.Single();
-        tunnel.SendRoutes(["172.16.0.0/12"]);
+        tunnel.SendRoutes(["172.16.0.0/12", "10.0.0.0/8"]);
         WaitFor(() => Routes(proxy).Contains("172.16.0.0/12"));
         tunnel.SendRoutes(["192.168.5.0/24"]);
         WaitFor(() => Routes(proxy).Contains("192.168.5.0/24") && !Routes(proxy).Contains("172.16.0.0/12"));
         Assert.Contains("10.0.0.0/8", Routes(proxy));
+        tunnel.SendRoutes(["10.7.0.0/16"], true);
+        WaitFor(() => Routes(proxy, true).Contains("10.7.0.0/16"));
 
         // Both ways the message is too large for one packet even compressed.
         var big = Convert.ToBase64String(RandomNumberGenerator.GetBytes(90_000));
@@ -69,6 +79,7 @@ public class ProxyTests
         WaitFor(() => Snapshot(statuses).LastOrDefault() == "connected");
         Assert.Equal("disconnected", Snapshot(statuses)[0]);
         Assert.NotEqual(id, proxy.Gateways.Values.Single().Id);
+        WaitFor(() => Routes(proxy, true).Contains("10.7.0.0/16"));
 
         driver.UnDeploy();
         Assert.Empty(proxy.Gateways);
@@ -210,10 +221,10 @@ public class ProxyTests
     private static SdpProxyWrapper.ProxyState ProxyOf(string site) =>
         SdpProxyWrapper.Proxies.Single(p => { lock (p) return p.Gateways.Values.Any(g => g.Name == site); });
 
-    private static List<string> Routes(SdpProxyWrapper.ProxyState proxy)
+    private static List<string> Routes(SdpProxyWrapper.ProxyState proxy, bool excluded = false)
     {
         lock (proxy)
-            return proxy.Routes.Select(r => r.Ip + "/" + r.Mask).ToList();
+            return (excluded ? proxy.ExcludedRoutes : proxy.Routes).Select(r => r.Ip + "/" + r.Mask).ToList();
     }
 
     private static List<T> Snapshot<T>(List<T> list)
