@@ -67,6 +67,7 @@ public class FileSecureStorage : ISecureStorage
     public string? FetchNextCaCertificate(string host) => Get(NextCaKey + host);
     public void StoreNextCaCertificate(string host, string certificate) => Set(NextCaKey + host, certificate);
     public string? FetchCaCertificate(string host, bool throwIfNotStoredInSystem) => Get(CaKey + host);
+    public void StoreCaCertificate(string host, string certificate) => Set(CaKey + host, certificate);
     public string? FetchClientCertificate(string storageName) => Get(CertificateKey + storageName);
     public void StoreClientCertificate(string storageName, string certificate) => Set(CertificateKey + storageName, certificate);
     public void RemoveClientCertificate(string storageName) => Set(CertificateKey + storageName, null);

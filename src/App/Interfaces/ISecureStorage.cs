@@ -9,6 +9,7 @@ public interface ISecureStorage
     string? FetchNextCaCertificate(string host);
     void MigrateNextCaCertificate(string host, string existingPrefix, string newPrefix);
     string? FetchCaCertificate(string host, bool throwIfNotStoredInSystem);
+    void StoreCaCertificate(string host, string certificate);
     void StoreNextCaCertificate(string host, string certificate);
     string? FetchClientCertificate(string storageName);
     void StoreClientCertificate(string storageName, string certificate);

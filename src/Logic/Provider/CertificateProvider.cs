@@ -106,6 +106,16 @@ namespace Shared.Client.Logic.Provider
         }
 
         /// <summary>
+        /// Keeps the controller's CA, once verified, for its host: RetrieveCaCertificate prefers it
+        /// from then on.
+        /// </summary>
+        public void StoreCaCertificate(ControllerUrl controllerUrl, string caCertificate)
+        {
+            Log.Info($"Storing the CA certificate of '{controllerUrl.Url.Host}'.");
+            _secureStorage.StoreCaCertificate(controllerUrl.Url.Host, caCertificate);
+        }
+
+        /// <summary>
         /// Only the VPN certificate is per-login; the CA certificate stays set.
         /// </summary>
         public void CleanLoginTokens()

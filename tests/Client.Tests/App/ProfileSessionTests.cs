@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using Client.Tests.Controller;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Stubs.Controller;
 using Stubs.VpnDriver;
 using Xunit;
 
@@ -154,6 +155,25 @@ public class ProfileSessionTests : ClientAppTestBase
         await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "idle" && s.GetProperty("sites").GetArrayLength() == 0 && Pending(s, "credentialsLogin") != null);
         await UntilAsync(() => _standIns.OfType<VpnDriverStub>().Single().Undeploys > 0);
         Assert.True(Success(await CallAsync("loginCredentials", "carol", "carol-password")));
+    }
+
+    [Fact]
+    public async Task TheCheckedCaIsKeptSoTheStoredNextCaTakesOverWhenTheControllerChangedIt()
+    {
+        var url = StartWithStandIns();
+        await SignInAsync(url);
+        await StateAsync(Up);
+        await UntilAsync(() => _app.SecureStorage.Get("nextCa/localhost") != null);
+        // The controller now presents its next CA on the same address; the next sign-in connects anew.
+        var controller = _standIns.OfType<ControllerHarness>().Single();
+        controller.Stub.Dispose();
+        controller.Stub = ControllerStub.Start(Path.Combine(controller.Dir, "users.json"), controller.StateDir, new Uri(url).Port, serveNextCa: true);
+        await FreshCallAsync("logout");
+        await StateAsync(s => Pending(s, "credentialsLogin") != null);
+
+        Assert.True(Success(await CallAsync("loginCredentials", "alice", "alice-password")));
+        await StateAsync(Up);
+        Assert.Contains(controller.Stub.CaFingerprint, File.ReadAllText(Path.Combine(_data, "profiles.json")));
     }
 
     [Fact]

@@ -17,6 +17,7 @@ public sealed class MemorySecureStorage : ISecureStorage
     public void MigrateNextCaCertificate(string host, string existingPrefix, string newPrefix) => Ca[host] = NextCa[host];
     public string? FetchCaCertificate(string host, bool throwIfNotStoredInSystem) => Ca.GetValueOrDefault(host);
     public void StoreNextCaCertificate(string host, string certificate) => NextCa[host] = certificate;
+    public void StoreCaCertificate(string host, string certificate) => Ca[host] = certificate;
     public string? FetchClientCertificate(string storageName) => Clients.GetValueOrDefault(storageName);
     public void StoreClientCertificate(string storageName, string certificate) => Clients[storageName] = certificate;
     public void RemoveClientCertificate(string storageName) => Clients.Remove(storageName);

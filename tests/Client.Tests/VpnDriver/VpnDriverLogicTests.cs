@@ -185,6 +185,7 @@ public sealed class VpnDriverLogicTests : IDisposable
         public void MigrateNextCaCertificate(string host, string existingPrefix, string newPrefix) => throw new NotSupportedException();
         public string? FetchCaCertificate(string host, bool throwIfNotStoredInSystem) => throw new NotSupportedException();
         public void StoreNextCaCertificate(string host, string certificate) => throw new NotSupportedException();
+        public void StoreCaCertificate(string host, string certificate) => throw new NotSupportedException();
         public void StoreClientCertificate(string storageName, string certificate) => throw new NotSupportedException();
         public void RemoveClientCertificate(string storageName) => throw new NotSupportedException();
         public void Wipe() => throw new NotSupportedException();

@@ -208,9 +208,16 @@ public class SessionLogic : ISessionLogic
 
     private void InitializeController()
     {
-        _loginApi.InitializeController(new ControllerUrl(Profile.ControllerUrl), Profile.CaFingerprint, Profile.IdentityProviderName,
-            Profile.NextCaFingerprint!, out var identityProvider, out _, out var fingerprint);
+        var controllerUrl = new ControllerUrl(Profile.ControllerUrl);
+        _loginApi.InitializeController(controllerUrl, Profile.CaFingerprint, Profile.IdentityProviderName,
+            Profile.NextCaFingerprint!, out var identityProvider, out var newCertificate, out var fingerprint);
         Profile.IdentityProvider = identityProvider;
+        // A CA fetched from the controller and checked against the fingerprint is kept for later starts.
+        if (newCertificate != null)
+        {
+            _certificateProvider.StoreCaCertificate(controllerUrl, newCertificate);
+        }
+
         // The controller's CA matched the next fingerprint: the collective has moved to it.
         if (fingerprint != null && !fingerprint.Equals(Profile.CaFingerprint, StringComparison.OrdinalIgnoreCase))
         {

@@ -20,6 +20,8 @@ public interface ICertificateProvider
 
     void RetrieveNextCaCertificate(ControllerUrl controllerUrl, ICaCertificateFetcher fetcher);
 
+    void StoreCaCertificate(ControllerUrl controllerUrl, string caCertificate);
+
     bool RetrieveVpnCertificate(IVpnCertificateFetcher fetcher, ISecureStorage storage, string storageName);
 
     SpaConfig GetSpa(EntitlementToken entitlementToken);
