@@ -1,6 +1,7 @@
 // Stand-in for a gateway's control-channel logic with one client (JSON-RPC, one message per
-// text): checks the tokens of login and update-tokens, and raises the remedy the controller
-// stand-in's data file sets on the user's site ("remedy"), and sends its "apps" at login. Written for this project.
+// text): checks the tokens of login and update-tokens, logs and keeps the sites unreachable-sites
+// names, raises the remedy the controller stand-in's data file sets on the user's site ("remedy"),
+// and sends its "apps" at login. Written for this project.
 namespace Stubs.Gateway;
 
 using System.Buffers.Text;
@@ -36,6 +37,9 @@ public sealed class GatewayControlChannel
     // The payload of the claims token the client last logged in or updated with.
     public JsonObject? Claims => _claims;
 
+    // The sites of each unreachable-sites the client sent, in order.
+    public List<string> UnreachableSites { get; } = new();
+
     // A message from the client: a request gets its answer, an answer completes the call it answers.
     public void Receive(string text)
     {
@@ -54,7 +58,9 @@ public sealed class GatewayControlChannel
         }
         var id = message["id"]?.DeepClone();
         var (code, error) = Handle(method, message["params"] as JsonObject);
-        Console.Error.WriteLine($"gateway {_siteId}: {method}: {error ?? "ok"}");
+        // unreachable-sites is logged with the sites it names.
+        var sites = method == "unreachable-sites" ? $" {message["params"]?["sites"]?.ToJsonString()}" : "";
+        Console.Error.WriteLine($"gateway {_siteId}: {method}: {error ?? "ok"}{sites}");
         if (id != null)
         {
             Send(new JsonObject { ["jsonrpc"] = "2.0", ["id"] = id, [code == null ? "result" : "error"] = code == null ? true : new JsonObject { ["code"] = code, ["message"] = error } });
@@ -108,7 +114,12 @@ public sealed class GatewayControlChannel
                 _entitlement = entitlement ?? _entitlement;
                 return (null, null);
             case "unreachable-sites":
-                return _claims == null ? (NoSession, "No session") : (null, null);
+                if (_claims == null)
+                {
+                    return (NoSession, "No session");
+                }
+                UnreachableSites.Add(parameters?["sites"]?.ToJsonString() ?? "");
+                return (null, null);
             default:
                 return (-32601, $"Method '{method}' not found");
         }

@@ -219,11 +219,12 @@ public sealed class VpnDriverStub : IDisposable
         public void Notify(string method, JsonNode? parameters) =>
             Send(new JsonObject { ["jsonrpc"] = "2.0", ["method"] = method, ["params"] = parameters });
 
-        // The tunnel comes up on the site's heaviest gateway: connecting, then connected.
+        // The tunnel comes up on the site's heaviest gateway: connecting, then connected; a site
+        // without a gateway has no tunnel and is reported disconnected.
         public void ConnectSite(string siteId)
         {
             var gateway = Sites[siteId]["gateways"]?.AsArray().MaxBy(g => g?["weight"]?.GetValue<int>() ?? 0);
-            foreach (var status in new[] { "connecting", "connected" })
+            foreach (var status in gateway == null ? ["disconnected"] : new[] { "connecting", "connected" })
             {
                 lock (_statuses)
                 {

@@ -63,6 +63,25 @@ public class RemedyTests : ClientAppTestBase
     }
 
     [Fact]
+    public async Task ASiteThatIsDownIsNamedOnceToTheLoggedInSitesGateway()
+    {
+        var url = StartWithStandIns();
+        // alice's second site has no gateway: the driver reports it down.
+        EditData("\"sites\":[{\"id\"", "\"sites\":[{\"name\":\"Lab\",\"gateways\":[]},{\"id\"");
+        await CallAsync("setProvidedUrl", url);
+        await StateAsync(s => Pending(s, "credentialsLogin") != null);
+        Assert.True(Success(await CallAsync("loginCredentials", "alice", "alice-password")));
+
+        await StateAsync(s => Pending(s, "displayMessage") != null && s.GetProperty("sites").GetArrayLength() == 2);
+        for (var i = 0; i < 200 && Gateway.UnreachableSites.Count == 0; i++)
+        {
+            await Task.Delay(50);
+        }
+        await Task.Delay(500);
+        Assert.Equal(["[\"Lab\"]"], Gateway.UnreachableSites);
+    }
+
+    [Fact]
     public async Task AWrongOtpKeepsThePromptWithItsError()
     {
         var id = await SignInAsync("otp-authentication", "mfa");

@@ -27,6 +27,7 @@ public class SiteControlChannels
     private readonly ControllerLogic _controllerLogic;
     private readonly Func<string, IControlChannelRemedyEvents> _createRemedyEvents;
     private readonly Dictionary<string, SiteChannel> _channels = new();
+    private string[] _unreachableSites = [];
 
     /// <summary>
     /// createRemedyEvents gives the receiver of a site's gateway calls.
@@ -74,8 +75,21 @@ public class SiteControlChannels
     }
 
     /// <summary>
+    /// The deployed sites the driver reports down; each logged-in site's gateway is told them
+    /// (unreachable-sites) once per change.
+    /// </summary>
+    public void SetUnreachableSites(IEnumerable<string> siteIds)
+    {
+        lock (_channels)
+        {
+            _unreachableSites = siteIds.Order().ToArray();
+        }
+    }
+
+    /// <summary>
     /// Once per session pass: acts on the gateways' answers and sends the tokens that changed
-    /// since the last login or update (a new login when the last one failed).
+    /// since the last login or update (a new login when the last one failed), then the unreachable
+    /// sites that changed since the last sent.
     /// </summary>
     public void Process()
     {
@@ -98,6 +112,11 @@ public class SiteControlChannels
                     {
                         Login(siteId, site);
                     }
+                }
+                else if (site.LoggedIn && !site.UnreachableSites.SequenceEqual(_unreachableSites))
+                {
+                    site.UnreachableSites = _unreachableSites;
+                    site.Client.BeginSendUnreachableSites(_unreachableSites);
                 }
             }
         }
@@ -200,5 +219,6 @@ public class SiteControlChannels
         public ClaimsToken? Claims { get; set; }
         public DeviceClaimsToken? DeviceClaims { get; set; }
         public string? Entitlement { get; set; }
+        public string[] UnreachableSites { get; set; } = [];
     }
 }

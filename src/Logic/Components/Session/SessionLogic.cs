@@ -300,7 +300,8 @@ public class SessionLogic : ISessionLogic
 
     /// <summary>
     /// Follows the sites the driver reports: a site going up or down calls HandleSiteStateChanged,
-    /// and the session is unavailable from the moment all its sites are down.
+    /// the control channels learn the sites that are down, and the session is unavailable from the
+    /// moment all its sites are down.
     /// </summary>
     private void UpdateSites(Time currentTime)
     {
@@ -320,6 +321,7 @@ public class SessionLogic : ISessionLogic
             HandleSiteStateChanged(site, SiteState.Disconnected);
         }
 
+        _controlChannels?.SetUnreachableSites(statuses.Where(s => s.Value.SiteState == SiteState.Disconnected).Select(s => s.Key));
         if (statuses.Count > 0 && statuses.Values.All(s => s.SiteState == SiteState.Disconnected))
         {
             if (UnavailableAt == DateTimeOffset.MinValue) UnavailableAt = currentTime.ToDateTimeOffset();
