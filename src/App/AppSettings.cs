@@ -23,4 +23,6 @@ public class AppSettings
     public string VpnDriverEndpoint { get; set; } = "127.0.0.1:47100";
     /// <summary>Deploy sites to the built-in proxy driver instead of the VPN driver.</summary>
     public bool UseProxyDriver { get; set; }
+    /// <summary>Local address the controller connections are bound to; null lets the system choose.</summary>
+    public string? SourceAddress { get; set; }
 }

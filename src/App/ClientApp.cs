@@ -49,7 +49,7 @@ public class ClientApp
         versionUpdateLogic ??= new ClientVersionUpdateLogic(settingsManager, Path.Combine(dataDirectory, "updates"));
         StatusProvider = new StatusProvider(new SetupLogic(setup, Sessions, settingsManager), logPackageHandler, settingsManager, SecureStorage, systemInformation,
             versionUpdateLogic, appSettings, Sessions);
-        SessionCollectionLogic = new SessionCollectionLogic(new SessionLogicFactory(appSettings, SecureStorage, systemInformation, new OverrideSrcIpProvider(), setup, Sessions, logPackageHandler, versionUpdateLogic), Sessions, new ClientIdleLogic());
+        SessionCollectionLogic = new SessionCollectionLogic(new SessionLogicFactory(appSettings, SecureStorage, systemInformation, new OverrideSrcIpProvider { OverrideSrcIp = appSettings.SourceAddress }, setup, Sessions, logPackageHandler, versionUpdateLogic), Sessions, new ClientIdleLogic());
         StatusProvider.SessionCollectionLogic = SessionCollectionLogic;
         IncomingContractLogic = new EmpowerIncomingContractLogic(StatusProvider, Sessions);
         StatusProvider.OnSendCurrentState += AutoLogin;

@@ -6,7 +6,7 @@ using Shared.Debug;
 
 public static class Program
 {
-    private const string Usage = "Options: --data DIR (default ./data), --vpn-driver HOST:PORT, --proxy-driver, --web";
+    private const string Usage = "Options: --data DIR (default ./data), --vpn-driver HOST:PORT, --proxy-driver, --source-address ADDR, --web";
 
     /// <summary>
     /// Serves the user interface on standard input and output until it asks to quit or closes
@@ -24,6 +24,7 @@ public static class Program
                 case "--data" when i + 1 < args.Length: dataDirectory = args[++i]; break;
                 case "--vpn-driver" when i + 1 < args.Length: appSettings.VpnDriverEndpoint = args[++i]; break;
                 case "--proxy-driver": appSettings.UseProxyDriver = true; break;
+                case "--source-address" when i + 1 < args.Length: appSettings.SourceAddress = args[++i]; break;
                 case "--web": isWeb = true; break;
                 default:
                     Console.Error.WriteLine($"Unknown option '{args[i]}'. {Usage}");

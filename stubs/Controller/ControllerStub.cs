@@ -291,6 +291,7 @@ public sealed class ControllerStub : IDisposable
             ["clientIp"] = clientIp,
             ["claims"] = new JsonArray(),
         };
+        Console.Error.WriteLine($"controller: {username} signed in from {clientIp}");
         return (200, new { claimsToken = ClaimsToken(user, claims, null), onBoardingCookie = cookie });
     }
 

@@ -31,10 +31,11 @@ public abstract class ClientAppTestBase : IAsyncDisposable
     protected Exception? _processingError;
     protected readonly List<IDisposable> _standIns = new();
     protected IVersionUpdateLogic _versionUpdateLogic = new NullVersionUpdateLogic();
+    protected string? _sourceAddress;
 
     protected void Start(bool isWeb = false, string vpnDriverEndpoint = "127.0.0.1:47100")
     {
-        _app = new ClientApp(_data, new AppSettings { ClientType = isWeb ? ClientType.Web : ClientType.Desktop, VpnDriverEndpoint = vpnDriverEndpoint },
+        _app = new ClientApp(_data, new AppSettings { ClientType = isWeb ? ClientType.Web : ClientType.Desktop, VpnDriverEndpoint = vpnDriverEndpoint, SourceAddress = _sourceAddress },
             _versionUpdateLogic);
         var (ui, program) = FullDuplexStream.CreatePair();
         _app.Serve(program, program, isWeb);

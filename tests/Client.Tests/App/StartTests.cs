@@ -69,6 +69,7 @@ public class StartTests : ClientAppTestBase
     [InlineData("bob", "654321", "Lab")]
     public async Task AProfileUrlAndCredentialsSignInWithTheSitesUp(string user, string? otp, string site)
     {
+        _sourceAddress = "127.0.0.2";
         await CallAsync("setProvidedUrl", StartWithStandIns());
         await StateAsync(s => s.GetProperty("pendingActions").EnumerateArray().Any(a => a.GetProperty("type").GetString() == "credentialsLogin"));
 
@@ -85,6 +86,8 @@ public class StartTests : ClientAppTestBase
         var shown = Assert.Single(state.GetProperty("sites").EnumerateArray());
         Assert.Equal((site, "connected"), (shown.GetProperty("name").GetString(), shown.GetProperty("state").GetString()));
         Assert.DoesNotContain(state.GetProperty("pendingActions").EnumerateArray(), a => a.GetProperty("type").GetString() == "onboardingOtpLogin");
+        // The controller saw the sign-in come from the source address.
+        Assert.Equal("127.0.0.2", (string?)((GatewayRelay)_standIns.OfType<VpnDriverStub>().Single().GatewayRelay!)[site].Claims!["clientIp"]);
     }
 
     [Fact]
