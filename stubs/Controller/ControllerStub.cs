@@ -292,7 +292,13 @@ public sealed class ControllerStub : IDisposable
             ["claims"] = new JsonArray(),
         };
         Console.Error.WriteLine($"controller: {username} signed in from {clientIp}");
-        return (200, new { claimsToken = ClaimsToken(user, claims, null), onBoardingCookie = cookie });
+        return (200, new
+        {
+            claimsToken = ClaimsToken(user, claims, null),
+            onBoardingCookie = cookie,
+            inactivityTimeoutMinutes = (int?)data["inactivityTimeoutMinutes"],
+            networkInactivityTimeoutEnabled = (bool?)data["networkInactivityTimeoutEnabled"] ?? false,
+        });
     }
 
     /// <summary>

@@ -146,6 +146,8 @@ public class ProfileSessionTests : ClientAppTestBase
         var dataFile = Path.Combine(_standIns.OfType<ControllerHarness>().Single().Dir, "users.json");
         var data = JsonNode.Parse(File.ReadAllText(dataFile))!;
         data["userLimit"] = 1;
+        data["inactivityTimeoutMinutes"] = 1;
+        data["networkInactivityTimeoutEnabled"] = true;
         data["users"]![2]!["sites"] = data["users"]![0]!["sites"]!.DeepClone();
         File.WriteAllText(dataFile, data.ToJsonString());
         await SignInAsync(url);
@@ -155,6 +157,12 @@ public class ProfileSessionTests : ClientAppTestBase
         await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "idle" && s.GetProperty("sites").GetArrayLength() == 0 && Pending(s, "credentialsLogin") != null);
         await UntilAsync(() => _standIns.OfType<VpnDriverStub>().Single().Undeploys > 0);
         Assert.True(Success(await CallAsync("loginCredentials", "carol", "carol-password")));
+        await StateAsync(Up);
+
+        // The first logout notification is the program's own sign-out (the driver reports two idle minutes).
+        _standIns.OfType<VpnDriverStub>().Single().SendNetworkIdleStatus(120);
+        var logout = await NextAsync(m => m.TryGetProperty("method", out var n) && n.GetString() == "logout");
+        Assert.Equal("You were signed out after a period of inactivity.", logout.GetProperty("params").GetProperty("error").GetString());
     }
 
     [Fact]

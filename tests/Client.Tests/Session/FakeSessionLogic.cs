@@ -30,6 +30,7 @@ public class FakeSessionLogic(Profile profile) : ISessionLogic
     public IReadOnlyDictionary<string, SiteState> SiteStates { get; } = new Dictionary<string, SiteState>();
     public TimeSpan? InactivityTimeout { get; set; }
     public DateTimeOffset LastActivity { get; set; }
+    public event LogoutDelegate? OnLogout { add { } remove { } }
 
     public void LogExtraInfo(string systemTempDir) { }
     public Task ProcessAsync(Time currentTime) { Calls.Add("process"); return Task.CompletedTask; }

@@ -5,6 +5,7 @@ using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Controller.Contracts;
 using Shared.Client.Logic.Components.Profiles;
 using Shared.Client.Logic.Components.Sites.Types;
+using Shared.Client.Logic.Components.Ui;
 using Shared.Client.Logic.Components.Ui.Interfaces;
 using Shared.Client.Logic.Provider.Interfaces;
 using Shared.Client.Logic.Components.Ui.Types;
@@ -37,6 +38,11 @@ public interface ISessionLogic : IAsyncDisposable
     /// </summary>
     TimeSpan? InactivityTimeout { get; }
     DateTimeOffset LastActivity { get; }
+
+    /// <summary>
+    /// Raised when the session signs itself out (the controller's sign-out, inactivity), with the error to show.
+    /// </summary>
+    event LogoutDelegate? OnLogout;
 
     void LogExtraInfo(string systemTempDir);
     Task ProcessAsync(Time currentTime);

@@ -101,6 +101,8 @@ public class SessionLogic : ISessionLogic
     public IReadOnlyDictionary<string, SiteState> SiteStates { get; private set; } = new Dictionary<string, SiteState>();
     public DateTimeOffset LastActivity { get; private set; } = DateTimeOffset.Now;
 
+    public event LogoutDelegate? OnLogout;
+
     public TimeSpan? InactivityTimeout =>
         _tokenProvider.AuthenticationData?.InactivityTimeoutMinutes is > 0 and int minutes ? TimeSpan.FromMinutes(minutes) : null;
 
@@ -352,7 +354,8 @@ public class SessionLogic : ISessionLogic
     }
 
     /// <summary>
-    /// Shows signed out at once; the controller sign-out and clean-up run on the next pass.
+    /// Shows signed out at once; the controller sign-out and clean-up run on the next pass. Only the
+    /// program's own sign-outs come with an error message, and only they raise OnLogout.
     /// </summary>
     public void Logout(bool removeCredentials, ErrorMessage? errorMessage)
     {
@@ -367,6 +370,10 @@ public class SessionLogic : ISessionLogic
 
         _loginAction = null;
         _logoutPending = true;
+        if (errorMessage != null)
+        {
+            OnLogout?.Invoke(removeCredentials, errorMessage);
+        }
     }
 
     private async Task SignOutAsync()

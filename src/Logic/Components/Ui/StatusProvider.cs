@@ -197,6 +197,7 @@ namespace Shared.Client.Logic.Components.Ui
                 ActionCenter.OnSendWeblink -= NotifyOnSendWeblink;
                 ActionCenter.OnSendSamlLink -= NotifyOnSendSamlLink;
                 ActionCenter.OnSendCurrentState -= SendCurrentState;
+                CurrentSessionLogic.OnLogout -= NotifyOnLogout;
             }
 
             // Never null: it falls back to the default handler, which the new session never raised
@@ -224,6 +225,8 @@ namespace Shared.Client.Logic.Components.Ui
             sessionLogic.ActionCenter.OnSendWeblink += NotifyOnSendWeblink;
             sessionLogic.ActionCenter.OnSendSamlLink += NotifyOnSendSamlLink;
             sessionLogic.ActionCenter.OnSendCurrentState += SendCurrentState;
+            // The current session's own sign-outs (not the interface's Logout) go to the interface.
+            sessionLogic.OnLogout += NotifyOnLogout;
         }
 
         public void SendCurrentState()
@@ -535,6 +538,12 @@ namespace Shared.Client.Logic.Components.Ui
         {
             Log.Trace("[NotifyOnSendWeblink]");
             OnSendWeblink?.Invoke(url);
+        }
+
+        private void NotifyOnLogout(bool clearCredentials, ErrorMessage errorMessage)
+        {
+            Log.Trace("[NotifyOnLogout]");
+            OnLogout?.Invoke(clearCredentials, errorMessage);
         }
 
         /// <summary>
