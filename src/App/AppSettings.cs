@@ -26,4 +26,6 @@ public class AppSettings
     public bool UseProxyDriver { get; set; }
     /// <summary>The OS proxy settings that the proxy driver points at its PAC while signed in and restores at logout.</summary>
     public IProxyAutoConfig ProxyAutoConfig { get; set; } = new NullProxyAutoConfig();
+    /// <summary>Local address the controller connections are bound to; null lets the system choose.</summary>
+    public string? SourceAddress { get; set; }
 }

@@ -291,7 +291,14 @@ public sealed class ControllerStub : IDisposable
             ["clientIp"] = clientIp,
             ["claims"] = new JsonArray(),
         };
-        return (200, new { claimsToken = ClaimsToken(user, claims, null), onBoardingCookie = cookie });
+        Console.Error.WriteLine($"controller: {username} signed in from {clientIp}");
+        return (200, new
+        {
+            claimsToken = ClaimsToken(user, claims, null),
+            onBoardingCookie = cookie,
+            inactivityTimeoutMinutes = (int?)data["inactivityTimeoutMinutes"],
+            networkInactivityTimeoutEnabled = (bool?)data["networkInactivityTimeoutEnabled"] ?? false,
+        });
     }
 
     /// <summary>

@@ -7,6 +7,7 @@ using System.Text.Json.Nodes;
 using Client.Tests.Controller;
 using Shared.Client.App.Connection;
 using Shared.Client.Logic.Components.Ui.ProviderActions;
+using Stubs.Controller;
 using Stubs.VpnDriver;
 using Xunit;
 
@@ -164,6 +165,8 @@ public class ProfileSessionTests : ClientAppTestBase
         var dataFile = Path.Combine(_standIns.OfType<ControllerHarness>().Single().Dir, "users.json");
         var data = JsonNode.Parse(File.ReadAllText(dataFile))!;
         data["userLimit"] = 1;
+        data["inactivityTimeoutMinutes"] = 1;
+        data["networkInactivityTimeoutEnabled"] = true;
         data["users"]![2]!["sites"] = data["users"]![0]!["sites"]!.DeepClone();
         File.WriteAllText(dataFile, data.ToJsonString());
         await SignInAsync(url);
@@ -175,6 +178,31 @@ public class ProfileSessionTests : ClientAppTestBase
             s.GetProperty("pendingActions").GetArrayLength() == 1 && Pending(s, "credentialsLogin") != null);
         await UntilAsync(() => _standIns.OfType<VpnDriverStub>().Single().Undeploys > 0);
         Assert.True(Success(await CallAsync("loginCredentials", "carol", "carol-password")));
+        await StateAsync(Up);
+
+        // The first logout notification is the program's own sign-out (the driver reports two idle minutes).
+        _standIns.OfType<VpnDriverStub>().Single().SendNetworkIdleStatus(120);
+        var logout = await NextAsync(m => m.TryGetProperty("method", out var n) && n.GetString() == "logout");
+        Assert.Equal("You were signed out after a period of inactivity.", logout.GetProperty("params").GetProperty("error").GetString());
+    }
+
+    [Fact]
+    public async Task TheCheckedCaIsKeptSoTheStoredNextCaTakesOverWhenTheControllerChangedIt()
+    {
+        var url = StartWithStandIns();
+        await SignInAsync(url);
+        await StateAsync(Up);
+        await UntilAsync(() => _app.SecureStorage.Get("nextCa/localhost") != null);
+        // The controller now presents its next CA on the same address; the next sign-in connects anew.
+        var controller = _standIns.OfType<ControllerHarness>().Single();
+        controller.Stub.Dispose();
+        controller.Stub = ControllerStub.Start(Path.Combine(controller.Dir, "users.json"), controller.StateDir, new Uri(url).Port, serveNextCa: true);
+        await FreshCallAsync("logout");
+        await StateAsync(s => Pending(s, "credentialsLogin") != null);
+
+        Assert.True(Success(await CallAsync("loginCredentials", "alice", "alice-password")));
+        await StateAsync(Up);
+        Assert.Contains(controller.Stub.CaFingerprint, File.ReadAllText(Path.Combine(_data, "profiles.json")));
     }
 
     [Fact]

@@ -102,6 +102,8 @@ public class SessionLogic : ISessionLogic
     public IReadOnlyDictionary<string, SiteState> SiteStates { get; private set; } = new Dictionary<string, SiteState>();
     public DateTimeOffset LastActivity { get; private set; } = DateTimeOffset.Now;
 
+    public event LogoutDelegate? OnLogout;
+
     public TimeSpan? InactivityTimeout =>
         _tokenProvider.AuthenticationData?.InactivityTimeoutMinutes is > 0 and int minutes ? TimeSpan.FromMinutes(minutes) : null;
 
@@ -258,9 +260,16 @@ public class SessionLogic : ISessionLogic
 
     private void InitializeController()
     {
-        _loginApi.InitializeController(new ControllerUrl(Profile.ControllerUrl), Profile.CaFingerprint, Profile.IdentityProviderName,
-            Profile.NextCaFingerprint!, out var identityProvider, out _, out var fingerprint);
+        var controllerUrl = new ControllerUrl(Profile.ControllerUrl);
+        _loginApi.InitializeController(controllerUrl, Profile.CaFingerprint, Profile.IdentityProviderName,
+            Profile.NextCaFingerprint!, out var identityProvider, out var newCertificate, out var fingerprint);
         Profile.IdentityProvider = identityProvider;
+        // A CA fetched from the controller and checked against the fingerprint is kept for later starts.
+        if (newCertificate != null)
+        {
+            _certificateProvider.StoreCaCertificate(controllerUrl, newCertificate);
+        }
+
         // The controller's CA matched the next fingerprint: the collective has moved to it.
         if (fingerprint != null && !fingerprint.Equals(Profile.CaFingerprint, StringComparison.OrdinalIgnoreCase))
         {
@@ -343,7 +352,8 @@ public class SessionLogic : ISessionLogic
 
     /// <summary>
     /// Follows the sites the driver reports: a site going up or down calls HandleSiteStateChanged,
-    /// and the session is unavailable from the moment all its sites are down.
+    /// the control channels learn the sites that are down, and the session is unavailable from the
+    /// moment all its sites are down.
     /// </summary>
     private void UpdateSites(Time currentTime)
     {
@@ -363,6 +373,7 @@ public class SessionLogic : ISessionLogic
             HandleSiteStateChanged(site, SiteState.Disconnected);
         }
 
+        _controlChannels?.SetUnreachableSites(statuses.Where(s => s.Value.SiteState == SiteState.Disconnected).Select(s => s.Key));
         if (statuses.Count > 0 && statuses.Values.All(s => s.SiteState == SiteState.Disconnected))
         {
             if (UnavailableAt == DateTimeOffset.MinValue) UnavailableAt = currentTime.ToDateTimeOffset();
@@ -393,7 +404,8 @@ public class SessionLogic : ISessionLogic
     }
 
     /// <summary>
-    /// Shows signed out at once; the controller sign-out and clean-up run on the next pass.
+    /// Shows signed out at once; the controller sign-out and clean-up run on the next pass. Only the
+    /// program's own sign-outs come with an error message, and only they raise OnLogout.
     /// </summary>
     public void Logout(bool removeCredentials, ErrorMessage? errorMessage)
     {
@@ -408,6 +420,10 @@ public class SessionLogic : ISessionLogic
 
         _loginAction = null;
         _logoutPending = true;
+        if (errorMessage != null)
+        {
+            OnLogout?.Invoke(removeCredentials, errorMessage);
+        }
     }
 
     private async Task SignOutAsync()
