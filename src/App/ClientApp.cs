@@ -1,8 +1,10 @@
 namespace Shared.Client.App;
 
 using System.Globalization;
+using System.IO.Pipelines;
 using System.Text.Json;
 using System.Text.Json.Serialization;
+using Nerdbank.Streams;
 using Shared.Client.App.Connection.LiveApps.Contract.OutgoingContracts;
 using Shared.Client.App.Connection.LiveApps.Empower;
 using Shared.Client.App.Connection.LiveApps.Empower.Incoming;
@@ -71,7 +73,7 @@ public class ClientApp
     public EmpowerIncomingContractLogic IncomingContractLogic { get; }
 
     /// <summary>
-    /// Completes once the shutdown notification went out.
+    /// Completes once the shutdown notification and the answer to quit went out.
     /// </summary>
     public Task Shutdown => _shutdown.Task;
 
@@ -101,7 +103,8 @@ public class ClientApp
         var formatter = new SystemTextJsonFormatter();
         formatter.JsonSerializerOptions.PropertyNamingPolicy = JsonNamingPolicy.CamelCase;
         formatter.JsonSerializerOptions.Converters.Add(new JsonStringEnumConverter(JsonNamingPolicy.CamelCase));
-        var rpc = new UiJsonRpc(new NewLineDelimitedMessageHandler(sendingStream, receivingStream, formatter), AutoLogin);
+        // Written straight to the stream: a message counts as sent once it is out, also when the program ends next.
+        var rpc = new UiJsonRpc(new NewLineDelimitedMessageHandler(PipeWriter.Create(sendingStream), receivingStream.UsePipeReader(), formatter), AutoLogin);
         rpc.AddLocalRpcTarget(new EmpowerRpcService(StatusProvider, IncomingContractLogic, isWeb, Guid.NewGuid()));
 
         Task Notify(string method, object? argument = null)
@@ -118,7 +121,12 @@ public class ClientApp
         StatusProvider.OnLogout += (clearCredentials, error) => Notify("logout", new { clearCredentials, error = error?.Message });
         StatusProvider.OnSendStoredSettings += blob => Notify("storedSettings", new { blob });
         StatusProvider.OnCleanUpState += () => Notify("cleanUpState");
-        StatusProvider.OnShutdown += () => Notify("shutdown").ContinueWith(_ => _shutdown.TrySetResult());
+        // The program ends once the shutdown notification and the answer to quit have gone out.
+        StatusProvider.OnShutdown += () =>
+        {
+            var sent = Notify("shutdown");
+            rpc.WhenAnswered(() => sent.ContinueWith(_ => _shutdown.TrySetResult()));
+        };
         rpc.StartListening();
         return rpc;
     }
@@ -190,14 +198,33 @@ public class ClientApp
     private class UiJsonRpc : JsonRpc
     {
         private readonly Action _afterRequest;
+        private readonly AsyncLocal<RequestId> _request = new();
+        private RequestId _answering;
+        private Action? _whenAnswered;
 
         public UiJsonRpc(IJsonRpcMessageHandler handler, Action afterRequest) : base(handler)
         {
             _afterRequest = afterRequest;
         }
 
+        /// <summary>
+        /// Runs then once the answer to the request being dispatched has been written.
+        /// </summary>
+        public void WhenAnswered(Action then)
+        {
+            _answering = _request.Value;
+            _whenAnswered = then;
+        }
+
+        protected override void OnResponseSent(JsonRpcMessage response)
+        {
+            base.OnResponseSent(response);
+            if (response is IJsonRpcMessageWithId answer && answer.RequestId == _answering) _whenAnswered?.Invoke();
+        }
+
         protected override async ValueTask<JsonRpcMessage> DispatchRequestAsync(JsonRpcRequest request, TargetMethod targetMethod, CancellationToken cancellationToken)
         {
+            _request.Value = request.RequestId;
             var answer = await base.DispatchRequestAsync(request, targetMethod, cancellationToken).ConfigureAwait(false);
             _afterRequest();
             return answer;

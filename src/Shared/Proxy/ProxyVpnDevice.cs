@@ -49,7 +49,7 @@ namespace Shared.Proxy
         readonly string _currentPacScript = string.Empty;
         static string _currentPacUrl = string.Empty;
         string _enforcePacScript = string.Empty;
-        static bool _proxyPacUpdateDisabled = false;
+        static bool _proxyPacUpdateDisabled = true;
 
         public ProxyVpnDevice(IProxyAutoConfig proxyAutoConfig = null, string listenHost = "localhost", ushort listenPort = 3128, ushort listenPacScriptPort = 3198, sbyte maxListenPorts = 10)
         {
@@ -349,6 +349,7 @@ namespace Shared.Proxy
             if (undeploy && _vpnDeployment != null)
             {
                 var thatDeployment = _vpnDeployment;
+                _proxyPacUpdateDisabled = true;
                 // Clearing this first stops ConnectSite retry loops and ReconnectSite calls while
                 // the sites are torn down.
                 _keepConnecting = false;

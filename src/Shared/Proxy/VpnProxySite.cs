@@ -563,10 +563,11 @@ public class VpnProxySite
     private void UpdateDynamicRoutes(List<string> routes, bool excluded)
     {
         List<string> to_update = excluded ? _dynamicExcludedRoutes : _dynamicRoutes;
+        List<string> static_routes = excluded ? ExcludedRoutes : Routes;
 
         foreach (string route in to_update)
         {
-            if (!routes.Exists(x => x.Equals(route)) && !Routes.Exists(x => x.Equals(route)))
+            if (!routes.Exists(x => x.Equals(route)) && !static_routes.Exists(x => x.Equals(route)))
             {
                 Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Route '{route}' was removed, removing from SdpProxy"));
                 if (excluded)
@@ -579,7 +580,7 @@ public class VpnProxySite
         {
             if (!to_update.Exists(x => x.Equals(route)))
             {
-                if (!Routes.Exists(x => x.Equals(route)))
+                if (!static_routes.Exists(x => x.Equals(route)))
                 {
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Route '{route}' was added, updating in SdpProxy"));
                     if (excluded)

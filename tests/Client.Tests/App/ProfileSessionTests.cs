@@ -141,6 +141,14 @@ public class ProfileSessionTests : ClientAppTestBase
         Assert.True(Success(await CallAsync("cancelLogin")));
         Assert.Equal(ConnectionStatus.Idle, _app.StatusProvider.ConnectionStatus);
         Assert.Single(_app.StatusProvider.GetPendingConsumerActions().OfType<CredentialsLoginAction>());
+
+        // A sign-in cancelled while it is sent is dropped with what it stored: nothing is deployed.
+        var login = await SendAsync("loginCredentials", "alice", "alice-password");
+        await UntilAsync(() => _app.Sessions.CurrentSessionLogic!.ConnectionStatus == ConnectionStatus.LoggingIn);
+        Assert.True(Success(await CallAsync("cancelLogin")));
+        await AnswerAsync(login);
+        await Task.Delay(1000);
+        Assert.Equal(0, _standIns.OfType<VpnDriverStub>().Single().Deploys);
     }
 
     [Fact]
@@ -167,7 +175,7 @@ public class ProfileSessionTests : ClientAppTestBase
         data["userLimit"] = 1;
         data["inactivityTimeoutMinutes"] = 1;
         data["networkInactivityTimeoutEnabled"] = true;
-        data["users"]![2]!["sites"] = data["users"]![0]!["sites"]!.DeepClone();
+        data["users"]![2]!["sites"] = data["users"]![1]!["sites"]!.DeepClone();
         File.WriteAllText(dataFile, data.ToJsonString());
         await SignInAsync(url);
         await StateAsync(Up);
@@ -177,8 +185,9 @@ public class ProfileSessionTests : ClientAppTestBase
         await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "idle" && s.GetProperty("sites").GetArrayLength() == 0 &&
             s.GetProperty("pendingActions").GetArrayLength() == 1 && Pending(s, "credentialsLogin") != null);
         await UntilAsync(() => _standIns.OfType<VpnDriverStub>().Single().Undeploys > 0);
-        Assert.True(Success(await CallAsync("loginCredentials", "carol", "carol-password")));
-        await StateAsync(Up);
+        Assert.True(Success(await FreshCallAsync("loginCredentials", "carol", "carol-password")));
+        // Carol's states list her own site only, from the first on.
+        Assert.DoesNotContain(_notifications.Append(await StateAsync(Up)), m => m.GetRawText().Contains("\"name\":\"Office\""));
 
         // The first logout notification is the program's own sign-out (the driver reports two idle minutes).
         _standIns.OfType<VpnDriverStub>().Single().SendNetworkIdleStatus(120);

@@ -42,6 +42,9 @@ public class ProxyTests
         config.Sites[0].Gateways.Insert(0, new Gateway("refused", $"127.0.0.1:{((IPEndPoint)refused.LocalEndPoint!).Port}", "tcp", 1000));
 
         driver.Connect();
+        // A PAC the proxy reports before anything is deployed leaves the OS settings alone.
+        foreach (var running in SdpProxyWrapper.Proxies) running.PacChanged();
+        Assert.Equal("", os.Last.AutoConfigUrl);
         driver.SynchronizeSiteConfig(config);
 
         WaitFor(() => Snapshot(statuses).Contains("connected"));
@@ -60,8 +63,12 @@ public class ProxyTests
         tunnel.SendRoutes(["192.168.5.0/24"]);
         WaitFor(() => Routes(proxy).Contains("192.168.5.0/24") && !Routes(proxy).Contains("172.16.0.0/12"));
         Assert.Contains("10.0.0.0/8", Routes(proxy));
-        tunnel.SendRoutes(["10.7.0.0/16"], true);
+        tunnel.SendRoutes(["10.7.0.0/16", "10.9.0.0/16"], true);
         WaitFor(() => Routes(proxy, true).Contains("10.7.0.0/16"));
+        // A static excluded route stays when an update no longer lists it.
+        tunnel.SendRoutes(["10.6.0.0/16"], true);
+        WaitFor(() => Routes(proxy, true).Contains("10.6.0.0/16") && !Routes(proxy, true).Contains("10.7.0.0/16"));
+        Assert.Contains("10.9.0.0/16", Routes(proxy, true));
 
         // Both ways the message is too large for one packet even compressed.
         var big = Convert.ToBase64String(RandomNumberGenerator.GetBytes(90_000));
@@ -79,7 +86,7 @@ public class ProxyTests
         WaitFor(() => Snapshot(statuses).LastOrDefault() == "connected");
         Assert.Equal("disconnected", Snapshot(statuses)[0]);
         Assert.NotEqual(id, proxy.Gateways.Values.Single().Id);
-        WaitFor(() => Routes(proxy, true).Contains("10.7.0.0/16"));
+        WaitFor(() => Routes(proxy, true).Contains("10.6.0.0/16"));
 
         driver.UnDeploy();
         Assert.Empty(proxy.Gateways);

@@ -178,9 +178,10 @@ public class SessionLogic : ISessionLogic
         try
         {
             await login(data).ConfigureAwait(false);
-            // A sign-in cancelled meanwhile is dropped; the sign-out that cancelled it cleans up.
+            // A sign-in cancelled meanwhile is dropped with what it stored, before the driver sees it.
             if (_loginData != data)
             {
+                _loginApi.CleanUp();
                 done.TrySetResult(false);
                 return;
             }
@@ -189,6 +190,7 @@ public class SessionLogic : ISessionLogic
         }
         catch (Exception) when (_loginData != data)
         {
+            _loginApi.CleanUp();
             done.TrySetResult(false);
         }
         catch (OnBoardingOtpException e)
@@ -438,6 +440,7 @@ public class SessionLogic : ISessionLogic
         }
 
         _loginApi.CleanUp();
+        _siteStatusProvider.Sites = new();
         // The signed-out user's prompts go; the next pass shows a new sign-in prompt.
         await _actionCenter.RemoveAsync(_ => true).ConfigureAwait(false);
     }
