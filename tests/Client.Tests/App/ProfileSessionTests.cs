@@ -184,6 +184,7 @@ public class ProfileSessionTests : ClientAppTestBase
         // Alice's message of the day and gateway message go; only the sign-in is left.
         await StateAsync(s => s.GetProperty("connectionStatus").GetString() == "idle" && s.GetProperty("sites").GetArrayLength() == 0 &&
             s.GetProperty("pendingActions").GetArrayLength() == 1 && Pending(s, "credentialsLogin") != null);
+        Assert.DoesNotContain(_notifications, m => m.GetRawText().Contains("\"idle\"") && m.GetRawText().Contains("\"name\":\"Office\""));
         await UntilAsync(() => _standIns.OfType<VpnDriverStub>().Single().Undeploys > 0);
         Assert.True(Success(await FreshCallAsync("loginCredentials", "carol", "carol-password")));
         // Carol's states list her own site only, from the first on.

@@ -369,11 +369,10 @@ public class SessionLogic : ISessionLogic
             }
         }
 
-        foreach (var site in _siteStates.Keys.Except(statuses.Keys).ToList())
-        {
-            _siteStates.Remove(site);
-            HandleSiteStateChanged(site, SiteState.Disconnected);
-        }
+        // All sites gone are removed first, so no state lists one of them again.
+        var gone = _siteStates.Keys.Except(statuses.Keys).ToList();
+        gone.ForEach(site => _siteStates.Remove(site));
+        gone.ForEach(site => HandleSiteStateChanged(site, SiteState.Disconnected));
 
         _controlChannels?.SetUnreachableSites(statuses.Where(s => s.Value.SiteState == SiteState.Disconnected).Select(s => s.Key));
         if (statuses.Count > 0 && statuses.Values.All(s => s.SiteState == SiteState.Disconnected))
@@ -413,6 +412,7 @@ public class SessionLogic : ISessionLogic
     {
         Log.Info($"Signing out of {Profile.ToLogString()}.");
         ConnectionStatus = ConnectionStatus.Idle;
+        SiteStates = new Dictionary<string, SiteState>();
         LoginErrorMessage = errorMessage;
         if (removeCredentials)
         {
