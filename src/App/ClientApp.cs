@@ -30,8 +30,7 @@ public class ClientApp
     private readonly TaskCompletionSource _shutdown = new(TaskCreationOptions.RunContinuationsAsynchronously);
 
     /// <summary>
-    /// versionUpdateLogic is for tests: FileDownloader's shared HttpClient can be set up only
-    /// before its first request, once per process.
+    /// versionUpdateLogic is for tests.
     /// </summary>
     public ClientApp(string dataDirectory, AppSettings appSettings, IVersionUpdateLogic? versionUpdateLogic = null)
     {

@@ -14,7 +14,6 @@ using Shared.Client.Logic.Components.Setup;
 using Shared.Client.Logic.Components.Ui;
 using Xunit;
 
-// FileDownloader's HttpClient is static and can be configured once, so one downloader serves all tests.
 public class VersionUpdateTests : IDisposable
 {
     private static readonly string Dir = Path.Combine(Path.GetTempPath(), $"update-tests-{Environment.ProcessId}") + Path.DirectorySeparatorChar;
@@ -77,7 +76,7 @@ public class VersionUpdateTests : IDisposable
     {
         await TriggerAsync("#sha256=00");
 
-        Assert.Equal([UpdateClientState.Downloading], _states);
+        Assert.Equal([UpdateClientState.Downloading, UpdateClientState.Error], _states);
         Assert.False(File.Exists(_file));
         Assert.False(Logic.HasPendingVersionUpdate());
 

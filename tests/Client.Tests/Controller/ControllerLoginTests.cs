@@ -51,9 +51,11 @@ public class ControllerLoginTests(TempFolder state) : IClassFixture<TempFolder>
     {
         using var h = new ControllerHarness(state.Path);
         var wrong = new string('0', 64);
+        h.Initialize();
 
         var error = Assert.Throws<ErrorMessageException>(() => h.Initialize(wrong));
         Assert.Equal(DisplayMessages.InvalidCertificateError, error.Message);
+        Assert.False(h.LoginApi.IsControllerInitialized());
 
         h.LoginApi.InitializeController(h.Url, wrong, "local", h.Stub.CaFingerprint, out _, out var newCertificate, out var fingerprint);
         Assert.Equal(h.Stub.CaPem.Trim(), newCertificate.Trim());

@@ -15,7 +15,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate;
 
 public class FileDownloader
 {
-    private static readonly HttpClient Client = new HttpClient();
+    private readonly HttpClient Client = new HttpClient();
     private readonly TimeSpan _timeout = TimeSpan.FromMinutes(15);
     private readonly string _downloadDestinationPath;
     private bool _downloading;
@@ -132,6 +132,7 @@ public class FileDownloader
         catch (Exception ex)
         {
             _downloading = false;
+            _lastETag = null;
             Log.Error($"Error during file download. {ex}");
 
             try

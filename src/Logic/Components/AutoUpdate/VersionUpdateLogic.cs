@@ -62,6 +62,7 @@ public abstract class VersionUpdateLogic : IVersionUpdateLogic
             {
             }
 
+            await AsyncEvent.InvokeAsync(UpdateStateChangedAsync, new UpdateClientResult(UpdateClientState.Error)).ConfigureAwait(false);
             return;
         }
 
@@ -71,8 +72,10 @@ public abstract class VersionUpdateLogic : IVersionUpdateLogic
         {
             OnDownloadComplete(installerPath);
         }
-        catch (Exception)
+        catch (Exception e)
         {
+            Log.Error($"Failed to complete the update download. {e.Message}");
+            await AsyncEvent.InvokeAsync(UpdateStateChangedAsync, new UpdateClientResult(UpdateClientState.Error)).ConfigureAwait(false);
             return;
         }
 

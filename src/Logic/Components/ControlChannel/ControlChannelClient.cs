@@ -132,13 +132,13 @@ namespace Shared.Client.Logic.Components.ControlChannel
             data.Version = _apiVersion;
             var handler = new ControlChannelRequestHandler(_debugName);
 
-            using CancellationTokenSource timeoutTokenSource = CommunicationHelper.GetTimeoutTokenSource();
+            CancellationTokenSource timeoutTokenSource = CommunicationHelper.GetTimeoutTokenSource();
             // The call is not awaited: the handler is returned at once and the outcome is
             // delivered later through handler.CreateRequest().Invoke on the default scheduler. The
-            // timeout source is disposed when this method returns, which is before the call
-            // completes.
+            // timeout source is disposed once the call completes.
             _rpc.InvokeWithParameterObjectAsync<T>(method, data, timeoutTokenSource.Token).ContinueWith(t =>
             {
+                timeoutTokenSource.Dispose();
                 Log.Debug(_debugName.CreateCallerLog($"Request '{method}' completed."));
 
                 if (t.IsFaulted)

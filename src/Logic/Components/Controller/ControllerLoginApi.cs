@@ -177,10 +177,11 @@ namespace Shared.Client.Logic.Components.Controller
             if (!string.IsNullOrEmpty(newCertificate))
             {
                 // A new certificate without an expected fingerprint is rejected rather than
-                // trusted.
+                // trusted. A rejected certificate resets the API, so it is not left initialized with it.
                 if (string.IsNullOrEmpty(caFingerprint))
                 {
                     Log.Warn(message: "No certificate found for the controller. Maybe it's removed from keychain or the keychain is not functional.");
+                    CleanUp();
                     throw new ErrorMessageException(DisplayMessages.InvalidCertificateError);
                 }
 
@@ -195,6 +196,7 @@ namespace Shared.Client.Logic.Components.Controller
                     Log.Warn(message: "CA fingerprint does not match the one from the URL. " +
                                       $"URL: {caFingerprint}, Controller: {controllerCertSha256ThumbprintLower}\n" +
                                       $"Full Certificate: {newCertificate}");
+                    CleanUp();
                     throw new ErrorMessageException(DisplayMessages.InvalidCertificateError);
                 }
 

@@ -204,7 +204,7 @@ namespace Shared.Client.Logic.Components.Ui
             // through.
             if (SessionDetailsHandler != null)
             {
-                SessionDetailsHandler.OnWebStatusUpdated -= OnWebStatusUpdated;
+                SessionDetailsHandler.OnWebStatusUpdated -= NotifyOnWebStatusUpdated;
             }
 
             // A null session only detaches; the properties above then return their defaults.
@@ -214,7 +214,7 @@ namespace Shared.Client.Logic.Components.Ui
                 return;
             }
 
-            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += OnWebStatusUpdated;
+            sessionLogic.SessionDetailsHandler.OnWebStatusUpdated += NotifyOnWebStatusUpdated;
             // Raised right away so the interface picks up the new session's web status without
             // waiting for its next change.
             OnWebStatusUpdated?.Invoke();
@@ -538,6 +538,11 @@ namespace Shared.Client.Logic.Components.Ui
         {
             Log.Trace("[NotifyOnSendWeblink]");
             OnSendWeblink?.Invoke(url);
+        }
+
+        private void NotifyOnWebStatusUpdated()
+        {
+            OnWebStatusUpdated?.Invoke();
         }
 
         private void NotifyOnLogout(bool clearCredentials, ErrorMessage errorMessage)

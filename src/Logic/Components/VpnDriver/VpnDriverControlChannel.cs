@@ -28,8 +28,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             _siteId = siteId;
             _vpnDriverCommunication = vpnDriverCommunication;
-            // All three handlers stay subscribed for the object's whole life, because Dispose
-            // never unsubscribes them.
+            // All three handlers stay subscribed until Dispose.
             vpnDriverCommunication.OnControlChannelMessageReceived += FilterIncomingMessage;
             vpnDriverCommunication.OnControlChannelErrorReceived += Disconnect;
             vpnDriverCommunication.OnConnectionChanged += ConnectionChanged;
@@ -93,17 +92,17 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             lock (_writeLock)
             {
-                // Fragments pile up until one contains a newline. The whole buffer, including
-                // anything after that newline, is then parsed as one JSON document, so invalid
-                // JSON throws after the buffer has already been cleared.
+                // Fragments pile up until one contains a newline. Each complete line is sent as one
+                // JSON document; the rest stays buffered until its own newline arrives.
                 _sendBuffer += message;
-                if (_sendBuffer.IndexOf('\n') == -1)
+                var newline = _sendBuffer.IndexOf('\n');
+                if (newline == -1)
                 {
                     return;
                 }
 
-                var line = _sendBuffer;
-                _sendBuffer = "";
+                var line = _sendBuffer[..newline];
+                _sendBuffer = _sendBuffer[(newline + 1)..];
                 var jsonDocument = JsonDocument.Parse(line);
                 var controlChannelMessage = new VpnDriverControlChannelMessageContract()
                 {
@@ -111,6 +110,7 @@ namespace Shared.Client.Logic.Components.VpnDriver
                     Message = jsonDocument
                 };
                 _vpnDriverCommunication.SendControlChannelMessage(controlChannelMessage);
+                SendMessage("");
             }
         }
 
@@ -125,6 +125,9 @@ namespace Shared.Client.Logic.Components.VpnDriver
         {
             try
             {
+                _vpnDriverCommunication.OnControlChannelMessageReceived -= FilterIncomingMessage;
+                _vpnDriverCommunication.OnControlChannelErrorReceived -= Disconnect;
+                _vpnDriverCommunication.OnConnectionChanged -= ConnectionChanged;
                 _cancellationTokenSource.Cancel();
                 _incomingMessages.Writer.Complete(null);
             }

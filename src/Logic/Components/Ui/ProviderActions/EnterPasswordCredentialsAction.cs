@@ -8,11 +8,11 @@ namespace Shared.Client.Logic.Components.Ui.ProviderActions
         public string Password { get; set; }
 
         /// <summary>
-        /// The result contains the entered password in plain text.
+        /// The result masks the entered password.
         /// </summary>
         public override string ToString()
         {
-            return $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {Password}";
+            return $"RemedyProperties: {RemedyProperties}, Message: {Message}, Password: {(Password == null ? null : "***")}";
         }
 
         public override string Type => "enterPasswordCredentials";
