@@ -14,9 +14,8 @@ public sealed class GatewayConnection
     private const byte Ctrl = 250;
     private const byte Ready = 0, Ping = 2, Pong = 3, Routes = 5, JsonRpc = 7, Fragment = 8, AppHealth = 9, ExcludedRoutes = 10;
     private const byte Zlib = 2;
-    // Largest fragment payload: the length field also counts the 6-byte fragment header and the 4
-    // trailing bytes the client leaves out of each fragment.
-    private const int MaxFragmentData = 65535 - 6 - 4;
+    // Largest fragment payload: the length field also counts the 6-byte fragment header.
+    private const int MaxFragmentData = 65535 - 6;
 
     private readonly GatewayServer _server;
     private readonly TcpClient _client;
@@ -145,7 +144,7 @@ public sealed class GatewayConnection
         {
             var chunk = payload.AsSpan(pos, Math.Min(MaxFragmentData, payload.Length - pos));
             var remaining = (uint)(payload.Length - pos - chunk.Length);
-            Send(Fragment, [subType, compression, .. BigEndian(remaining), .. chunk, 0, 0, 0, 0]);
+            Send(Fragment, [subType, compression, .. BigEndian(remaining), .. chunk]);
         }
     }
 

@@ -41,6 +41,7 @@ namespace Shared.Proxy
         public event OnProxyControlChannelErrorReceivedDelegate OnControlChannelErrorReceived;
 
         volatile bool _keepConnecting = true;
+        int _connectingSites;
         readonly Sites _sites = new Sites();
         readonly Dictionary<string, VpnProxySite> _vpnProxySites = new Dictionary<string, VpnProxySite>();
         readonly object _redeployLock = new object();
@@ -259,12 +260,17 @@ namespace Shared.Proxy
                 return;
 
             var thatDeployment = Serializer.ToObject<VpnDeployment>(deploymentJson);
-            if (thatDeployment.Equals(_vpnDeployment))
+            if (_jsonDeployment != null && thatDeployment.Equals(_vpnDeployment))
                 return;
 
-            // The flag suppresses reconnects from the close callback while the redeploy runs.
+            // The flag suppresses reconnects from the close callback while the redeploy runs. A
+            // Restart still redeploying is waited for, so two redeploys never run at once.
             lock (_redeployLock)
+            {
+                while (_redeploying)
+                    Monitor.Wait(_redeployLock, 100);
                 _redeploying = true;
+            }
 
             try
             {
@@ -274,6 +280,12 @@ namespace Shared.Proxy
                 _vpnDeployment = thatDeployment;
 
                 Redeploy(true);
+            }
+            catch
+            {
+                // A deploy that failed is not taken as done, so a retry deploys it again.
+                _jsonDeployment = null;
+                throw;
             }
             finally
             {
@@ -288,9 +300,9 @@ namespace Shared.Proxy
             var jsonMessage = Regex.Replace(Serializer.ToJson(contract), "\"(claimsToken|entitlementToken|untrustedClaimsToken)\"[^\"]*\"[^\"]*\"", "\"$1\":\"*\"");
 
             bool error = false;
-            lock (_vpnDeployment.Sites)
+            lock (_vpnProxySites)
             {
-                // Throws KeyNotFoundException if the site has not registered yet.
+                // Throws KeyNotFoundException if the site has not registered yet (or after Logout).
                 var proxyVpnSite = _vpnProxySites[contract.SiteId];
                 Log.Debug("SendToServer / " + proxyVpnSite.Name + " : " + jsonMessage);
                 error = !proxyVpnSite.SendTo(Serializer.ToJson(contract.Message));
@@ -360,7 +372,9 @@ namespace Shared.Proxy
                 _ip4 = null;
                 _ip6 = null;
 
-                lock (thatDeployment?.Sites)
+                // Iterated and cleared under the dictionary's own lock, so a connect thread's
+                // insert cannot interleave with the teardown.
+                lock (_vpnProxySites)
                 {
                     Log.Debug("Sites Logout");
                     var sites = thatDeployment?.Sites ?? new List<VpnSite>();
@@ -376,6 +390,7 @@ namespace Shared.Proxy
                             vpnProxySite.CloseTunnel(true);
                         }
                     }
+                    _vpnProxySites.Clear();
                 }
 
                 // Status is published as disconnected before the entries are cleared, so listeners
@@ -384,7 +399,6 @@ namespace Shared.Proxy
                 lock (_sites)
                 {
                     _sites.Statuses.Clear();
-					_vpnProxySites.Clear();
 				}
                 // A policy can leave its PAC URL in place after logout; otherwise the OS settings
                 // captured at construction are restored.
@@ -431,6 +445,12 @@ namespace Shared.Proxy
                 return;
             }
 
+            // Ends the connect threads still running for the sites being replaced, so none of them
+            // registers an old site or reports its status once the new sites are set up.
+            _keepConnecting = false;
+            while (_connectingSites > 0)
+                Thread.Sleep(100);
+
             lock (_sites)
             {
                 // A new deployment rebuilds the status table; a restart keeps existing entries.
@@ -450,10 +470,12 @@ namespace Shared.Proxy
             _keepConnecting = true;
 
             // Drops all native gateways before re-adding, so ids from the previous deployment are
-            // never reused.
+            // never reused, and closes the tunnels of the sites they replace.
             if (_vpnProxySites.Count > 0)
             {
                 SdpProxyWrapper.sdp_proxy_reset(_proxyPtr);
+                foreach (var vpnProxySite in _vpnProxySites.Values)
+                    vpnProxySite.CloseTunnel(false);
                 _vpnProxySites.Clear();
             }
 
@@ -484,17 +506,22 @@ namespace Shared.Proxy
             _proxyPacUpdateDisabled = true;
 
             bool registeringSites = true;
-            // Blocks until at least one site has connected and been registered. With no sites, or
-            // if no site ever connects, this loop never returns.
+            // Blocks until at least one site has connected and been registered, or until no
+            // connect thread is left (no sites, or every site gave up). While a site keeps
+            // retrying and none has connected, this loop does not return.
             while(registeringSites)
             {
                 lock (_vpnProxySites)
                 {
-                    registeringSites = _vpnProxySites.Count == 0;
+                    registeringSites = _vpnProxySites.Count == 0 && _connectingSites > 0;
                 }
                 // The loop sleeps at least once, even if a site registered before it started.
                 Thread.Sleep(500); // We need to wait until a site has a valid SdpProxySiteId
             }
+
+            // A logout during the wait ended the connect threads; there is nothing left to set up.
+            if (_vpnDeployment == null)
+                return;
 
             var hasSpecialDNSTag = false;
             var hasSearchDomains = false;
@@ -665,9 +692,11 @@ namespace Shared.Proxy
                 Log.Info("Reconnecting to Site: '" + site.Name + "'");
             }
 
+            Interlocked.Increment(ref _connectingSites);
             var t = new Thread(() =>
             {
                 ConnectSite(site);
+                Interlocked.Decrement(ref _connectingSites);
             });
             t.IsBackground = true;
             t.Start();
@@ -700,9 +729,9 @@ namespace Shared.Proxy
             int sslErrorAttempts = 0;
             const int maxSslErrorAttempts = 5;
 
-            // Retries until connected or until _keepConnecting is cleared by Logout. Certificate
-            // and CRL errors get 5 retries spaced 5 s apart, then mark the site Down. Every other
-            // error retries every 2 s with no limit.
+            // Retries until connected or until Logout or a redeploy clears _keepConnecting.
+            // Certificate and CRL errors get 5 retries spaced 5 s apart, then mark the site Down.
+            // Every other error retries every 2 s with no limit.
             while (_keepConnecting)
             {
                 var err = site.Connect(p12, ca);
@@ -783,7 +812,8 @@ namespace Shared.Proxy
                     if (sslErrorAttempts <= maxSslErrorAttempts)
                     {
                         Log.Warn($"SSL Error ({err}) while connecting with site. Certificate errors can be caused by expired certificates, clock skew or network issues. Retrying connection. Attempt {sslErrorAttempts}/{maxSslErrorAttempts}");
-                        // Returns early when Logout clears _keepConnecting, checked every 100 ms.
+                        // Returns early when Logout or a redeploy clears _keepConnecting, checked
+                        // every 100 ms.
                         if (!SleepWithCancellation(5000)) // Wait 5 seconds for certificate issues
                         {
                             return; // Cancellation requested

@@ -86,18 +86,16 @@ public class ProxyVpnDriver : IVpnDriver
             return;
         }
 
-        // Stored before deploying, so if Deploy throws, a retry with the same config is skipped
-        // and OutOfSync stays true.
-        _siteConfig = siteConfig;
-
         Log.Debug($"Site Config received to deploy '{siteConfig}'");
 
         var deploy = siteConfig.ConvertToVpnDeployment().ToJson();
 
         Log.Debug($"Deploying '{deploy}'.");
 
-        _proxyVpnDevice.Deploy(deploy, _siteConfig.ClientCertificateP12, _siteConfig.CaCert);
+        _proxyVpnDevice.Deploy(deploy, siteConfig.ClientCertificateP12, siteConfig.CaCert);
 
+        // Stored once deployed, so if Deploy throws, a retry with the same config deploys it.
+        _siteConfig = siteConfig;
         OutOfSync = false;
     }
 

@@ -452,7 +452,7 @@ public class VpnProxySite
             }
 
             case VpnSubTypeFragment:
-                if (dataLen <= CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE)
+                if (dataLen <= CTRL_FRAGMENT_HDR_SIZE)
                 {
                     Log.Debug(LogExtensions.CreateCallerLog(_debugName, "Too short fragment"));
                     fragmentPacketPos = 0;
@@ -461,7 +461,7 @@ public class VpnProxySite
                 }
 
                 uint off    = (uint)GetUInt32(packet, 6);
-                uint fragNum = (uint)(dataLen - CTRL_MSG_HDR_SIZE - CTRL_FRAGMENT_HDR_SIZE);
+                uint fragNum = (uint)(dataLen - CTRL_FRAGMENT_HDR_SIZE);
                 long declaredLength = (long)off + fragNum;
 
                 if (fragmentPacketPos == 0)
@@ -644,7 +644,7 @@ public class VpnProxySite
                 fboxBuffer[2] = (byte)((thisLen + CTRL_FRAGMENT_HDR_SIZE) / 256);
                 fboxBuffer[3] = (byte)((thisLen + CTRL_FRAGMENT_HDR_SIZE) % 256);
                 fboxBuffer[4] = VpnSubTypeJsonRpc;
-                fboxBuffer[5] = ZlibCompression;
+                fboxBuffer[5] = sendbuf[4];
                 
                 int offset = msgLen - fragPos - thisLen;
                 fboxBuffer[6] = (byte)((offset >> 24) & 0xFF);

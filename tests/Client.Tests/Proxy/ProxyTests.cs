@@ -11,6 +11,7 @@ using Shared.Client.Logic.Components.Gateway.Types;
 using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Proxy;
+using Shared.Utility.Json;
 using Shared.Vpn;
 using Stubs.Gateway;
 using Xunit;
@@ -88,9 +89,17 @@ public class ProxyTests
         Assert.NotEqual(id, proxy.Gateways.Values.Single().Id);
         WaitFor(() => Routes(proxy, true).Contains("10.6.0.0/16"));
 
+        // A deployment without sites returns, and closes the tunnel of the site it replaces.
+        var none = Config("none", gateway);
+        none.Sites.Clear();
+        Assert.True(Task.Run(() => driver.SynchronizeSiteConfig(none)).Wait(5000));
+        WaitFor(() => gateway.Connections.Length == 0);
+
         driver.UnDeploy();
         Assert.Empty(proxy.Gateways);
         Assert.Same(os.Saved, os.Last);
+        // After logout a control message finds no site.
+        Assert.Throws<KeyNotFoundException>(() => driver.SendControlChannelMessage(new VpnDriverControlChannelMessageContract { SiteId = "job", Message = new JsonObject() }));
     }
 
     [Fact]
@@ -104,7 +113,11 @@ public class ProxyTests
         config.ProxyAutoConfigUrlPersist = true;
 
         driver.Connect();
+        // Writing the OS settings fails once; the same config synchronized again is deployed.
+        os.FailOn = Thread.CurrentThread;
+        Assert.Throws<IOException>(() => driver.SynchronizeSiteConfig(config));
         driver.SynchronizeSiteConfig(config);
+        Assert.StartsWith("http://localhost:3198/sdp_proxy_pac_", os.Last.AutoConfigUrl);
         driver.UnDeploy();
 
         Assert.Equal("http://127.0.0.1:9/policy.pac", os.Last.AutoConfigUrl);
@@ -157,14 +170,14 @@ public class ProxyTests
         site.HandleControlPacket([250, 7, 0, 0, 2, .. packed], 5 + packed.Length);
         site.HandleControlPacket([250, 7, 0, 0, 0, .. "{\"n\":2}"u8], 12);
         site.HandleControlPacket([250, 7, 0, 0, 5, .. "{\"n\":3}"u8], 12);
-        // Fragments: subtype, compression, bytes after this one, data, 4 trailing bytes.
+        // Fragments: subtype, compression, bytes after this one, data.
         var text = Encoding.UTF8.GetBytes("{\"n\":4,\"pad\":\"abcdefgh\"}");
-        byte[] Fragment(int from, int to) => [250, 8, 0, 0, 7, 0, 0, 0, 0, (byte)(text.Length - to), .. text[from..to], 0, 0, 0, 0];
-        site.HandleControlPacket(Fragment(0, 10), 24);
-        site.HandleControlPacket(Fragment(20, text.Length), 14 + text.Length - 20);
-        site.HandleControlPacket(Fragment(0, 10), 24);
-        site.HandleControlPacket(Fragment(10, 20), 24);
-        site.HandleControlPacket(Fragment(20, text.Length), 14 + text.Length - 20);
+        byte[] Fragment(int from, int to) => [250, 8, 0, 0, 7, 0, 0, 0, 0, (byte)(text.Length - to), .. text[from..to]];
+        site.HandleControlPacket(Fragment(0, 10), 20);
+        site.HandleControlPacket(Fragment(20, text.Length), 10 + text.Length - 20);
+        site.HandleControlPacket(Fragment(0, 10), 20);
+        site.HandleControlPacket(Fragment(10, 20), 20);
+        site.HandleControlPacket(Fragment(20, text.Length), 10 + text.Length - 20);
 
         Assert.Equal([1, 2, 4], messages.Select(m => ((JsonNode)m!)["n"]!.GetValue<int>()));
     }
@@ -178,7 +191,7 @@ public class ProxyTests
         site.HandleControlPacket([250, 7, 0], 3, true);
         site.HandleControlPacket([250, 7, 0, 9, 0, .. "{}"u8], 7, true);
         site.HandleControlPacket([250, 7, 0, 1, 0], 5, true);
-        site.HandleControlPacket([250, 8, 0, 7, 7, 0, 0, 0, 0, 0, 1], 11, true);
+        site.HandleControlPacket([250, 8, 0, 6, 7, 0, 0, 0, 0, 0], 10, true);
 
         Assert.Empty(messages);
     }
@@ -198,6 +211,26 @@ public class ProxyTests
 
         Assert.Equal(2u, site.Gateways[0].AppsUnhealthy);
         WaitFor(() => second.Connections.Length == 1);
+    }
+
+    [Fact]
+    public void ADeployWaitsForARestartStillRedeploying()
+    {
+        using var first = GatewayServer.Start("gw1");
+        using var second = GatewayServer.Start("gw2");
+        var connects = 0;
+        second.OnConnected += _ => Interlocked.Increment(ref connects);
+        var device = new ProxyVpnDevice(new OsProxy());
+        device.Deploy(Config("restart1", first).ConvertToVpnDeployment().ToJson(), Certificates.P12, Certificates.Ca);
+
+        // A Restart pauses a second before it redeploys; a Deploy meanwhile waits for it, so the new
+        // site connects once.
+        device.Restart();
+        device.Deploy(Config("restart2", second).ConvertToVpnDeployment().ToJson(), Certificates.P12, Certificates.Ca);
+        Thread.Sleep(1500);
+        device.Logout();
+
+        Assert.Equal(1, connects);
     }
 
     // A site of a bare device (nothing deployed) connected to the first gateway; the others are
@@ -276,8 +309,19 @@ public class ProxyTests
         public OsProxyConfig Saved { get; } = new() { HttpProxy = { IsEnabled = true, Server = "proxy.local", Port = 8080 }, TotalProxies = 1, ProxyOverride = "<local>;*.corp" };
         public OsProxyConfig Last { get; private set; } = new();
 
+        // A write on this thread fails, once.
+        public Thread? FailOn { get; set; }
+
         public OsProxyConfig GetOsProxyConfig() => Saved;
 
-        public void SetOsProxyConfig(OsProxyConfig osProxyConfig) => Last = osProxyConfig;
+        public void SetOsProxyConfig(OsProxyConfig osProxyConfig)
+        {
+            if (FailOn == Thread.CurrentThread)
+            {
+                FailOn = null;
+                throw new IOException("The OS proxy settings cannot be written.");
+            }
+            Last = osProxyConfig;
+        }
     }
 }
