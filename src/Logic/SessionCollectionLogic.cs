@@ -129,6 +129,11 @@ namespace Shared.Client.Logic
 
             while (_sessionCollection.TryDequeueSessionSelection(out var sessionProfile))
             {
+                // A profile added while an earlier switch ran gets its session before it is selected.
+                while (_sessionCollection.TryDequeueSessionAddition(out var profile))
+                {
+                    await CreateSessionLogicAsync(profile);
+                }
                 await ProcessSwitchSessionAsync(currentTime, sessionProfile);
             }
 
