@@ -742,16 +742,16 @@ namespace Shared.Proxy
                     // These handles are never freed here, so the site and the device stay
                     // reachable from native callbacks. Each successful connect allocates two more
                     // handles.
-                    GCHandle handle1 = GCHandle.Alloc(site);
-                    GCHandle handle2 = GCHandle.Alloc(this);
+                    GCHandle siteHandle = GCHandle.Alloc(site);
+                    GCHandle deviceHandle = GCHandle.Alloc(this);
 
                     // Missing addresses are passed as empty strings rather than null to the native
                     // call.
                     site.ProxySiteId = SdpProxyWrapper.sdp_proxy_add_gateway(_proxyPtr,
                                                                 site.Name ?? "", site.Ip4 ?? "", site.Ip6 ?? "",
                                                                 site.Tunnel,
-                                                                vpnCtrlCallback, GCHandle.ToIntPtr(handle1),
-                                                                vpnCloseCallback, GCHandle.ToIntPtr(handle2));
+                                                                vpnCtrlCallback, GCHandle.ToIntPtr(siteHandle),
+                                                                vpnCloseCallback, GCHandle.ToIntPtr(deviceHandle));
                     Log.Info("Site '" + site.Name + "' registered in SdpProxy");
                     lock (_vpnProxySites)
                     {
@@ -836,42 +836,42 @@ namespace Shared.Proxy
             }
         }
 
-        public void AddSiteRoute(long siteId, string routeIp4)
+        public void AddSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var ipAndMask = routeIp4.Split('/');
-                Log.Debug($"Adding route {routeIp4} through site {siteId}");
+                var ipAndMask = route.Split('/');
+                Log.Debug($"Adding route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_route(_proxyPtr, ipAndMask[0], ipAndMask[1], siteId);
             }
         }
 
-        public void AddSiteExcludedRoute(long siteId, string routeIp4)
+        public void AddSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var ipAndMask = routeIp4.Split('/');
-                Log.Debug($"Adding Excluded route {routeIp4} through site {siteId}");
+                var ipAndMask = route.Split('/');
+                Log.Debug($"Adding Excluded route {route} through site {siteId}");
                 SdpProxyWrapper.sdp_proxy_add_excluded_route(_proxyPtr, ipAndMask[0], ipAndMask[1], siteId);
             }
         }
 
-        public void RemoveSiteRoute(long siteId, string routeIp4)
+        public void RemoveSiteRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var ipAndMask = routeIp4.Split('/');
-                Log.Debug($"Removing route {routeIp4} from site {siteId}");
+                var ipAndMask = route.Split('/');
+                Log.Debug($"Removing route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_route(_proxyPtr, ipAndMask[0], ipAndMask[1], siteId);
             }
         }
 
-        public void RemoveSiteExcludedRoute(long siteId, string routeIp4)
+        public void RemoveSiteExcludedRoute(long siteId, string route)
         {
             if (_proxyPtr != IntPtr.Zero)
             {
-                var ipAndMask = routeIp4.Split('/');
-                Log.Debug($"Removing Excluded route {routeIp4} from site {siteId}");
+                var ipAndMask = route.Split('/');
+                Log.Debug($"Removing Excluded route {route} from site {siteId}");
                 SdpProxyWrapper.sdp_proxy_del_excluded_route(_proxyPtr, ipAndMask[0], ipAndMask[1], siteId);
             }
         }

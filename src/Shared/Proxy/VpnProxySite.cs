@@ -106,9 +106,9 @@ public class VpnProxySite
         }
         catch (AggregateException ex)
         {
-            ex.Handle(_ =>
+            ex.Handle(e =>
             {
-                if (_ is SocketException x)
+                if (e is SocketException x)
                 {
                     SslWrapper.shim_log_device($"lookup of {host} failed: {x.Message}");
                     return true;
@@ -353,7 +353,7 @@ public class VpnProxySite
                 Log.Debug(LogExtensions.CreateCallerLog(_debugName, "ROUTES"));
                 if (!EntitlementBasedRouting) break;
 
-                byte compression2 = dataLen > 0 ? packet[4] : (byte)0;
+                byte compression2 = dataLen > 0 ? packet[4] : Uncompressed;
                 Log.Debug(LogExtensions.CreateCallerLog(_debugName, $"Compression '{compression2}'"));
 
                 byte[] data2 = packet;
@@ -460,9 +460,9 @@ public class VpnProxySite
                     break;
                 }
 
-                uint off    = (uint)GetUInt32(packet, 6);
-                uint fragNum = (uint)(dataLen - CTRL_FRAGMENT_HDR_SIZE);
-                long declaredLength = (long)off + fragNum;
+                uint off    = GetUInt32(packet, 6);
+                uint fragmentLength = (uint)(dataLen - CTRL_FRAGMENT_HDR_SIZE);
+                long declaredLength = (long)off + fragmentLength;
 
                 if (fragmentPacketPos == 0)
                 {
@@ -476,7 +476,7 @@ public class VpnProxySite
                     fragmentSubtype          = packet[4];
                     fragmentCompression      = packet[5];
                     fragmentTotalLength      = (uint)declaredLength;
-                    fragmentPacket           = new byte[4 + 1 + fragNum];
+                    fragmentPacket           = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + fragmentLength];
                 }
                 else if (packet[4] != fragmentSubtype || packet[5] != fragmentCompression ||
                          fragmentTotalLength - fragmentPacketPos != declaredLength)
@@ -487,15 +487,15 @@ public class VpnProxySite
                     break;
                 }
 
-                long neededLength = 4L + 1 + fragmentPacketPos + fragNum;
+                long neededLength = 4L + 1 + fragmentPacketPos + fragmentLength;
                 if (neededLength > fragmentPacket.Length)
                 {
                     long newLength = Math.Min(4L + 1 + fragmentTotalLength, Math.Max(neededLength, 2L * fragmentPacket.Length));
                     Array.Resize(ref fragmentPacket, (int)newLength);
                 }
 
-                Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, fragmentPacket, 4 + 1 + fragmentPacketPos, fragNum);
-                fragmentPacketPos += fragNum;
+                Array.Copy(packet, CTRL_MSG_HDR_SIZE + CTRL_FRAGMENT_HDR_SIZE, fragmentPacket, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + fragmentPacketPos, fragmentLength);
+                fragmentPacketPos += fragmentLength;
 
                 if (fragmentPacketPos == fragmentTotalLength)
                 {
@@ -601,13 +601,13 @@ public class VpnProxySite
     {
         byte[] msg_bytes = Encoding.UTF8.GetBytes(msg);
         int msgLen = msg_bytes.Length;
-        byte[] sendbuf = new byte[CTRL_MSG_HDR_SIZE + 1 + msgLen];
+        byte[] sendbuf = new byte[CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE + msgLen];
 
         sendbuf[0] = VpnTypeCtrl;
         sendbuf[1] = VpnSubTypeJsonRpc;
         sendbuf[4] = Uncompressed;
 
-        Buffer.BlockCopy(msg_bytes, 0, sendbuf, CTRL_MSG_HDR_SIZE + 1, msgLen);
+        Buffer.BlockCopy(msg_bytes, 0, sendbuf, CTRL_MSG_HDR_SIZE + CTRL_COMPRESSION_HDR_SIZE, msgLen);
 
         if (msgLen > 100)
         {
@@ -619,7 +619,7 @@ public class VpnProxySite
             }
         }
 
-        msgLen += 1; // Compression flag size
+        msgLen += CTRL_COMPRESSION_HDR_SIZE;
         bool res;
 
         if (msgLen + CTRL_MSG_HDR_SIZE > TLS_RECORD_SIZE && _currentVpnGateway.Protocol.Equals("dtls"))
@@ -631,7 +631,7 @@ public class VpnProxySite
         {
             res = true;
             int fragPos = 0;
-            msgLen -= 1;
+            msgLen -= CTRL_COMPRESSION_HDR_SIZE;
             byte[] fboxBuffer = new byte[MAX_PACKET_SIZE];
 
             while (fragPos < msgLen)
