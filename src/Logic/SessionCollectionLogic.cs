@@ -99,7 +99,7 @@ namespace Shared.Client.Logic
         /// Returns the earliest UnavailableAt among the sessions grouped with the current profile,
         /// or MinValue when the group is not found. Throws if there is no current session.
         /// </summary>
-        public DateTimeOffset GetFirstUnavailableAtAtInGroup()
+        public DateTimeOffset GetFirstUnavailableAtInGroup()
         {
             var currentProfile = CurrentSessionLogic.Profile;
             

@@ -18,10 +18,10 @@ public class CertificateProvider : IdentityProvider
 
     public override bool RequireUiAction => true;
 
-    public override void DiscardToken(bool value)
+    public override void DiscardToken(bool discardSecrets)
     {
         SignedData = null;
-        if (value)
+        if (discardSecrets)
         {
             SecureCertificate.RemoveCertificatePin();
         }

@@ -14,9 +14,9 @@ public class CredentialProvider : IdentityProvider
     /// </summary>
     public override bool RequireUiAction => string.IsNullOrEmpty(Credentials.Password);
 
-    public override void DiscardToken(bool value)
+    public override void DiscardToken(bool discardSecrets)
     {
-        if (value)
+        if (discardSecrets)
         {
             Credentials.Password = string.Empty;
             Credentials.SecurePassword?.Dispose();

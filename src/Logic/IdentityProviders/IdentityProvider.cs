@@ -21,7 +21,7 @@ public abstract class IdentityProvider
     /// Drops the per-user authentication data the provider holds; true also drops what could be
     /// reused for a silent sign-in (a password, a cached pin).
     /// </summary>
-    public abstract void DiscardToken(bool value);
+    public abstract void DiscardToken(bool discardSecrets);
 
     public virtual LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo) =>
         new() { ProviderName = Name, DeviceInfo = deviceInfo };

@@ -14,7 +14,7 @@ public class SamlProvider : IdentityProvider
 
     public override bool RequireUiAction => true;
 
-    public override void DiscardToken(bool value) => SamlResponse = null;
+    public override void DiscardToken(bool discardSecrets) => SamlResponse = null;
 
     public override LoginContract CreateAuthenticationContract(DeviceInfo deviceInfo)
     {

@@ -19,7 +19,6 @@ using Shared.Client.Logic.Components.Sites.Types;
 using Shared.Vpn;
 using Shared.Client.Logic.Components.VpnDriver.Contracts;
 using Shared.Client.Logic.Components.Gateway.Types;
-using System.Collections.Generic;
 
 namespace Shared.Client.Logic.Components.VpnDriver
 {
