@@ -183,7 +183,6 @@ public sealed class ControllerStub : IDisposable
         JsonNode data, string? clientIp)
     {
         var user = claims == null ? null : FindUser(data, (string?)claims["username"]);
-        var unauthorized = (401, (object?)new { message = "The claims token is missing, invalid or expired." });
         switch (method, path)
         {
             case ("GET", "/certificate-authority/ca/"):
@@ -208,7 +207,7 @@ public sealed class ControllerStub : IDisposable
 
         if (user == null)
         {
-            return unauthorized;
+            return (401, new { message = "The claims token is missing, invalid or expired." });
         }
         switch (method, path)
         {

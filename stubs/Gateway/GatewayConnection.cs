@@ -15,7 +15,7 @@ public sealed class GatewayConnection
     private const byte Ready = 0, Ping = 2, Pong = 3, Routes = 5, JsonRpc = 7, Fragment = 8, AppHealth = 9, ExcludedRoutes = 10;
     private const byte Zlib = 2;
     // Largest fragment payload: the length field also counts the 6-byte fragment header.
-    private const int MaxFragmentData = 65535 - 6;
+    private const int MaxFragmentData = ushort.MaxValue - 6;
 
     private readonly GatewayServer _server;
     private readonly TcpClient _client;

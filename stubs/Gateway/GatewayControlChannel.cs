@@ -22,7 +22,6 @@ public sealed class GatewayControlChannel
     private readonly Dictionary<string, TaskCompletionSource<JsonObject>> _calls = new();
     private int _lastCallId;
     private JsonObject? _claims;
-    private JsonObject? _entitlement;
 
     // tokenPublicKeyPem verifies the controller's tokens; data gives the controller's data file
     // (null without one); sendToClient takes each message for the client.
@@ -111,7 +110,6 @@ public sealed class GatewayControlChannel
                     return (UntrustedClaimsTokenInvalid, "Device claims invalid");
                 }
                 _claims = claims ?? _claims;
-                _entitlement = entitlement ?? _entitlement;
                 return (null, null);
             case "unreachable-sites":
                 if (_claims == null)

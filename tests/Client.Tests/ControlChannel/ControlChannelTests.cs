@@ -64,9 +64,9 @@ public sealed class ControlChannelTests : IDisposable
         var deviceClaims = new DeviceClaimsHandler();
         var api = new ControllerApi(null!, null!, certificates, _tokens, null!, deviceClaims, new OverrideSrcIpProvider(), 5);
         var lifeCycle = new UserActionLifeCycleLogic(_actions, () => null, api, api);
-        var controller = _controller = new ControllerLogic(new ControllerUrl("https://127.0.0.1:1"), null, api, lifeCycle, _tokens, certificates, new SiteStatusProvider(_tokens, certificates), 60);
-        _events = site => new ControlChannelRemedyEvents(site, _channels!, _tokens, lifeCycle, _actions.AppShortcutStore, controller, api, null);
-        _channels = new SiteControlChannels(_driver, _tokens, deviceClaims, controller, _events);
+        _controller = new ControllerLogic(new ControllerUrl("https://127.0.0.1:1"), null, api, lifeCycle, _tokens, certificates, new SiteStatusProvider(_tokens, certificates), 60);
+        _events = site => new ControlChannelRemedyEvents(site, _channels!, _tokens, lifeCycle, _actions.AppShortcutStore, _controller, api, null);
+        _channels = new SiteControlChannels(_driver, _tokens, deviceClaims, _controller, _events);
     }
 
     public void Dispose()

@@ -16,8 +16,8 @@ using Shared.Client.Tokens;
 using Shared.Ssl.Exceptions;
 using Xunit;
 
-// Before the controller API is real: the pass reaches the controller only through the scheduled
-// device-claims update, so that is where these tests feed it.
+// With no controller behind the API (no storage or setup, an unreachable URL), the pass reaches
+// it only through the scheduled device-claims update, so that is where these tests feed it.
 public class ControllerLogicTests
 {
     private readonly Tokens _tokens = new();

@@ -32,14 +32,14 @@ public class ProxyTests
         var os = new OsProxy();
         var driver = new ProxyVpnDriver(os);
         var statuses = new List<string>();
-        driver.OnSiteStatusChanged += (sites, _, _) => { lock (statuses) statuses.Add(sites.Statuses!.TryGetValue("job", out var s) ? s.Status : "-"); };
+        driver.OnSiteStatusChanged += (sites, _, _) => { lock (statuses) statuses.Add(sites.Statuses!.TryGetValue("deployed", out var s) ? s.Status : "-"); };
         var received = new List<object?>();
         driver.OnControlChannelMessageReceived += (_, message) => { lock (received) received.Add(message); };
 
         // A gateway refusing the tunnel (bound, not listening) is marked dead; the site connects through the other.
         using var refused = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
         refused.Bind(new IPEndPoint(IPAddress.Loopback, 0));
-        var config = Config("job", gateway);
+        var config = Config("deployed", gateway);
         config.Sites[0].Gateways.Insert(0, new Gateway("refused", $"127.0.0.1:{((IPEndPoint)refused.LocalEndPoint!).Port}", "tcp", 1000));
 
         driver.Connect();
@@ -50,7 +50,7 @@ public class ProxyTests
 
         WaitFor(() => Snapshot(statuses).Contains("connected"));
         Assert.Equal(["connecting", "connected"], Snapshot(statuses).Where(s => s != "disconnected").Distinct());
-        var proxy = ProxyOf("job");
+        var proxy = ProxyOf("deployed");
         Assert.Equal("proxy.local:8080", proxy.DefaultProxy);
         Assert.Equal(["*.corp"], proxy.NoProxy);
         var id = proxy.Gateways.Values.Single().Id;
@@ -75,7 +75,7 @@ public class ProxyTests
         var big = Convert.ToBase64String(RandomNumberGenerator.GetBytes(90_000));
         string? atGateway = null;
         gateway.OnJsonRpcMessage += (_, text) => atGateway = text;
-        driver.SendControlChannelMessage(new VpnDriverControlChannelMessageContract { SiteId = "job", Message = new JsonObject { ["data"] = big } });
+        driver.SendControlChannelMessage(new VpnDriverControlChannelMessageContract { SiteId = "deployed", Message = new JsonObject { ["data"] = big } });
         WaitFor(() => atGateway != null);
         Assert.Equal(big, JsonNode.Parse(atGateway!)!["data"]!.GetValue<string>());
         tunnel.SendJsonRpc(new JsonObject { ["reply"] = big }.ToJsonString());
@@ -99,7 +99,7 @@ public class ProxyTests
         Assert.Empty(proxy.Gateways);
         Assert.Same(os.Saved, os.Last);
         // After logout a control message finds no site.
-        Assert.Throws<KeyNotFoundException>(() => driver.SendControlChannelMessage(new VpnDriverControlChannelMessageContract { SiteId = "job", Message = new JsonObject() }));
+        Assert.Throws<KeyNotFoundException>(() => driver.SendControlChannelMessage(new VpnDriverControlChannelMessageContract { SiteId = "deployed", Message = new JsonObject() }));
     }
 
     [Fact]

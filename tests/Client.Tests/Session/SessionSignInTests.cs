@@ -21,13 +21,13 @@ using System.Text;
 using System.Text.Json.Nodes;
 using Xunit;
 
-public class SessionJobTests : IDisposable
+public class SessionSignInTests : IDisposable
 {
     private readonly string _dir = Directory.CreateTempSubdirectory().FullName;
     private readonly ControllerStub _controller;
     private readonly VpnDriverStub _driver = VpnDriverStub.Start(0);
 
-    public SessionJobTests()
+    public SessionSignInTests()
     {
         // The project's data file, with a client update on offer.
         var data = JsonNode.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "../../../../../stubs/data/users.json")))!;
@@ -58,7 +58,7 @@ public class SessionJobTests : IDisposable
     {
         var updates = new RecordingUpdateLogic();
         var (logic, _) = await SignInAsync(updates);
-        await using var __ = logic;
+        await using var _ = logic;
         for (var i = 0; i < 3; i++)
         {
             await logic.ProcessAsync(Time.Now);
