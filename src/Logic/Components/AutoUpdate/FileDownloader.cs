@@ -15,7 +15,7 @@ namespace Shared.Client.Logic.Components.AutoUpdate;
 
 public class FileDownloader
 {
-    private readonly HttpClient Client = new HttpClient();
+    private readonly HttpClient _client = new HttpClient();
     private readonly TimeSpan _timeout = TimeSpan.FromMinutes(15);
     private readonly string _downloadDestinationPath;
     private bool _downloading;
@@ -25,8 +25,8 @@ public class FileDownloader
     public FileDownloader(string downloadDestinationPath)
     {
         _downloadDestinationPath = downloadDestinationPath;
-        Client.MaxResponseContentBufferSize = 450000000L; // Maximum size for the response buffer
-        Client.Timeout = _timeout;
+        _client.MaxResponseContentBufferSize = 450000000L; // Maximum size for the response buffer
+        _client.Timeout = _timeout;
 
         // Add a HttpClient user agent
         var appVersion = ApplicationVersion.Current()?.Version;
@@ -39,7 +39,7 @@ public class FileDownloader
             appVersion = Regex.Replace(appVersion, @"[^\u0000-\u007F]+", string.Empty);
         }
         var applicationVersion = new ProductHeaderValue("EvsatixClient", appVersion);
-        Client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(applicationVersion));
+        _client.DefaultRequestHeaders.UserAgent.Add(new ProductInfoHeaderValue(applicationVersion));
     }
 
     public event Func<string, bool, bool, Task>? OnDownloadCompletedAsync;
@@ -70,7 +70,7 @@ public class FileDownloader
             {
                 // Only download headers, compare it to existing file, and skip download if it exists
                 Log.Info($"We already have a file with ETag: {_lastETag}. Downloading file headers only to compare tags.");
-                using var getHeadersResult = await Client.SendAsync(new HttpRequestMessage(HttpMethod.Head, url));
+                using var getHeadersResult = await _client.SendAsync(new HttpRequestMessage(HttpMethod.Head, url));
                 if (_lastETag.Equals(getHeadersResult.Headers.ETag))
                 {
                     Log.Info("File with same ETag already exists. Skip download but re-trigger update logic.");
@@ -88,7 +88,7 @@ public class FileDownloader
                 File.Move(filePath, previousFilePath);
             }
 
-            using (var response = await Client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
+            using (var response = await _client.GetAsync(url, HttpCompletionOption.ResponseHeadersRead))
             {
                 if (!response.IsSuccessStatusCode)
                 {
